@@ -1,0 +1,12 @@
+/*
+ * Lists the three kinds of message filter: string, date and validation.
+ */
+namespace IntegrationHost.Types
+{
+    public enum DravaZoDocumentMessageFilterKind
+    {
+        String,
+        Date,
+        Validation,
+    }
+}

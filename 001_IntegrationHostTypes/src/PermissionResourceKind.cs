@@ -1,0 +1,13 @@
+/*
+ * Lists the kinds of resource a permission can apply to.
+ */
+namespace IntegrationHost.Types
+{
+    public enum PermissionResourceKind
+    {
+        Server,
+        Workflow,
+        LookupTable,
+        DataTable,
+    }
+}

@@ -1,0 +1,22 @@
+/*
+ * Names the states of a save dispatch: ready, dispatching, saved, saved with audit pending,
+ * recovery required, each kind of conflict, failure and cancellation before dispatch.
+ */
+namespace IntegrationHost.Types
+{
+    public enum WorkflowDesignerMcpSaveDispatchState
+    {
+        Ready = 1,
+        Dispatching = 2,
+        Saved = 3,
+        SavedAuditPending = 4,
+        OutcomeRecoveryRequired = 5,
+        RevisionConflict = 6,
+        ValidationConflict = 7,
+        AuthorizationConflict = 8,
+        WorkflowRunningConflict = 9,
+        LicenseConflict = 10,
+        Failed = 11,
+        CancelledBeforeDispatch = 12
+    }
+}

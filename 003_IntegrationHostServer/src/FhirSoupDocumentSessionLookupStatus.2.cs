@@ -1,0 +1,8 @@
+namespace IntegrationHost.Server;
+
+public enum FhirSoupDocumentSessionLookupStatus
+{
+  Found = 0,
+  Missing = 1,
+  Expired = 2,
+}

@@ -1,0 +1,11 @@
+/*
+ * Lists the three outcomes a document session lookup can report: found, missing or expired.
+ */
+namespace IntegrationHost.Server;
+
+public enum FhirSoupDocumentSessionLookupStatus
+{
+    Found,
+    Missing,
+    Expired,
+}

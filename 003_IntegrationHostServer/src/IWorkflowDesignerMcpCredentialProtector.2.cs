@@ -1,0 +1,8 @@
+namespace IntegrationHost.Server;
+
+internal interface IWorkflowDesignerMcpCredentialProtector
+{
+  string Protect(string secret);
+
+  string Unprotect(string protectedSecret);
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace IntegrationHost.Configurator
+{
+    public partial class App : Application
+    {
+    }
+}

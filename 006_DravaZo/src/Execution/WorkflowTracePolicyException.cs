@@ -1,0 +1,11 @@
+using System;
+
+namespace DravaZo.Execution
+{
+    internal sealed class WorkflowTracePolicyException : InvalidOperationException
+    {
+        internal WorkflowTracePolicyException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using DravaZo.HL7Descriptions;
+
+namespace DravaZo
+{
+    public struct FastHL7FilterPath
+    {
+        public string Segment;
+        public int[] Fields;
+    }
+
+}

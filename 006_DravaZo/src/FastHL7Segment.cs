@@ -1,0 +1,6 @@
+namespace DravaZo;
+public struct FastHL7Segment
+{
+    public long Start;
+    public long Length;
+}

@@ -1,0 +1,7 @@
+namespace DravaZo.Functions.Activities
+{
+    public interface IActivity : IFunctionProvider 
+    {
+        void ProcessActivity(WorkflowInstance workflowInstance);
+    }
+}

@@ -1,0 +1,129 @@
+using System;
+using System.Threading;
+using ACKMessageEditor.Utilities;
+using DravaZo.Functions.Senders;
+using DravaZo.Functions.Settings;
+using DravaZo.Functions.Settings.CustomActivities;
+using DravaZo.Functions.Settings.Validation;
+using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
+using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
+using DravaZo.Functions; using DravaZo.MessageEditorBasic.Type;
+
+
+using DravaZo.Functions.Settings.Senders;
+using DravaZo.Functions.Settings.EditorSendingBehaviours;
+using DravaZo.Functions.SourceProviders;
+using DravaZo.Execution;
+using PathSplitter = DravaZo.MessageEditorBasic.Type.PathSplitter;
+
+namespace DravaZo.Functions.EditorSendingBehaviours
+{
+    public class HttpEditor : HttpSender, EditorSendingBehaviours.IEditorSendingBehaviour
+    {
+
+        IAutomaticSendSetting autoSettings;
+        ISourceProviderSetting sourceProviderSetting;
+        ISourceProvider sourceProvider;
+
+        public HttpEditor()
+        {
+
+        }
+
+        public ISourceProvider AutomaticSend(WorkflowInstance workflowInstance)
+        {
+            try
+            {
+                ISourceProvider sp = FunctionAutomaticSend(workflowInstance);
+
+                this.Status = FunctionProviderStatuses.Processing;
+
+                if (Thread.CurrentThread.Name != "QueueThreadWorker")
+                {
+                    Manager.FunctionsProcessedForCurrentMessage.Add(this);
+                }
+
+                return sp;
+            }
+            catch (Exception ex)
+            {
+                this.Errored(workflowInstance, "Error sending." + ex.Message, ex);
+            }
+
+            return null;
+        }
+
+
+        protected override void FunctionPrepare(WorkflowInstance workflowInstance)
+        {
+            autoSettings = SystemSettings.Instance.GetAutomaticSendConnectionBySendConnection(Setting);
+            sourceProviderSetting = SystemSettings.Instance.GetSourceProviderBySendConnection(Setting);
+        }
+
+        public Settings.EditorSendingBehaviours.IHttpEditorSetting Setting { get { return (Settings.EditorSendingBehaviours.IHttpEditorSetting)this.baseSetting; } }
+        protected ISourceProvider FunctionAutomaticSend(WorkflowInstance workflowInstance)
+        {
+            if (this.sourceProvider == null)
+            {
+                this.sourceProvider = FunctionHelpers.GetSourceProviderInstance(sourceProviderSetting, this.Manager, workflowInstance);
+            }
+
+            if (this.autoSettings.MoveNext)
+            {
+                this.sourceProvider.GetNext(workflowInstance);
+            }
+
+            if (this.autoSettings.MoveStatic)
+            {
+                this.sourceProvider.GetFirst(workflowInstance);
+            }
+
+            if (workflowInstance.Message != null && this.sourceProvider.Status != FunctionProviderStatuses.Errored && !this.sourceProvider.Pending)
+            {
+                FunctionSend(workflowInstance);
+            }
+
+            return sourceProvider;
+        }
+
+        protected override void FunctionSendCore(WorkflowInstance workflowInstance, WorkflowExecutionTraceContext traceContext, WorkflowRuntimeExecutionRequest executionRequest)
+        {
+            SendAndReturnResponse(workflowInstance);
+
+            if (workflowInstance.ResponseMessage != null)
+            {
+                EnvironmentFunctions.Instance.Invoke((Action)(() =>
+                {
+                    AckMessage ackMessage = GetACKResponseForHL7V2Editor(workflowInstance.ResponseMessage.Text);
+                    if (ackMessage != null)
+                    {
+                        this.Manager.RaiseMessageReceived(ackMessage);
+                    }
+                }));
+            }
+        }
+
+        private AckMessage GetACKResponseForHL7V2Editor(string responseData)
+        {
+            if (responseData != null)
+            {
+                System.Hl7.Message message = new System.Hl7.Message(responseData, false);
+                var MSHsegment = message.GetPart(new PathSplitter(SegmentsEnum.MSH)) as System.Hl7.Segment;
+                if (MSHsegment != null)
+                {
+                    string MSHMessageControlID = MSHsegment.GetPartText(new PathSplitter("MSH", 10));
+                    string MSAAcknowledgeCode = message.GetPartText(new PathSplitter("MSA", 1));
+                    if (Setting.LoadResult)
+                    {
+                        AckMessage ackMessage = new AckMessage(message.Text.ToString(), false);
+                        return ackMessage;
+                    }
+                }
+            }
+
+            return null;
+
+
+        }
+    }
+}

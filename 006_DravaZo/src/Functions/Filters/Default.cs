@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using DravaZo.Types;
+using Newtonsoft.Json.Linq;
+
+
+using DravaZo.MessageFilters;
+using DravaZo.Functions.Settings;
+using DravaZo.Functions.Settings.Filters;
+using DravaZo.Functions.Settings.CustomActivities;
+using DravaZo.Functions.Settings.Validation;
+using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
+using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
+using DravaZo.Integrations;
+using DravaZo.Functions; using DravaZo.ACKMessageEditor.Utilities;
+using TransformersDefault = DravaZo.Functions.Transformers.Default;
+
+
+namespace DravaZo.Functions.Filters
+{
+    public class Default : FilterHost
+    {
+        private Stack<bool> ConditionResults = new Stack<bool>();
+
+        private int i;
+
+        public Default()
+        {
+
+        }
+
+        protected override bool FunctionFilter(WorkflowInstance workflowInstance)
+        {
+            if (this.Setting.Filters == null || this.Setting.Filters.Count == 0)
+            {
+                return false;
+            }
+
+            return !MessageFilter.EvaluateConditions(workflowInstance, this.Setting.Filters.ToList());
+        }
+
+        public string GetTransformerThatErrored()
+        {
+            var transformer = (Settings.ITransformerAction)this.Setting.Transformers[i];
+
+            if (transformer != null)
+            {
+                return "'" + transformer.Description + "' at position " + (i + 1);
+            }
+            else
+            {
+                return "Unknown Filter Transformer at position "  + (i + 1);
+            }
+        }
+
+        protected override void FunctionTransform(WorkflowInstance workflowInstance)
+        {
+            TransformersDefault.FunctionTransform(workflowInstance, (Settings.ITransformerSetting)Setting, ref i, ConditionResults);
+        }
+    }
+}

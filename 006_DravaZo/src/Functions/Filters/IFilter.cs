@@ -1,0 +1,7 @@
+namespace DravaZo.Functions.Filters
+{
+    public interface IFilter : IFunctionProvider
+    {
+        bool FilterMessage(WorkflowInstance workflowInstance);
+    }
+}

@@ -1,0 +1,6 @@
+namespace DravaZo.Functions;
+
+public interface IExtensionProcessEnvironment
+{
+    string ExtensionProviderDirectory { get; }
+}

@@ -1,0 +1,6 @@
+namespace DravaZo.Functions;
+
+public interface ISharedTableEnvironment
+{
+    string TableProgramDataPath { get; }
+}

@@ -1,0 +1,14 @@
+namespace DravaZo.Functions;
+
+public enum MyMessageBoxImage
+{
+    None = 0,
+    Hand = 16,
+    Stop = 16,
+    Error = 16,
+    Question = 32,
+    Exclamation = 48,
+    Warning = 48,
+    Asterisk = 64,
+    Information = 64
+}

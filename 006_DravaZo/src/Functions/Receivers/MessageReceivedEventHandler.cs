@@ -1,0 +1,3 @@
+namespace DravaZo.Functions.Receivers;
+
+public delegate void MessageReceivedEventHandler(object sender, ref WorkflowInstance workflowInstance );

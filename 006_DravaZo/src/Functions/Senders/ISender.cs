@@ -1,0 +1,7 @@
+namespace DravaZo.Functions.Senders
+{
+    public interface ISender : IFunctionProvider
+    {
+        void Send(WorkflowInstance workflowInstance);
+    }
+}

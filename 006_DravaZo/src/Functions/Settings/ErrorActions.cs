@@ -1,0 +1,10 @@
+namespace DravaZo.Functions.Settings
+{
+    public enum ErrorActions
+    {
+        StopWorkflow,
+        Retry,
+        MoveToDirectory,
+        Delete
+    }
+}

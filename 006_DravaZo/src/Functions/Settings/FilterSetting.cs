@@ -1,0 +1,36 @@
+using DravaZo.MessageFilters;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+
+namespace DravaZo.Functions.Settings
+{
+    [Serializable]
+    public abstract class FilterSetting : Setting, IFilterSetting
+    {
+        public FilterSetting() : base()
+        {
+            Transformers = new List<ITransformerAction>();
+        }
+        public override string ConnectionTypeName
+        {
+            get
+            {
+                return "Filter";
+            }
+        }
+        public List<MessageFilter> Filters { get; set; }
+        [JsonConverter(typeof(TransformerActionListJsonConverter))]
+        public List<ITransformerAction> Transformers { get; set; }
+        public Dictionary<string,IVariableCreator> GetVariables()
+        {
+            if (Transformers == null)
+                Transformers = new List<ITransformerAction>();
+
+            return TransformerSetting.GetVariables(Transformers);
+        }
+
+
+
+    }
+}

@@ -1,0 +1,8 @@
+using DravaZo.Workflow.PostProcessActionTypes;
+
+namespace DravaZo.Functions.Settings;
+
+public interface IReceiverExecutesPostProcessSetting
+{
+    bool ExecutePostProcess { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace DravaZo.Functions.Settings;
+
+public interface ISettingWithVariables
+{
+    Dictionary<string, IVariableCreator> GetVariables();
+}

@@ -1,0 +1,9 @@
+namespace DravaZo.Functions.Settings
+{
+    public enum MessageSourceDirection
+    {
+        inbound,
+        outbound,
+        variable
+    }
+}

@@ -1,0 +1,8 @@
+namespace DravaZo.Functions.Settings.Receivers
+{
+    public enum AzureServiceBusReceiveMode
+    {
+        PeekLock,
+        ReceiveAndDelete
+    }
+}

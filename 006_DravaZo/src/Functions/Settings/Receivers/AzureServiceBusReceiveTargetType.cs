@@ -1,0 +1,7 @@
+namespace DravaZo.Functions.Settings.Receivers;
+
+public enum AzureServiceBusReceiveTargetType
+{
+    Queue,
+    TopicSubscription
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace DravaZo.Functions.Settings
+{
+    [Serializable]
+    public abstract class SourceProviderSetting : Setting, ISourceProviderSetting
+    {
+        public override string ConnectionTypeName
+        {
+            get
+            {
+                return "SourceProvider";
+            }
+        }
+    }
+}

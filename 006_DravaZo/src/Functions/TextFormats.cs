@@ -1,0 +1,11 @@
+namespace DravaZo.Functions
+{
+    public enum TextFormats
+    {
+        None,
+        LowerCase,
+        UpperCase,
+        TitleCase,
+        McNameCase
+    }
+}

@@ -1,0 +1,9 @@
+namespace DravaZo.Functions;
+
+public enum Truncation
+{
+    None,
+    Truncate,
+    TruncateWithDotDotDot,
+    Trim
+}

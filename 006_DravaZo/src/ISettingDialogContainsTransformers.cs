@@ -1,0 +1,7 @@
+namespace DravaZo
+{
+    public interface ISettingDialogContainsTransformers : ISettingDialog
+    {
+        System.Guid Transformers { get; set;}
+    }
+}

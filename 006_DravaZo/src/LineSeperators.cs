@@ -1,0 +1,12 @@
+namespace DravaZo;
+
+public enum LineSeperators
+{
+    Unspecified,
+    cr,
+    lf,
+    crlf,
+    crOrLf,
+    lfExceptWithinQuotes,
+    crExceptWithinQuotes
+}

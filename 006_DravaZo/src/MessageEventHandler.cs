@@ -1,0 +1,4 @@
+namespace DravaZo
+{
+    public delegate void MessageEventHandler(object sender, IDocumentManagerMessage message);
+}

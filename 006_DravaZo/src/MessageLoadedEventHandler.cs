@@ -1,0 +1,6 @@
+using System;
+
+namespace DravaZo
+{
+    public delegate void MessageLoadedEventHandler(object sender, EventArgs e);
+}

@@ -1,0 +1,11 @@
+namespace DravaZo.MessageUpdaters
+{
+    public abstract class MessageUpdater
+    {
+        protected MessageUpdater()
+        {
+
+        }
+        public abstract Message Update(Message message);
+    }
+}

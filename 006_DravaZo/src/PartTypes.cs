@@ -1,0 +1,12 @@
+namespace DravaZo
+{
+    public enum PartTypes
+    {
+        unknown,
+        Segment,
+        Field,
+        RepeatField,
+        Component,
+        SubComponent
+    }
+}

@@ -1,0 +1,4 @@
+namespace DravaZo
+{
+    public delegate void RaiseErrorEventHandler(object sender, string text);
+}

@@ -1,0 +1,4 @@
+namespace DravaZo
+{
+    public delegate void RaiseMessageEventHandler(object sender, string text);
+}

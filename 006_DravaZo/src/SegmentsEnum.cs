@@ -1,0 +1,7 @@
+namespace DravaZo;
+    public enum SegmentsEnum
+    {
+        MSH,
+        PID,
+        MSA
+    }

@@ -1,0 +1,7 @@
+namespace DravaZo
+{
+    public class TextUpdatedEventArgs
+    {
+        public int OldLength { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace DravaZo
+{
+    public delegate void TextUpdatedEventHandler( object sender, TextUpdatedEventArgs e );
+}

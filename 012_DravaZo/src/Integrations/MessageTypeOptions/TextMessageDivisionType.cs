@@ -1,0 +1,9 @@
+namespace DravaZo.Integrations.MessageTypeOptions
+{
+    public enum TextMessageDivisionType
+    {
+        LinePerMessage,
+        DocumentPerMessage,
+        SplitByCharacters
+    }
+}
