@@ -5,35 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace IntegrationHost.Types {
-    public sealed class WorkflowDesignerMcpNamedTemplateSummary {
-        public string OpaqueReference { get; set; } = string.Empty;
-        public string Fingerprint { get; set; } = string.Empty;
-        public string Name { get; set; } = string.Empty;
-        public bool IsActive { get; set; }
-        public bool PayloadDisclosed { get; set; }
-        public string Payload { get; set; } = string.Empty;
-    }
-    public sealed class WorkflowDesignerMcpNamedTemplateSetSummary {
-        public string OpaqueReference { get; set; } = string.Empty;
-        public string Fingerprint { get; set; } = string.Empty;
-        public WorkflowDesignerMcpNamedTemplateRole Role { get; set; }
-        public string ActivityOpaqueReference { get; set; } = string.Empty;
-        public WorkflowDesignerMcpNamedTemplateSummary[] Templates { get; set; }
-            = Array.Empty<WorkflowDesignerMcpNamedTemplateSummary>();
-    }
-    public sealed class WorkflowDesignerMcpNamedTemplateInput {
-        public int SchemaVersion { get; set; } = 1;
-        public string InspectionOpaqueReference { get; set; } = string.Empty;
-        public string InspectionFingerprint { get; set; } = string.Empty;
-        public string ActivityOpaqueReference { get; set; } = string.Empty;
-        public string TemplateSetOpaqueReference { get; set; } = string.Empty;
-        public string TemplateSetFingerprint { get; set; } = string.Empty;
-        public string TemplateOpaqueReference { get; set; } = string.Empty;
-        public string TemplateFingerprint { get; set; } = string.Empty;
-        public WorkflowDesignerMcpNamedTemplateAction Action { get; set; }
-        public string Name { get; set; } = string.Empty;
-        public string Payload { get; set; }
-    }
     public static class WorkflowDesignerMcpNamedTemplateSemantics {
         public const string SemanticCode = "ai.command.template.manage-named";
         public const string SemanticDiffCode = "template.named.changed";

@@ -4,7 +4,18 @@ namespace IntegrationHost.Types
     {
         Off = 0,
         Workflow = 1,
-        Engineering = 2
+        Engineering = 2,
+        // The runtime's finer level names, ordered on the two tracing depths (Level >= minimum is compared).
+        Basic = Workflow,
+        Summary = Workflow,
+        Normal = Workflow,
+        Standard = Workflow,
+        Information = Workflow,
+        Events = Workflow,
+        Bindings = Engineering,
+        Detailed = Engineering,
+        Verbose = Engineering,
+        Diagnostic = Engineering
     }
 
     public enum WorkflowTraceScriptedResponseCaptureState

@@ -947,11 +947,11 @@ namespace IntegrationHost.Types
                 List<string> references;
                 if (SplitText(text, out references) || IsBlank(text))
                 {
-                    // Mixed text such as "abc${X}" is stored as ReferenceSyntax, plain or
-                    // whitespace-only text as OrdinaryValue, and any literal found after following
-                    // a variable as VariableSecret.
-                    Stored(id, field, depth > 0 ? WorkflowExportCredentialReason.VariableSecret
-                        : references.Count > 0 ? WorkflowExportCredentialReason.ReferenceSyntax : WorkflowExportCredentialReason.OrdinaryValue);
+                    // Mixed text such as "abc${X}" is stored as LiteralCombinedWithReference, plain or
+                    // whitespace-only text as LiteralCredential, and any literal found after following
+                    // a variable as LiteralWorkflowVariable.
+                    Stored(id, field, depth > 0 ? WorkflowExportCredentialReason.LiteralWorkflowVariable
+                        : references.Count > 0 ? WorkflowExportCredentialReason.LiteralCombinedWithReference : WorkflowExportCredentialReason.LiteralCredential);
                 }
                 else if (!substitutes)
                 {

@@ -1,0 +1,9 @@
+namespace IntegrationHost.Types
+{
+    public enum AlertMethods
+    {
+        Unknown,
+        SmtpEmail,
+        CallRestApi,
+    }
+}
