@@ -66,6 +66,54 @@ internal sealed class DesktopChrome(string capability, Action<string> log)
             Send("api-ready");
     }
 
+    /// <summary>
+    /// Acts on the page's {"type":"soup-window-v1","capability":...,"action":...} requests that
+    /// carry this launch's capability. "connect" marks the page ready and replays the window,
+    /// API and licence state; "minimize", "maximize", "restore" and "close" act on the window;
+    /// "close-approved" answers "request-close"; "move" and "resize" (with "edge" 1-8) start a
+    /// native drag of the chromeless window; "connection-settings" opens the connection dialog.
+    /// </summary>
+    internal void Receive(string message)
+    {
+        if (window is null || !message.StartsWith('{'))
+            return;
+        string? action;
+        var edge = 0;
+        try
+        {
+            using var document = JsonDocument.Parse(message);
+            var root = document.RootElement;
+            if (root.GetProperty("type").GetString() != "soup-window-v1" || root.GetProperty("capability").GetString() != capability)
+                return;
+            action = root.GetProperty("action").GetString();
+            if (root.TryGetProperty("edge", out var value))
+                edge = value.GetInt32();
+        }
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return;
+        }
+        switch (action)
+        {
+            case "connect":
+                connected = true;
+                PublishState();
+                if (apiReady)
+                    Send("api-ready");
+                if (license is not null)
+                    Send("host-license-" + license);
+                break;
+            case "minimize": window.SetMinimized(true); break;
+            case "maximize": window.SetMaximized(true); break;
+            case "restore": window.SetMaximized(false); break;
+            case "close": window.Close(); break;
+            case "close-approved": approved = true; window.Close(); break;
+            case "move": GtkWindowChrome.Begin(nativeWindow); break;
+            case "resize": GtkWindowChrome.Begin(nativeWindow, edge); break;
+            case "connection-settings": OpenConnectionSettings?.Invoke(); break;
+        }
+    }
+
     void Send(string action) =>
         DesktopPlatform.Send(window, JsonSerializer.Serialize(
             new { type = "soup-window-v1", action, nativeControls = !DesktopPlatform.Chromeless, platform = "Linux" }));

@@ -456,14 +456,14 @@ sealed class GtkOpening : IDisposable
 			var rawGlass = Load(Path.Combine(images, "dravazo-opening-glass.png"));
 			var rawLetters = Load(Path.Combine(images, "dravazo-opening-letters.png"));
 			var lightBox = Px(822);
-			var letterWidth = Px(LiquidLogo.LettersBox.Right);
-			var letterHeight = Px(LiquidLogo.LettersBox.Bottom);
+			var letterWidth = Px(LiquidLogo.LettersBox.w);
+			var letterHeight = Px(LiquidLogo.LettersBox.h);
 			var artwork = new Artwork
 			{
 				Pixels = pixels,
 				Logo = (Scale(rawLogo, pixels, pixels), 0, 0),
 				GlassLayer = (Scale(rawGlass, lightBox, lightBox), Px(89), Px(89)),
-				Letters = (Scale(rawLetters, letterWidth, letterHeight), Px(LiquidLogo.LettersBox.Left), Px(LiquidLogo.LettersBox.Top)),
+				Letters = (Scale(rawLetters, letterWidth, letterHeight), Px(LiquidLogo.LettersBox.x), Px(LiquidLogo.LettersBox.y)),
 			};
 			var ghostSurface = cairo_image_surface_create(0, letterWidth, letterHeight);
 			var ghost = cairo_create(ghostSurface);
@@ -534,8 +534,8 @@ sealed class GtkOpening : IDisposable
 			var (surface, x, y) = layer switch
 			{
 				LiquidLayer.Logo => artwork.Logo,
-				LiquidLayer.GlassLight => artwork.GlassLayer,
-				LiquidLayer.LetterGhost => artwork.Ghost,
+				LiquidLayer.Glass => artwork.GlassLayer,
+				LiquidLayer.Ghost => artwork.Ghost,
 				_ => artwork.Letters,
 			};
 			if (surface == 0)
@@ -587,7 +587,7 @@ sealed class GtkOpening : IDisposable
 					case LiquidPath.Kind.Line:
 						cairo_line_to(cr, cx = step.A, cy = step.B);
 						break;
-					case LiquidPath.Kind.Curve:
+					case LiquidPath.Kind.Quad:
 						var c1x = step.A;
 						var c1y = step.B;
 						var x = step.C;

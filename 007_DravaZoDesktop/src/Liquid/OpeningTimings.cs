@@ -39,6 +39,21 @@ internal static class OpeningTimings
     /// </summary>
     internal static float PourFillSeconds => (float)(Math.Max(0.8, (ExpectedMilliseconds - SinceStartMilliseconds) / 1000) / 2.2);
 
+    /// <summary>Adds one startup time to the file; only the newest nine plausible samples are kept.</summary>
+    internal static void Record(double milliseconds)
+    {
+        var samples = Read();
+        samples.Add(milliseconds);
+        try
+        {
+            Directory.CreateDirectory(DesktopConnectionSettings.StateDirectory);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(samples.Where(value => value is >= 100 and <= 120_000).TakeLast(9)));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
     static List<double> Read()
     {
         try

@@ -1,0 +1,141 @@
+// Tests of the desktop launcher (parts 010 + 007). Its window needs Photino.Native, which cannot load on this
+// machine's glibc, so the tests drive what runs without it: the GTK connection dialog under Xvfb (driven with
+// xdotool), the session a second launch joins, and the remote preflight.
+// Still to come: the owner launch (lock, proxy and backend started, ready, torn down) once the backend builds.
+extern alias launcher;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using launcher::DravaZo.Desktop.Liquid;
+using launcher::DravaZo.Desktop.Shared;
+using Xunit;
+
+public class LauncherTests : IDisposable
+{
+    static readonly string Launcher = typeof(launcher::Program).Assembly.Location;
+    readonly string root = Path.Combine(Path.GetTempPath(), "launcher-test-" + Guid.NewGuid().ToString("N"));
+
+    // The launcher keeps its state beside the experiment profile, so every test gets its own; the test process
+    // uses the same profile when it plays the owner (the tests of one class run one at a time).
+    public LauncherTests() => Environment.SetEnvironmentVariable("SOUP_DESKTOP_TEST_PROFILE", Path.Combine(root, "profile"));
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("SOUP_DESKTOP_TEST_PROFILE", null);
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+    }
+
+    static Process Run(string file, string? display, params string[] args)
+    {
+        var start = new ProcessStartInfo(file) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        if (display != null) start.Environment["DISPLAY"] = display;
+        else start.Environment.Remove("DISPLAY");
+        return Process.Start(start)!;
+    }
+
+    static Process RunLauncher(string? display, params string[] args) =>
+        Run(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", display, new[] { Launcher }.Concat(args).ToArray());
+
+    static void Xdotool(string display, params string[] args)
+    {
+        using var tool = Run("xdotool", display, args);
+        Assert.True(tool.WaitForExit(30000));
+        Thread.Sleep(300);
+    }
+
+    [Fact]
+    public void ConnectionSettingsDialogSavesModeAndAddress()
+    {
+        using var xvfb = Run("Xvfb", null, "-displayfd", "1", "-screen", "0", "1280x1024x24", "-nolisten", "tcp");
+        try
+        {
+            var display = ":" + xvfb.StandardOutput.ReadLine();
+            using var dialog = RunLauncher(display, "--connection-settings");
+            using var search = Run("xdotool", display, "search", "--sync", "--name", "Desktop connection settings");
+            var window = search.StandardOutput.ReadLine();
+            Assert.False(string.IsNullOrEmpty(window), dialog.HasExited ? dialog.StandardError.ReadToEnd() : "no dialog");
+            // Focus starts on "Self-hosted"; Down selects "Connect directly", Tab reaches the address, then Cancel, Apply.
+            Xdotool(display, "mousemove", "--window", window!, "300", "100");
+            Xdotool(display, "windowfocus", window!);
+            Xdotool(display, "key", "Down", "Tab");
+            Xdotool(display, "type", "--delay", "20", "http://127.0.0.1:8765/");
+            Xdotool(display, "key", "Tab", "Tab", "space");
+            Assert.True(dialog.WaitForExit(30000));
+            Assert.Equal(0, dialog.ExitCode);
+            Assert.Equal(new DesktopConnectionSettings("remote", "http://127.0.0.1:8765/"), DesktopConnectionSettings.Load());
+        }
+        finally { if (!xvfb.HasExited) xvfb.Kill(); }
+    }
+
+    [Fact]
+    public async Task SessionAnswersTheGreetingAndRejectsAMalformedRequest()
+    {
+        var capability = new string('A', 64);
+        using var session = new DesktopSession(capability);
+        session.Update(true, "editor");
+        using (var pipe = await DesktopSession.ConnectAsync())
+        {
+            var reader = new StreamReader(pipe);
+            var writer = new StreamWriter(pipe) { AutoFlush = true };
+            writer.WriteLine("DRAVAZO-DESKTOP-1");
+            Assert.Equal($"{{\"Protocol\":1,\"Capability\":\"{capability}\",\"ApiReady\":true,\"License\":\"editor\"}}", await reader.ReadLineAsync());
+            writer.WriteLine("DRAVAZO-DESKTOP-2");
+            Assert.Null(await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+        session.WaitForLastWindow();
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task SecondLaunchJoinsTheOwnersSessionAndReadsItsStatus(bool compatible)
+    {
+        Directory.CreateDirectory(DesktopConnectionSettings.StateDirectory);
+        using var lease = new FileStream(Path.Combine(DesktopConnectionSettings.StateDirectory, "desktop.lock"), FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        using var session = new DesktopSession(compatible ? new string('B', 64) : "not-a-capability");
+        session.Update(true, "editor");
+        using var joined = RunLauncher(null);
+        var error = await joined.StandardError.ReadToEndAsync();
+        Assert.True(joined.WaitForExit(60000));
+        Assert.Equal(1, joined.ExitCode);
+        if (compatible)
+        {
+            // The status passed its checks; the launch got as far as its window, which cannot open here.
+            Assert.DoesNotContain("incompatible protocol", error);
+            Assert.Contains("Native code exception", error);
+        }
+        else Assert.Contains("The running desktop session uses an incompatible protocol.", error);
+        session.WaitForLastWindow();
+    }
+
+    [Fact]
+    public async Task RemotePreflightReachesTheServersEditor()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://localhost:{port}/");
+        server.Start();
+        var request = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            var path = context.Request.Url!.AbsolutePath;
+            context.Response.StatusCode = 404;
+            context.Response.Close();
+            return path;
+        });
+        var editor = new DesktopConnectionSettings("remote", $"http://localhost:{port}/editor/").EditorUri();
+        using var http = RemoteEditorPreflight.CreateClient(editor);
+        // Any answer counts as reachable, an error status too.
+        using var response = await http.GetAsync(new Uri(editor, "api/version"));
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        Assert.Equal("/editor/api/version", await request);
+        server.Stop();
+        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync(new Uri(editor, "api/version")));
+        Assert.Throws<InvalidOperationException>(() => new DesktopConnectionSettings("remote", "server.example").EditorUri());
+    }
+}
