@@ -9,5 +9,7 @@ namespace IntegrationHost.Types
         Workflow,
         LookupTable,
         DataTable,
+        System,
+        WorkflowFolder,
     }
 }

@@ -9,6 +9,7 @@ namespace IntegrationHost.Types
     {
         None = 0,
         Keep = 1,
-        Undo = 2
+        Undo = 2,
+        Created = 3
     }
 }

@@ -19,12 +19,12 @@ namespace DravaZo
 
         protected BasePart() { }
 
-        public BasePart(string text, BasePart parent, string locationCode, int index, int locationOfFirstCharacter, XBasePart xPart)
+        public BasePart(string text, BasePart parent, string locationCode, int index, int locationOfFirstCharacter, XBasePart xPart = null)
         {
             locationOfFirstCharacter = Initialize(text, parent, locationCode, index, locationOfFirstCharacter, xPart);
         }
 
-        public int Initialize(string text, BasePart parent, string locationCode, int index, int locationOfFirstCharacter, XBasePart xPart)
+        public int Initialize(string text, BasePart parent, string locationCode, int index, int locationOfFirstCharacter, XBasePart xPart = null)
         {
             if(parent is Message)
             {
@@ -225,7 +225,7 @@ namespace DravaZo
                 else
                 {
                     istimerrunning = true;
-                    Timer myTimer = new Timer(200);
+                    System.Timers.Timer myTimer = new System.Timers.Timer(200);
 
                     myTimer.AutoReset = true;
                     myTimer.Elapsed += (a, b) =>
@@ -256,7 +256,7 @@ namespace DravaZo
                 else
                 {
                     istimer1running = true;
-                    Timer myTimer = new Timer(200);
+                    System.Timers.Timer myTimer = new System.Timers.Timer(200);
 
                     myTimer.AutoReset = true;
                     myTimer.Elapsed += (a, b) =>

@@ -1087,4 +1087,157 @@ namespace DravaZo
             this.current = FastHL7Messages.MessagePointers.Count + this.FastHL7Messages.AddedMessages.Count;
         }
     }
+
+    /// <summary>
+    /// The messages of a document file. The file is split by message type: HL7 v2 starts a message at each MSH line
+    /// (MLLP framing characters and batch FHS/BHS/BTS/FTS lines are dropped, segments end with a carriage return);
+    /// CSV gives one message per record and Text one per line, after a header line and before a footer line when the
+    /// options say so; Text can also be split by its delimiter or kept whole; Binary and DICOM give the whole file in
+    /// base64; every other type gives the whole file. Lines end at LineSeperator (found from the text when Unspecified).
+    /// </summary>
+    public class DocumentManager : IDisposable
+    {
+        private HL7StreamReader reader;
+
+        public Functions.MessageTypes MessageType { get; set; } = Functions.MessageTypes.HL7V2;
+
+        public Workflow.MessageTypeOptions.IMessageTypeOptions MessageTypeOptions { get; set; }
+
+        /// <summary>Whether loaded HL7 messages are validated (and their story built) as they are read.</summary>
+        public bool AutomaticValidation { get; set; } = true;
+
+        public LineSeperators LineSeperator { get; set; } = LineSeperators.Unspecified;
+
+        public string FilePath { get; private set; }
+
+        public ObservableCollection<IDocumentManagerMessage> Messages { get; } = new ObservableCollection<IDocumentManagerMessage>();
+
+        /// <summary>The messages a filter left, or null when no filter is set.</summary>
+        public ObservableCollection<IDocumentManagerMessage> FilteredMessages { get; set; }
+
+        /// <summary>The index in Messages of the message being viewed.</summary>
+        public int CurrentDocumentIndex { get; set; }
+
+        /// <summary>Reads every message of a file into Messages (after the ones there when append).</summary>
+        public void Load(string filePath, bool append)
+        {
+            if (!append)
+            {
+                this.Messages.Clear();
+                this.FilteredMessages = null;
+                this.CurrentDocumentIndex = 0;
+            }
+            foreach (string text in this.YieldTexts(filePath))
+            {
+                this.Messages.Add(this.MessageType == Functions.MessageTypes.HL7V2
+                    ? new Message(text, this.AutomaticValidation, this.Messages.Count + 1)
+                    : new DocumentManagerTextMessage(text, this.Messages.Count + 1));
+            }
+        }
+
+        /// <summary>Reads the messages of a file one at a time; the file stays open until the end or Dispose.</summary>
+        public IEnumerable<IDocumentManagerMessage> YieldDocuments(string filePath)
+        {
+            int internalId = 0;
+            foreach (string text in this.YieldTexts(filePath))
+            {
+                yield return new DocumentManagerTextMessage(text, ++internalId);
+            }
+        }
+
+        public void Delete(IDocumentManagerMessage message)
+        {
+            this.Messages.Remove(message);
+            this.FilteredMessages?.Remove(message);
+        }
+
+        public void Dispose()
+        {
+            this.reader?.Dispose();
+            this.reader = null;
+        }
+
+        private IEnumerable<string> YieldTexts(string filePath)
+        {
+            this.FilePath = filePath;
+            if (this.MessageType == Functions.MessageTypes.Binary || this.MessageType == Functions.MessageTypes.DICOM)
+            {
+                yield return Convert.ToBase64String(File.ReadAllBytes(filePath));
+                yield break;
+            }
+
+            var textOptions = this.MessageTypeOptions as Workflow.MessageTypeOptions.ITextMessageTypeOptions;
+            var csvOptions = this.MessageTypeOptions as Workflow.MessageTypeOptions.ICsvMessageTypeOptions;
+            bool linePerMessage = this.MessageType == Functions.MessageTypes.CSV
+                || (this.MessageType == Functions.MessageTypes.Text && (textOptions == null || textOptions.MessageDivisionType == Workflow.MessageTypeOptions.TextMessageDivisionType.LinePerMessage));
+            if (this.MessageType != Functions.MessageTypes.HL7V2 && !linePerMessage)
+            {
+                string text = File.ReadAllText(filePath, Helpers.GetEncoding(false));
+                if (this.MessageType == Functions.MessageTypes.Text && textOptions?.MessageDivisionType == Workflow.MessageTypeOptions.TextMessageDivisionType.SplitByCharacters && !string.IsNullOrEmpty(textOptions.Delimiter))
+                {
+                    string delimiter = textOptions.Delimiter.Replace("\\r", "\r").Replace("\\n", "\n").Replace("\\t", "\t");
+                    foreach (string part in text.Split(delimiter))
+                    {
+                        if (part.Trim().Length > 0)
+                            yield return part;
+                    }
+                }
+                else
+                {
+                    yield return text;
+                }
+                yield break;
+            }
+
+            this.Dispose();
+            this.reader = new HL7StreamReader(filePath, Helpers.GetEncoding(false), this.LineSeperator);
+            using (var fileReader = this.reader)
+            {
+                if (linePerMessage)
+                {
+                    bool skipHeader = textOptions?.HasHeader ?? csvOptions?.HasHeader ?? false;
+                    bool skipFooter = textOptions?.HasFooter ?? csvOptions?.HasFooter ?? false;
+                    string pending = null;
+                    while (fileReader.ReadLine() is string rawLine)
+                    {
+                        string line = rawLine.Trim('\n', '\r');
+                        if (line.Trim().Length == 0)
+                            continue;
+                        if (skipHeader)
+                        {
+                            skipHeader = false;
+                            continue;
+                        }
+                        // The footer is the last line, so each line is held back until the next one is read.
+                        if (pending != null)
+                            yield return pending;
+                        pending = line;
+                    }
+                    if (pending != null && !skipFooter)
+                        yield return pending;
+                }
+                else
+                {
+                    var message = new StringBuilder();
+                    while (fileReader.ReadLine() is string rawLine)
+                    {
+                        string line = rawLine.Trim('\v', '\x1c', '\n', '\r');
+                        string header = line.TrimStart();
+                        if (header.Length == 0 || header.StartsWith("FHS", StringComparison.Ordinal) || header.StartsWith("BHS", StringComparison.Ordinal)
+                            || header.StartsWith("BTS", StringComparison.Ordinal) || header.StartsWith("FTS", StringComparison.Ordinal))
+                            continue;
+                        if (header.StartsWith("MSH", StringComparison.Ordinal) && message.Length > 0)
+                        {
+                            yield return message.ToString();
+                            message.Clear();
+                        }
+                        message.Append(line).Append('\r');
+                    }
+                    if (message.Length > 0)
+                        yield return message.ToString();
+                }
+            }
+            this.reader = null;
+        }
+    }
 }

@@ -24,7 +24,7 @@ namespace DravaZo
         public void SetMessage(string message)
         {
             // Replaces any earlier message; HL7Message is a separate property and is not set here.
-            Message = new Message(message, tolerant: true);
+            Message = new Message(message, isShown: true);
         }
 
         public string HL7Message { get; set; }

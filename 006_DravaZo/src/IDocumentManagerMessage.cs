@@ -1,4 +1,3 @@
-using DravaZo.MessageParts;
 using System;
 using System.Collections.Generic;
 

@@ -1,26 +1,15 @@
 using System;
-using DravaZo.Attributes;
-using DravaZo.DescriptionManagerLogic;
-using DravaZo.HL7Descriptions.XmlFormat;
-using DravaZo.HL7Messages.StoreAndForward;
 using DravaZo.MessageHighlighters;
-using DravaZo.SchemaDocuments.Schemes;
-using DravaZo.SchemaDocuments.XSDScheme;
-using DravaZo.Serialisation;
-using DravaZo.SoupSerialisations;
 using Newtonsoft.Json;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using DravaZo.LegacyDescriptionManagerAsString;
 using System.Collections.ObjectModel;
-using DravaZo.MessageHighlighters.ValidationRules;
-using DravaZo.Utilities;
 
 namespace DravaZo;
 
-public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, IDisposable, Queries.IDocumentManagerMessage
+public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, IDisposable, IDocumentManagerMessage
 {
     public int FastMessagePointer { get; set; } = -1;
     private int currentPointer;
@@ -194,17 +183,17 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
         {
             if (SharedSettings.MessageListDescriptionField == "Patient")
             {
-                string mrn = GetPartNiceText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.PID, 3, 1));
+                string mrn = GetPartNiceText(new PathSplitter(SegmentsEnum.PID, 3, 1));
                 if (string.IsNullOrEmpty(mrn))
-                    mrn = GetPartNiceText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.PID, 2, 1));
-                string name = GetPartNiceText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.PID, 5, 1)) + ", " + GetPartNiceText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.PID, 5, 2));
+                    mrn = GetPartNiceText(new PathSplitter(SegmentsEnum.PID, 2, 1));
+                string name = GetPartNiceText(new PathSplitter(SegmentsEnum.PID, 5, 1)) + ", " + GetPartNiceText(new PathSplitter(SegmentsEnum.PID, 5, 2));
                 if (!string.IsNullOrEmpty(mrn))
                     name = "(" + mrn + ") " + name;
                 return name;
             }
             else if (SharedSettings.MessageListDescriptionField == "ControlId")
             {
-                return GetPartText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.MSH, 10, 1));
+                return GetPartText(new PathSplitter(SegmentsEnum.MSH, 10, 1));
             }
             else
                 return MessageTypeDescription;
@@ -487,7 +476,7 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
             {
                 if (trimmedItem.Length > 3)
                     fieldSeperator = trimmedItem.Substring(3, 1);
-                Segment segment = new Segment(item, this, "MSH");
+                Segment segment = new Segment(item, this, "MSH", 0, 0, 0, null);
                 var children = segment.SplitSegmentIntoFields(item);
                 if (children.Length > 1)
                 {
@@ -635,7 +624,7 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
         var segmentCount = 0;
         var repeatCount = 1;
         var segmentName = path.Segment.AsSpan();
-        if (path.PathTerminationPoint == PathTypes.unknown)
+        if (path.PathTerminationPoint == PathTypes.None)
             return null;
 
 
@@ -1148,7 +1137,7 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
         {
             if (ReceivedDate == DateTime.MinValue)
             {
-                var dateTime = GetPartNiceText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.MSH, 7));
+                var dateTime = GetPartNiceText(new PathSplitter(SegmentsEnum.MSH, 7));
                 if (dateTime == "")
                     return "No Date";
                 return Helpers.ParseISO8601StringToString(dateTime);
@@ -1165,12 +1154,12 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
             LoadMessageFromPointer();
             if (ReceivedDate == DateTime.MinValue)
             {
-                if (GetPartNiceText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.MSH, 7)) == "")
+                if (GetPartNiceText(new PathSplitter(SegmentsEnum.MSH, 7)) == "")
                     return "Message Date (MSH-7)";
-                return "Message Date (MSH-7), " + Helpers.GetTimeAgo(GetPartNiceText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.MSH, 7)));
+                return "Message Date (MSH-7), " + Helpers.GetTimeAgo(GetPartNiceText(new PathSplitter(SegmentsEnum.MSH, 7)));
             }
 
-            return "Received time.  The Message date (MSH-7) is " + Helpers.ParseISO8601StringToString(GetPartNiceText(new PathSplitter(HL7Messages.Segments.SegmentsEnum.MSH, 7)));
+            return "Received time.  The Message date (MSH-7) is " + Helpers.ParseISO8601StringToString(GetPartNiceText(new PathSplitter(SegmentsEnum.MSH, 7)));
         }
     }
     public void Dispose()

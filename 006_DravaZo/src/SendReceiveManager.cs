@@ -710,7 +710,7 @@ namespace DravaZo
                 return;
             }
 
-            if ((responseSetting != null) && (responseSetting.ReponsePriority == ReturnResponsePriority.FirstInWorkflow))
+            if ((responseSetting != null) && (responseSetting.ReponsePriority == ReturnResponsePriority.UponArrival))
             {
                 GetResponseMessage(workflowInstance, responseSetting);
 

@@ -1,5 +1,4 @@
 using DravaZo.BaseTypes;
-using DravaZo.Exceptions;
 using DravaZo.Execution;
 using DravaZo.Functions;
 using DravaZo.Functions.Settings;
@@ -188,7 +187,7 @@ namespace DravaZo
 				Functions.Settings.ISetting functionSetting = ResolveSetting(settingId);
 				if (functionSetting is Functions.Settings.IReceiverSetting)
 				{
-					if (direction == MessageSourceDirection.message)
+					if (direction == MessageSourceDirection.inbound)
 					{
 						return activity.Message;
 					}
@@ -199,7 +198,7 @@ namespace DravaZo
 				}
 				else if (functionSetting is Functions.Settings.ISenderSetting)
 				{
-					if (direction == MessageSourceDirection.message)
+					if (direction == MessageSourceDirection.inbound)
 					{
 						return activity.ResponseMessage;
 					}
@@ -644,7 +643,7 @@ namespace DravaZo
 				&& codeSender.UseResponse)
 			{
 				string template = codeSender.ResponseMessageTemplate ?? string.Empty;
-				Functions.MessageTypes responseType = codeSender.ResponseMessageType != Functions.MessageTypes.ProcessConfigured
+				Functions.MessageTypes responseType = codeSender.ResponseMessageType != Functions.MessageTypes.Auto
 					? codeSender.ResponseMessageType
 					: string.IsNullOrWhiteSpace(template)
 						? codeSender.MessageType
@@ -683,12 +682,12 @@ namespace DravaZo
 			{
 				case (int)Functions.MessageTypes.Text:
 				case (int)Functions.MessageTypes.HL7V2:
-				case (int)Functions.MessageTypes.Json:
+				case (int)Functions.MessageTypes.JSON:
 				case (int)Functions.MessageTypes.XML:
 				case (int)Functions.MessageTypes.HL7V3:
 				case (int)Functions.MessageTypes.CDA:
-				case (int)Functions.MessageTypes.FIHR:
-				case (int)Functions.MessageTypes.DelimiedText:
+				case (int)Functions.MessageTypes.FHIR:
+				case (int)Functions.MessageTypes.CSV:
 					return true;
 				default:
 					return false;

@@ -1,7 +1,7 @@
 using System;
 
 using IntegrationHost.Server;
-using IntegrationHost.Server.LicenseService;
+using DravaZo.LicenseService;
 using DravaZo;
 
 namespace ProcessAsUser {

@@ -49,7 +49,7 @@ namespace DravaZo.Execution
                     this.policy.Activities == null ||
                     this.policy.Activities.Any(item =>
                         item == null ||
-                        item.Disposition != WorkflowTraceActivityDisposition.Simulated))
+                        item.Disposition != WorkflowTraceActivityDisposition.Simulate))
                 {
                     throw new WorkflowTracePolicyException("This trace permits only explicit simulation policies.");
                 }
@@ -64,7 +64,7 @@ namespace DravaZo.Execution
                         SettingId = item.SettingId,
                         InvocationIndex = item.InvocationIndex,
                         ActivityFingerprint = item.ActivityFingerprint,
-                        Disposition = WorkflowTraceActivityDisposition.Simulated,
+                        Disposition = WorkflowTraceActivityDisposition.Simulate,
                         ScriptedResponseText = item.ScriptedResponseText,
                         ScriptedResponseBase64 = item.ScriptedResponseBase64,
                         ScriptedResponseCaptureState = item.ScriptedResponseCaptureState,
@@ -155,14 +155,14 @@ namespace DravaZo.Execution
             return policy.Activities?.Any(item =>
                 item != null &&
                 item.SettingId == setting.Id &&
-                item.Disposition == WorkflowTraceActivityDisposition.Simulated) == true;
+                item.Disposition == WorkflowTraceActivityDisposition.Simulate) == true;
         }
 
         internal bool ShouldSimulateTransformerAction(ITransformerSetting setting, int actionIndex)
         {
             CheckExecution();
             var policy = FindPolicy(setting?.Id ?? Guid.Empty, actionIndex + 1);
-            var simulated = policy?.Disposition == WorkflowTraceActivityDisposition.Simulated;
+            var simulated = policy?.Disposition == WorkflowTraceActivityDisposition.Simulate;
             var action = setting?.Transformers?[actionIndex];
             if (action is CodeTransformerAction &&
                 FindPolicy(setting?.Id ?? Guid.Empty, actionIndex + 1) == null)
@@ -189,7 +189,7 @@ namespace DravaZo.Execution
             CheckExecution();
             var policy = FindPolicy(setting?.Id ?? Guid.Empty, actionIndex + 1);
             if (action is CodeTransformerAction codeAction &&
-                (policy == null || policy.Disposition == WorkflowTraceActivityDisposition.Simulated))
+                (policy == null || policy.Disposition == WorkflowTraceActivityDisposition.Simulate))
             {
                 ExecuteRestrictedCode(new WorkflowTraceRestrictedCodeStep
                 {
@@ -216,19 +216,19 @@ namespace DravaZo.Execution
                 }
                 return false;
             }
-            if (policy.Disposition == WorkflowTraceActivityDisposition.Blocked ||
-                policy.Disposition == WorkflowTraceActivityDisposition.Unknown)
+            if (policy.Disposition == WorkflowTraceActivityDisposition.Block ||
+                policy.Disposition == WorkflowTraceActivityDisposition.Unspecified)
             {
                 throw new WorkflowTracePolicyException(
                     "Transformer action '" + (action?.Description ?? action?.GetType().Name) + "' is blocked by the trace policy.");
             }
-            if (policy.Disposition == WorkflowTraceActivityDisposition.ExecutedForObservation ||
-                policy.Disposition == WorkflowTraceActivityDisposition.ExecutedForResolution)
+            if (policy.Disposition == WorkflowTraceActivityDisposition.RunForReal ||
+                policy.Disposition == WorkflowTraceActivityDisposition.RunLocally)
             {
                 capturedSideEffects.Add(CreateTransformerCapture(setting, actionIndex, policy.Disposition, action, "executed by the installed runtime"));
                 return false;
             }
-            if (policy.Disposition != WorkflowTraceActivityDisposition.Simulated)
+            if (policy.Disposition != WorkflowTraceActivityDisposition.Simulate)
             {
                 throw new WorkflowTracePolicyException(
                     "Transformer action '" + (action?.Description ?? action?.GetType().Name) + "' has an unsupported trace disposition.");
@@ -238,7 +238,7 @@ namespace DravaZo.Execution
                 workflowInstance.SetVariable(change.Key, change.Value ?? string.Empty);
             }
             capturedSideEffects.Add(CreateTransformerCapture(
-                setting, actionIndex, WorkflowTraceActivityDisposition.Simulated, action, "simulated"));
+                setting, actionIndex, WorkflowTraceActivityDisposition.Simulate, action, "simulated"));
             var traceContext = workflowInstance.ExecutionTraceContext;
             if (traceContext?.IsEnabled(WorkflowExecutionTraceLevel.Normal) == true)
             {
@@ -270,7 +270,7 @@ namespace DravaZo.Execution
                 item.SettingId == setting.Id &&
                 (item.InvocationIndex == invocationIndex || item.InvocationIndex == 0));
             if (setting is CodeSenderSetting codeSetting &&
-                (policy == null || policy.Disposition == WorkflowTraceActivityDisposition.Simulated))
+                (policy == null || policy.Disposition == WorkflowTraceActivityDisposition.Simulate))
             {
                 var codeOutcome = ExecuteRestrictedCode(new WorkflowTraceRestrictedCodeStep
                 {
@@ -284,7 +284,7 @@ namespace DravaZo.Execution
                 var codeCapture = CreateCapture(
                     setting,
                     invocationIndex,
-                    WorkflowTraceActivityDisposition.Simulated,
+                    WorkflowTraceActivityDisposition.Simulate,
                     workflowInstance,
                     codeOutcome.Skipped ? "code skipped" : "restricted code");
                 if (this.policy.CapturePayloads &&
@@ -320,7 +320,7 @@ namespace DravaZo.Execution
                 return true;
             }
 
-            if (policy == null || policy.Disposition == WorkflowTraceActivityDisposition.Unknown)
+            if (policy == null || policy.Disposition == WorkflowTraceActivityDisposition.Unspecified)
             {
                 if (this.policy.RequireScriptedExternalSideEffects)
                 {
@@ -329,13 +329,13 @@ namespace DravaZo.Execution
                 }
                 return false;
             }
-            if (policy.Disposition == WorkflowTraceActivityDisposition.Blocked)
+            if (policy.Disposition == WorkflowTraceActivityDisposition.Block)
             {
                 throw new WorkflowTracePolicyException(
                     "Activity '" + setting.Name + "' is blocked by the trace policy.");
             }
-            if (policy.Disposition == WorkflowTraceActivityDisposition.ExecutedForObservation ||
-                policy.Disposition == WorkflowTraceActivityDisposition.ExecutedForResolution)
+            if (policy.Disposition == WorkflowTraceActivityDisposition.RunForReal ||
+                policy.Disposition == WorkflowTraceActivityDisposition.RunLocally)
             {
                 capturedSideEffects.Add(CreateCapture(
                     setting,
@@ -345,7 +345,7 @@ namespace DravaZo.Execution
                     "executed by the installed runtime"));
                 return false;
             }
-            if (policy.Disposition != WorkflowTraceActivityDisposition.Simulated)
+            if (policy.Disposition != WorkflowTraceActivityDisposition.Simulate)
             {
                 throw new WorkflowTracePolicyException(
                     "Activity '" + setting.Name + "' has an unsupported trace disposition.");
@@ -428,8 +428,8 @@ namespace DravaZo.Execution
                     "This trace requires an explicit synthetic response capture choice.");
             }
             if (policy.ScriptedResponseCaptureState != WorkflowTraceScriptedResponseCaptureState.Unspecified &&
-                policy.ScriptedResponseCaptureState != WorkflowTraceScriptedResponseCaptureState.ProducedAndCaptured &&
-                policy.ScriptedResponseCaptureState != WorkflowTraceScriptedResponseCaptureState.ProducedButNotCaptured)
+                policy.ScriptedResponseCaptureState != WorkflowTraceScriptedResponseCaptureState.Captured &&
+                policy.ScriptedResponseCaptureState != WorkflowTraceScriptedResponseCaptureState.NotCaptured)
             {
                 throw new WorkflowTracePolicyException(
                     "Activity '" + setting.Name + "' has an unsupported scripted response capture state.");
@@ -438,7 +438,7 @@ namespace DravaZo.Execution
             var senderWithResponse = setting as ISenderWithResponseSetting;
             var responseExpected = senderWithResponse != null && !senderWithResponse.ResponseNotAvailable;
             var notCaptured = responseExpected &&
-                policy.ScriptedResponseCaptureState == WorkflowTraceScriptedResponseCaptureState.ProducedButNotCaptured;
+                policy.ScriptedResponseCaptureState == WorkflowTraceScriptedResponseCaptureState.NotCaptured;
             var responseText = string.Empty;
             if (responseExpected && !notCaptured)
             {
@@ -483,7 +483,7 @@ namespace DravaZo.Execution
             var effect = CreateCapture(
                 setting,
                 invocationIndex,
-                WorkflowTraceActivityDisposition.Simulated,
+                WorkflowTraceActivityDisposition.Simulate,
                 workflowInstance,
                 outcome);
             effect.Payload = payload;

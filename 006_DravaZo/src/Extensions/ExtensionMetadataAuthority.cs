@@ -8,7 +8,7 @@ namespace DravaZo.Extensions;
 public static class ExtensionMetadataAuthority
 {
     public static Func<WorkflowDesignerExtensionCatalog> GetCatalog { get; set; } =
-        static () => new WorkflowDesignerExtensionCatalog();
+        static () => ExtensionCatalogService.Instance.GetCatalog();
 
     public static WorkflowDesignerCustomExtensionItem? Find(string kind, string typeName)
     {

@@ -56,10 +56,10 @@ public static class ExtensionRuntimeBridge
 
     private static int MessageType(IMessage? message) => message switch
     {
-        Functions.BinaryMessage => (int)Functions.MessageTypes.BINARY,
-        Functions.TextMessage => (int)Functions.MessageTypes.TEXT,
+        Functions.BinaryMessage => (int)Functions.MessageTypes.Binary,
+        Functions.TextMessage => (int)Functions.MessageTypes.Text,
         Functions.FunctionMessage functionMessage => (int)functionMessage.MessageType,
-        _ => (int)Functions.MessageTypes.TEXT
+        _ => (int)Functions.MessageTypes.Text
     };
 
     internal static void ApplyResult(WorkflowInstance workflow,

@@ -1,7 +1,6 @@
 using System;
 using DravaZo.Functions.Settings;
 using DravaZo.Workflow;
-using DravaZo.Workflow.XSLT;
 using DravaZo.Integrations;
 using DravaZo.Workflow.MessageTypeOptions;
 

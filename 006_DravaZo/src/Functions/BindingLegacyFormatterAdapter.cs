@@ -173,11 +173,11 @@ namespace DravaZo.Functions
             switch (category)
             {
                 case FormatterCategory.Encoding:
-                    return variable.Encoding != Encoding.NoChange ? Helpers.GetEnumDescription(variable.Encoding) : string.Empty;
+                    return variable.Encoding != Encodings.None ? Helpers.GetEnumDescription(variable.Encoding) : string.Empty;
                 case FormatterCategory.TextFormat:
-                    return variable.TextFormat != TextFormat.NoChange ? Helpers.GetEnumDescription(variable.TextFormat) : string.Empty;
+                    return variable.TextFormat != TextFormats.None ? Helpers.GetEnumDescription(variable.TextFormat) : string.Empty;
                 case FormatterCategory.Truncation:
-                    if (variable.Truncation == Truncation.NoChange)
+                    if (variable.Truncation == Truncation.None)
                         return string.Empty;
 
                     string truncationFunction = Helpers.GetEnumDescription(variable.Truncation);

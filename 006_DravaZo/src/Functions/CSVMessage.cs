@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using DravaZo.Functions.Settings;
 using DravaZo.Workflow;
-using NotVisualBasic.FileIO;
+using Microsoft.VisualBasic.FileIO;
 using System.Text.RegularExpressions;
-using DravaZo.Workflow.XSLT;
 using DravaZo.Integrations;
 using System.Linq;
 using DravaZo.Workflow.MessageTypeOptions;
@@ -45,7 +44,7 @@ namespace DravaZo.Functions
                 {
                     ContainsQuotes = text.Contains("\"");
                 }
-                using (CsvTextFieldParser csvParser = new CsvTextFieldParser(new StringReader(text)))
+                using (TextFieldParser csvParser = new TextFieldParser(new StringReader(text)))
                 {
                     csvParser.Delimiters = new string[] { this.delimiter };
                     csvParser.TrimWhiteSpace = false;

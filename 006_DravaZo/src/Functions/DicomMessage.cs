@@ -442,8 +442,8 @@ namespace DravaZo.Functions
                     if (valueProp.Value is not JArray)
                     {
                         JToken originalValue = valueProp.Value;
-                        valueProp.Value = new JArray { originalValue };
                         UnsimplifyJsonValues(originalValue);
+                        valueProp.Value = new JArray { originalValue };
                     }
                     else
                     {

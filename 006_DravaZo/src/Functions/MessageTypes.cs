@@ -21,5 +21,7 @@ public enum MessageTypes
     Text,
     Binary,
     MessageStructure,
-    DICOM
+    DICOM,
+    Auto,
+    CDA
 }

@@ -7,7 +7,6 @@ using System.IO;
 using System.Dynamic;
 using System.Linq;
 using System.Text;
-using static DravaZo.Functions.ExpressionFunction;
 using System.IO.Compression;
 using System.Collections.Concurrent;
 using System.Linq.Expressions;

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using DravaZo;
-using IntegrationHost.Utilities;
 
 namespace DravaZo.Http
 {

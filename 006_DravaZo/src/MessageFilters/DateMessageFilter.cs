@@ -34,7 +34,7 @@ namespace DravaZo.MessageFilters
                 if (Comparer == DateMessageFilterComparers.InvalidDate)
                     return "invalid date";
 
-                return Functions.Helpers.GetEnumDescription(Comparer) + " " + (Value != null ? Functions.Helpers.ParseISO8601StringToString(Value.ToString()) : "Not Set");
+                return Helpers.GetEnumDescription(Comparer) + " " + (Value != null ? Helpers.ParseISO8601StringToString(Value.ToString()) : "Not Set");
             }
         }
 
@@ -97,15 +97,15 @@ namespace DravaZo.MessageFilters
             switch (Comparer)
             {
                 case DateMessageFilterComparers.Equals:
-                    return Helpers.Invert(DateValue == Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                    return Helpers.Invert(DateValue == Helpers.ParseISO8601String(value.ToString()), Not);
                 case DateMessageFilterComparers.GreaterThan:
-                    return Helpers.Invert(DateValue < Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                    return Helpers.Invert(DateValue < Helpers.ParseISO8601String(value.ToString()), Not);
                 case DateMessageFilterComparers.GreaterThanOrEqualTo:
-                    return Helpers.Invert(DateValue <= Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                    return Helpers.Invert(DateValue <= Helpers.ParseISO8601String(value.ToString()), Not);
                 case DateMessageFilterComparers.LessThan:
-                    return Helpers.Invert(DateValue > Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                    return Helpers.Invert(DateValue > Helpers.ParseISO8601String(value.ToString()), Not);
                 case DateMessageFilterComparers.LessThanOrEqualTo:
-                    return Helpers.Invert(DateValue >= Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                    return Helpers.Invert(DateValue >= Helpers.ParseISO8601String(value.ToString()), Not);
                 case DateMessageFilterComparers.InvalidDate:
                     return Helpers.Invert(IsInvalidHl7DateQuickCheck(value.ToString()), Not);
                 default:
@@ -113,7 +113,7 @@ namespace DravaZo.MessageFilters
             }
         }
 
-        public override bool Compare(Functions.BasePart part)
+        public override bool Compare(BasePart part)
         {
             if (part == null)
             {
@@ -148,15 +148,15 @@ namespace DravaZo.MessageFilters
                 switch (Comparer)
                 {
                     case DateMessageFilterComparers.Equals:
-                        return Helpers.Invert(DateValue == Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                        return Helpers.Invert(DateValue == Helpers.ParseISO8601String(value.ToString()), Not);
                     case DateMessageFilterComparers.GreaterThan:
-                        return Helpers.Invert(DateValue < Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                        return Helpers.Invert(DateValue < Helpers.ParseISO8601String(value.ToString()), Not);
                     case DateMessageFilterComparers.GreaterThanOrEqualTo:
-                        return Helpers.Invert(DateValue <= Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                        return Helpers.Invert(DateValue <= Helpers.ParseISO8601String(value.ToString()), Not);
                     case DateMessageFilterComparers.LessThan:
-                        return Helpers.Invert(DateValue > Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                        return Helpers.Invert(DateValue > Helpers.ParseISO8601String(value.ToString()), Not);
                     case DateMessageFilterComparers.LessThanOrEqualTo:
-                        return Helpers.Invert(DateValue >= Functions.Helpers.ParseISO8601String(value.ToString()), Not);
+                        return Helpers.Invert(DateValue >= Helpers.ParseISO8601String(value.ToString()), Not);
                     case DateMessageFilterComparers.InvalidDate:
                         return Helpers.Invert(IsInvalidHl7DateQuickCheck(value.ToString()), Not);
                     default:
@@ -172,11 +172,11 @@ namespace DravaZo.MessageFilters
             get
             {
                 if (Value == null) return DateTime.MinValue;
-                return Functions.Helpers.ParseISO8601String(Value != null ? Value.ToString() : "");
+                return Helpers.ParseISO8601String(Value != null ? Value.ToString() : "");
             }
             set
             {
-                Value = Functions.Helpers.GetIso8601String(value);
+                Value = Helpers.GetIso8601String(value);
             }
         }
 

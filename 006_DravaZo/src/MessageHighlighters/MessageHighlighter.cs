@@ -1,7 +1,4 @@
 using DravaZo.MessageFilters;
-using DravaZo.Scripting.Linq___Strong_Typing;
-using DravaZo.Scripting.LINQ_By_Scripting;
-using DravaZo.Scripting.VB_ish;
 using Newtonsoft.Json;
 using System;
 

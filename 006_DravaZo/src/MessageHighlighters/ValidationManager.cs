@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using DravaZo;
 using DravaZo.Functions;
 using DravaZo.MessageFilters;
-using DravaZo.ViewModels;
 using DravaZo.Workflow.Properties;
 using Microsoft.Win32;
 

@@ -1,13 +1,7 @@
 using System;
-using DravaZo.Types;
 using System.Threading;
 using DravaZo.MessageLog;
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.Settings.CustomActivities;
-using DravaZo.Functions.Settings.Validation;
-using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
-using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
-using ACKMessageEditor.Utilities;
 using DravaZo.Functions; using DravaZo.Functions.Senders;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
@@ -16,9 +10,7 @@ using System.Security.Cryptography;
 using DravaZo.Functions.Settings.Senders;
 using DravaZo.Functions.Settings.EditorSendingBehaviours;
 using DravaZo.Functions.SourceProviders;
-using DravaZo.MessageEditorBasic.Type;
 using DravaZo.Execution;
-using PathSplitter = DravaZo.MessageEditorBasic.Type.PathSplitter;
 
 namespace DravaZo.Functions.EditorSendingBehaviors
 {

@@ -1,20 +1,14 @@
 using DravaZo.Functions.Senders;
 using System;
 
-using DravaZo.Types;
 using System.Threading;
 using DravaZo.MessageLog;
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.Settings.CustomActivities;
-using DravaZo.Functions.Settings.Validation;
-using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
-using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
 
 using DravaZo.Functions;
 
 using DravaZo.Functions.Settings.EditorSendingBehaviours;
 using DravaZo.Functions.SourceProviders;
-using System.Hl7;
 
 namespace DravaZo.Functions.EditorSendingBehaviours
 {

@@ -1,12 +1,7 @@
 using System;
 using System.Threading;
 using System.Linq;
-using DravaZo.MessageEditorBasic.Type; using ACKMessageEditor.Utilities;
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.Settings.CustomActivities;
-using DravaZo.Functions.Settings.Validation;
-using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
-using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
 using DravaZo.Functions; using DravaZo.Functions.Senders;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
@@ -15,7 +10,6 @@ using System.Security.Cryptography;
 using DravaZo.Functions.Settings.EditorSendingBehaviours;
 using DravaZo.Functions.SourceProviders;
 using DravaZo.Execution;
-using PathSplitter = DravaZo.MessageEditorBasic.Type.PathSplitter;
 
 namespace DravaZo.Functions.EditorSendingBehaviours
 {

@@ -1,20 +1,14 @@
 using System;
 using System.Threading;
-using ACKMessageEditor.Utilities;
 using DravaZo.Functions.Senders;
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.Settings.CustomActivities;
-using DravaZo.Functions.Settings.Validation;
-using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
-using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
-using DravaZo.Functions; using DravaZo.MessageEditorBasic.Type;
+using DravaZo.Functions;
 
 
 using DravaZo.Functions.Settings.Senders;
 using DravaZo.Functions.Settings.EditorSendingBehaviours;
 using DravaZo.Functions.SourceProviders;
 using DravaZo.Execution;
-using PathSplitter = DravaZo.MessageEditorBasic.Type.PathSplitter;
 
 namespace DravaZo.Functions.EditorSendingBehaviours
 {
@@ -107,8 +101,8 @@ namespace DravaZo.Functions.EditorSendingBehaviours
         {
             if (responseData != null)
             {
-                System.Hl7.Message message = new System.Hl7.Message(responseData, false);
-                var MSHsegment = message.GetPart(new PathSplitter(SegmentsEnum.MSH)) as System.Hl7.Segment;
+                Message message = new Message(responseData, false);
+                var MSHsegment = message.GetPart(new PathSplitter(SegmentsEnum.MSH)) as Segment;
                 if (MSHsegment != null)
                 {
                     string MSHMessageControlID = MSHsegment.GetPartText(new PathSplitter("MSH", 10));

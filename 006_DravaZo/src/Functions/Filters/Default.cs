@@ -1,19 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using DravaZo.Types;
 using Newtonsoft.Json.Linq;
 
 
 using DravaZo.MessageFilters;
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.Settings.Filters;
-using DravaZo.Functions.Settings.CustomActivities;
-using DravaZo.Functions.Settings.Validation;
-using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
-using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
 using DravaZo.Integrations;
-using DravaZo.Functions; using DravaZo.ACKMessageEditor.Utilities;
+using DravaZo.Functions;
 using TransformersDefault = DravaZo.Functions.Transformers.Default;
 
 

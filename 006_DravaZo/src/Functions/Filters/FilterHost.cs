@@ -1,11 +1,6 @@
 using System;
 
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.Settings.CustomActivities;
-using DravaZo.Functions.Settings.Filters;
-using DravaZo.Functions.Settings.Validation;
-using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
-using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
 using DravaZo.Integrations;
 using DravaZo.MessageLog;
 using System.Collections.Concurrent;
@@ -13,9 +8,7 @@ using System.Linq;
 using System.Threading;
 using DravaZo.Functions.Transformers;
 using TransformersDefault = DravaZo.Functions.Transformers.Default;
-using DravaZo.Common;
 using IntegrationHost.Types;
-using System.Hl7;
 
 namespace DravaZo.Functions.Filters
 {

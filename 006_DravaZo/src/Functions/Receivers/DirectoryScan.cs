@@ -1,6 +1,5 @@
 using DravaZo.Execution;
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.Workspaces;
 using DravaZo.MessageLog;
 using System;
 using System.Collections;
@@ -15,7 +14,7 @@ namespace DravaZo.Functions.Receivers
     public class DirectoryScan : Receiver
     {
         FileSystemWatcher watcher = new FileSystemWatcher();
-        public IDirectoryScanSetting Setting { get { return (IDirectoryScanSetting)baseSetting; } }
+        public Settings.Receivers.IDirectoryScanReceiverSetting Setting { get { return (Settings.Receivers.IDirectoryScanReceiverSetting)baseSetting; } }
         private string directoryToMoveIntoOnError;
         private string currentFileName = "";
         private string fileName;

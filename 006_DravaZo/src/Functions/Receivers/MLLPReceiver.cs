@@ -5,7 +5,6 @@ using DravaZo.Http;
 using DravaZo.Integrations;
 using DravaZo.MessageLog;
 using DravaZo.Workflow.Functions;
-using DravaZo.Workflow.Settings;
 using IntegrationHost.Types;
 using NLog;
 using System;

@@ -21,7 +21,7 @@ namespace DravaZo.Functions.Receivers
 				return executionTraceContext;
 			}
 			DravaZo.Execution.WorkflowExecutionTraceConfiguration executionTraceConfiguration = Manager.ExecutionTraceConfiguration;
-			if (executionTraceConfiguration.Level == IntegrationHost.Types.WorkflowExecutionTraceLevel.None)
+			if (executionTraceConfiguration.Level == IntegrationHost.Types.WorkflowExecutionTraceLevel.Off)
 			{
 				executionRequest = null;
 				return null;

@@ -1,21 +1,13 @@
 using System;
 using System.Threading;
-using DravaZo.Types;
 using Newtonsoft.Json.Linq;
 using DravaZo.Functions.Settings;
 using DravaZo.Functions.Settings.Receivers;
-using DravaZo.Functions.Settings.CustomActivities;
-using DravaZo.Functions.Settings.Validation;
-using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
-using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
 using DravaZo.Integrations;
-using DravaZo.Functions; using DravaZo.ACKMessageEditor.Utilities; 
+using DravaZo.Functions;
 using DravaZo.MessageLog;
-using DravaZo.MessageEditorBasic.Type;
 using System.Collections.Concurrent;
-using DravaZo.Common;
 using IntegrationHost.Types;
-using System.Hl7;
 
 namespace DravaZo.Functions.Receivers
 {

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.ServiceModel;
 using System.Threading.Tasks;
-using DravaZo.Types;
 using System.Threading;
 using System.IO;
 using System.Linq;
@@ -11,18 +10,12 @@ using Newtonsoft.Json.Linq;
 
 
 using DravaZo.Functions.Settings;
-using DravaZo.Functions.Settings.CustomActivities;
-using DravaZo.Functions.Settings.Validation;
-using CustomActivitySettingsMap = DravaZo.Functions.Settings.CustomActivities.CustomActivitySettingsMap;
-using SettingValidationGuard = DravaZo.Functions.Settings.Validation.FunctionSettingValidationGuard;
 using DravaZo.Integrations;
-using DravaZo.Functions; using DravaZo.ACKMessageEditor.Utilities; using DravaZo.Functions.Settings.Receivers;
+using DravaZo.Functions; using DravaZo.Functions.Settings.Receivers;
 
 using DravaZo.MessageLog;
-using DravaZo.Common;
 using DravaZo.Execution;
 using IntegrationHost.Types;
-using System.Hl7;
 
 namespace DravaZo.Functions.Receivers
 {

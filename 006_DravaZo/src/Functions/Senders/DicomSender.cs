@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using FellowOakDicom;
-using FellowOakDicom.Imaging;
 using FellowOakDicom.Network;
 using FellowOakDicom.Network.Client;
 using DravaZo.Functions.Settings;

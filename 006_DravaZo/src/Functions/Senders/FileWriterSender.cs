@@ -3,7 +3,6 @@ using System.Text;
 using System.IO;
 using DravaZo.Notifications;
 using DravaZo.MessageLog;
-using DravaZo.Functions.Logic;
 using DravaZo.Functions.Settings.Senders;
 using DravaZo;
 using DravaZo.Execution;

@@ -362,7 +362,7 @@ namespace DravaZo.Functions.Senders
                 }
             }
 
-            if (setting.OAuthSettings.ClientAuthenticationStyle == HttpOAuthClientAuthenticationStyles.BasicAuthHeader)
+            if (setting.OAuthSettings.ClientAuthenticationStyle == HttpOAuthClientAuthenticationStyles.BasicAuthenticationHeader)
             {
                 string authHeaderBasicCredentials = clientId + ":" + clientSecret;
                 string authHeaderEncoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(authHeaderBasicCredentials));
@@ -477,7 +477,7 @@ namespace DravaZo.Functions.Senders
             request.UseDefaultCredentials = false;
 
             WebServiceSender.SetWebClientProxy(request, setting.UseProxy, setting.ProxyAddress, setting.ProxyUserName, setting.ProxyPassword);
-            if (setting.UseProxy == WebProxyModes.Default && request.Proxy != null)
+            if (setting.UseProxy == ProxySettings.UseDefaultProxy && request.Proxy != null)
             {
                 request.Proxy.Credentials = CredentialCache.DefaultCredentials;
             }

@@ -119,7 +119,7 @@ namespace DravaZo.Functions.Senders
                         encoding = Encoding.UTF8;
                 }
 
-                var message = Workflow.Properties.Settings.Default.TrimMessageBeforeSending
+                var message = DravaZo.Workflow.Properties.Settings.Default.TrimMessageBeforeSending
                     ? workflowInstance.Message?.Text?.Trim()
                     : workflowInstance.Message?.Text;
 
@@ -152,7 +152,7 @@ namespace DravaZo.Functions.Senders
                     if (stream == null ||
                         !this.Setting.KeepConnectionOpen)
                     {
-                        if (Setting.AuthenticationType == Workflow.Functions.AuthenticationType.Certificate && !String.IsNullOrEmpty(this.Setting.AuthenticationCertificateThumbprint))
+                        if (Setting.AuthenticationType == DravaZo.Workflow.Functions.AuthenticationType.Certificate && !String.IsNullOrEmpty(this.Setting.AuthenticationCertificateThumbprint))
                         {
                             var certificate = EnvironmentFunctions.Instance.GetCertificateFromCertificateStore(Setting.AuthenticationCertificateThumbprint);
                             if (certificate == null)
@@ -225,7 +225,7 @@ namespace DravaZo.Functions.Senders
                 if (this.Setting is Settings.IEditorSendingBehaviourSetting)
                 {
                     var editorTcpReceiveTimeout = 8000;
-                    int.TryParse(Workflow.Properties.Settings.Default.DefaultEditorTCPSendTimeout, out editorTcpReceiveTimeout);
+                    int.TryParse(DravaZo.Workflow.Properties.Settings.Default.DefaultEditorTCPSendTimeout, out editorTcpReceiveTimeout);
                     if (editorTcpReceiveTimeout != 8000 && readTimeout == 5000)
                     {
                         // they haven't changed the read timeout
@@ -237,7 +237,7 @@ namespace DravaZo.Functions.Senders
                 else
                 {
                     var defaultTcpReceiveTimeout = 20000;
-                    int.TryParse(Workflow.Properties.Settings.Default.DefaultTCPSendTimeout, out defaultTcpReceiveTimeout);
+                    int.TryParse(DravaZo.Workflow.Properties.Settings.Default.DefaultTCPSendTimeout, out defaultTcpReceiveTimeout);
                     if (defaultTcpReceiveTimeout != 20000 && readTimeout == 5000)
                     {
                         // they haven't changed the read timeout
@@ -267,7 +267,7 @@ namespace DravaZo.Functions.Senders
                     mllpMessage = new byte[25];
                     int i = 0;
 
-                    if (Workflow.Properties.Settings.Default.HL7SenderAllowMultiMessageResponse)
+                    if (DravaZo.Workflow.Properties.Settings.Default.HL7SenderAllowMultiMessageResponse)
                     {
                         while ((i = stream.Read(mllpMessage, 0, mllpMessage.Length)) != 0)
                         {
@@ -335,7 +335,7 @@ namespace DravaZo.Functions.Senders
                 }
                 else
                 {
-                    workflowInstance.CurrentActivityInstance.ResponseMessage = FunctionHelpers.GetFunctionMessage(messageString, Setting.MessageType, this.Setting.MessageTypeOptions);
+                    ((ActivityInstance)workflowInstance.CurrentActivityInstance).ResponseMessage = FunctionHelpers.GetFunctionMessage(messageString, Setting.MessageType, this.Setting.MessageTypeOptions);
                 }
             }
             catch (IOException ioex)
@@ -374,7 +374,7 @@ namespace DravaZo.Functions.Senders
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
-                if (Setting.AuthenticationType == Workflow.Functions.AuthenticationType.Certificate)
+                if (Setting.AuthenticationType == DravaZo.Workflow.Functions.AuthenticationType.Certificate)
                 {
                     this.Errored(workflowInstance, ex.Message + "\r\nWhen using certificate authentication, make sure the process is running elevated.", ex);
                 }

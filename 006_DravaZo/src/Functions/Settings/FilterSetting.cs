@@ -6,12 +6,15 @@ using System.Collections.Generic;
 namespace DravaZo.Functions.Settings
 {
     [Serializable]
-    public abstract class FilterSetting : Setting, IFilterSetting
+    public class FilterSetting : Setting, IFilterSetting
     {
         public FilterSetting() : base()
         {
             Transformers = new List<ITransformerAction>();
         }
+        public override string Details => (Filters?.Count ?? 0) + " filter(s)";
+        public override string SettingDialogType => "DravaZo.Dialogs.EditFilterSetting";
+        public override string FunctionProviderType => "DravaZo.Functions.Filters.Default";
         public override string ConnectionTypeName
         {
             get

@@ -1,4 +1,3 @@
-using DravaZo.Workflow.PostProcessActionTypes;
 
 namespace DravaZo.Functions.Settings;
 

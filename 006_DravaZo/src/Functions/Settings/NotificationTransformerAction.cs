@@ -1,7 +1,5 @@
-using DravaZo.Dashboard;
 using DravaZo.Integrations;
 using DravaZo.Notifications;
-using DravaZo.Persistent;
 using System;
 using System.Net.Mail;
 using System.Net.NetworkInformation;

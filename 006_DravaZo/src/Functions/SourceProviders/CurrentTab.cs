@@ -28,12 +28,12 @@ namespace DravaZo.Functions.SourceProviders
         {
             MyMessageBoxResult r = MyMessageBoxResult.None;
             int startIndex = Int32.MinValue;
-            if (Setting.StartLocation == Settings.SourceProviders.CurrentTabStartLocation.Current)
+            if (Setting.StartLocation == Settings.SourceProviders.StartLocation.CurrentItem)
             {
                 EnvironmentFunctions.Instance.Invoke(() =>
                 {
                     startIndex = DocumentManager.CurrentDocumentIndex;
-                    if (startIndex == 0 && !Setting.ReverseOrder && Setting.StartLocation == Settings.SourceProviders.CurrentTabStartLocation.Current)
+                    if (startIndex == 0 && !Setting.ReverseOrder && Setting.StartLocation == Settings.SourceProviders.StartLocation.CurrentItem)
                     {
                         r = EnvironmentFunctions.Instance.MessageBoxShow("The currently selected item is the last message.  Auto sending this message isn't going to get you very far.  Would you like to start at the first message instead?", "Should I start at the begining?", MyMessageBoxButton.YesNo, MyMessageBoxImage.Question);
                     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using DravaZo.Dialogs;
-using DravaZo.Functions.CustomTransport;
 using Newtonsoft.Json;
 using System.Security.Cryptography.X509Certificates;
 using DravaZo.Functions.Settings;

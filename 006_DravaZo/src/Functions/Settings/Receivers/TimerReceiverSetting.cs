@@ -1,10 +1,6 @@
-using DravaZo.Debugger;
 using DravaZo.Dialogs;
-using DravaZo.Functions.Settings.Filters;
-using DravaZo.Functions.Settings.MessageTypes;
 using DravaZo.Functions.Settings.Senders;
 using DravaZo.Functions.Settings.Transformers;
-using IntegrationHost.Types.HL7BuiltIn;
 using Newtonsoft.Json;
 
 namespace DravaZo.Functions.Settings.Receivers

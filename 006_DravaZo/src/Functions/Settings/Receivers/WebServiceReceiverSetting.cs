@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Security.Cryptography.X509Certificates;
 using DravaZo.Dialogs;
 using DravaZo.Functions.Settings.Transformers;
-using IntegrationHost.Types.HL7BuiltIn;
 using Newtonsoft.Json;
 
 namespace DravaZo.Functions.Settings.Receivers

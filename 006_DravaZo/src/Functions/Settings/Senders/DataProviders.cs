@@ -36,6 +36,10 @@ namespace DravaZo.Functions.Settings.Senders
         /// <summary>
         /// Sqlite
         /// </summary>
-        Sqlite
+        Sqlite,
+        /// <summary>
+        /// Settings before version 3; Upgrade turns it into SqlClientOld
+        /// </summary>
+        Automatic
     }
 }

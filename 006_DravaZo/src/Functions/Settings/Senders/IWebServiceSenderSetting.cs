@@ -111,6 +111,11 @@ namespace DravaZo.Functions.Settings.Senders
         /// Force to use default system credentials
         /// </summary>
         bool UseDefaultCredentials { get; set; }
+
+        /// <summary>
+        /// The text encoding of the request and response
+        /// </summary>
+        System.Text.Encoding MessageEncoding { get; }
     }
 
     /// <summary>
