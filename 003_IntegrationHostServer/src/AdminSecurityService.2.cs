@@ -512,7 +512,7 @@ namespace IntegrationHost.Server {
                     ServerId = policy.ServerId,
                     Principal = principal,
                     RoleId = "administrator",
-                    ScopeKind = Types.PermissionScopeKind.CurrentAndFutureChildren,
+                    ScopeKind = Types.PermissionScopeKind.AllResources,
                     ResourceKinds = new() { Types.PermissionResourceKind.Workflow, Types.PermissionResourceKind.System, Types.PermissionResourceKind.WorkflowFolder }
                 });
             }

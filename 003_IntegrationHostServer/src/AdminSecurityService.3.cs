@@ -21,8 +21,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using IntegrationHost.Authorization;
-using IntegrationHost.Certificates;
-using IntegrationHost.Certificates.Lifecycle;
 using IntegrationHost.Types;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Authorization;
@@ -520,10 +518,10 @@ namespace IntegrationHost.Server
             var principal = PermissionPrincipalFor(verifiedUser);
             AddKnownPrincipal(snapshot, principal, verifiedUser.DisplayName, verifiedUser.Email);
             AddServerAdmission(snapshot, principal);
-            // An assignment is added only if none already gives this principal the role over the
-            // server tree at this server. Running setup twice therefore leaves one assignment.
+            // An assignment is added only if none already gives this principal the role on this
+            // server's own resource. Running setup twice therefore leaves one assignment.
             if (!snapshot.Assignments.Any(a => a.RoleId == role.Id && SamePrincipal(a.Principal, principal)
-                && a.ScopeKind == PermissionScopeKind.ServerTree
+                && a.ScopeKind == PermissionScopeKind.SelectedResources
                 && a.Resources.Any(r => r.Kind == PermissionResourceKind.Server
                     && r.ServerId == snapshot.ServerId && r.ResourceId == snapshot.ServerId)))
                 snapshot.Assignments.Add(new PermissionAssignment

@@ -19,9 +19,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
 using IntegrationHost.Authorization;
-using IntegrationHost.Certificates;
-using IntegrationHost.Certificates.Lifecycle;
-using IntegrationSoup.Provisioner.Client;
 using IntegrationHost.Types;
 using DravaZo;
 using DravaZo.MessageLog;
@@ -557,7 +554,7 @@ namespace IntegrationHost.Server
             if (SystemDatabaseFixture.Value == null) InitializePermissionStore(LoadSecurityState());
             try { return SystemDatabaseStore.GetSnapshotAsync(SystemDatabaseConfiguration.ServerId).GetAwaiter().GetResult(); }
             catch (Exception ex) when (IsIndependentLocalAdministrator(actor)
-                && SystemDatabaseConfiguration.Provider == PermissionStoreProvider.Sql
+                && SystemDatabaseConfiguration.Provider == PermissionStoreProvider.SqlServer
                 && (ex is DbException || ex is PermissionStoreIdentityException
                 || ex is PermissionServerNotRegisteredException))
             {
@@ -652,7 +649,7 @@ namespace IntegrationHost.Server
             var fixture = SystemDatabaseFixture.Value;
             if (fixture?.ValidateExternalSqlConnection != null
                 && fixture.Databases.TryGetValue(resolved, out var options)
-                && options.Provider == PermissionStoreProvider.Sql)
+                && options.Provider == PermissionStoreProvider.SqlServer)
             {
                 return fixture.ValidateExternalSqlConnection(resolved);
             }

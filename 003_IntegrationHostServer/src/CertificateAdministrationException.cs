@@ -2,8 +2,6 @@
  * Declares one internal, sealed exception type whose only content is a message supplied by the
  * caller.
  */
-using IntegrationHost.Common;
-using IntegrationHost.Server.Services;
 using IntegrationHost.Types;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

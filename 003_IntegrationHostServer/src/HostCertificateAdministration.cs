@@ -10,7 +10,6 @@
  */
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using IntegrationHost.Authorization.Abstractions;
 using IntegrationHost.Certificates.Lifecycle;
 using IntegrationHost.Certificates.Lifecycle.Authority;
 using IntegrationHost.Certificates.Lifecycle.Outbound;
@@ -426,7 +425,7 @@ namespace IntegrationHost.Server
                 case "CustomerStore":
                     // The managed client-authentication role cannot use a store certificate, and
                     // this is rejected before the thumbprint is checked.
-                    if (role == ServerCertificateRole.ManagedClientCertificate)
+                    if (role == ServerCertificateRole.HttpClient)
                         throw new CertificateAdministrationException("The managed client-authentication certificate is always issued by this installation. Workflows that need an organisation client certificate select it by its thumbprint, as before.");
                     // Normalisation matches RemoveImportedCertificate: hex digits only, upper
                     // case. Anything other than 40 characters, the length of a SHA-1 thumbprint,
@@ -534,7 +533,7 @@ namespace IntegrationHost.Server
                     Host = request.Host?.Trim() ?? string.Empty,
                     Port = request.Port,
                     Mode = TlsEndpointTrustMode.ApprovedPin,
-                    Pins = [new ApprovedPin { Kind = TlsPinKind.SpkiSha256, Sha256 = actual }],
+                    Pins = [new ApprovedPin { Kind = TlsPinKind.CertificateSha256, Sha256 = actual }],
                     ApprovedBy = approvedBy,
                     ApprovedUtc = DateTimeOffset.UtcNow
                 };
@@ -593,8 +592,8 @@ namespace IntegrationHost.Server
         /// </summary>
         private static string Describe(ServerCertificateRole role) => role switch
         {
-            ServerCertificateRole.IntegrationHost => "Integration Host listener (this web interface and API)",
-            ServerCertificateRole.DefaultReceiver => "default receiver certificate (receivers set to use the default certificate, or the managed server certificate)",
+            ServerCertificateRole.HostListener => "Integration Host listener (this web interface and API)",
+            ServerCertificateRole.ReceiverServer => "default receiver certificate (receivers set to use the default certificate, or the managed server certificate)",
             _ => "managed client-authentication certificate (workflow senders that select the managed client certificate; partners must trust this installation's authority)"
         };
 

@@ -290,7 +290,7 @@ internal sealed class HostCertificateMonitor : IDisposable
         var selection = context.Roles.Selection(role);
         // Renewal applies only to a Managed selection whose hash resolves to a stored managed
         // certificate; anything else clears the role's error.
-        var managed = selection is { Source: ServerCertificateSource.Managed, ManagedSha256: not null }
+        var managed = selection is { Source: ServerCertificateSource.ManagedInstallation, ManagedSha256: not null }
             ? context.Roles.FindManaged(selection.ManagedSha256)
             : null;
         if (managed is null)

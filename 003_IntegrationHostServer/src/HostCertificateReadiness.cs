@@ -164,7 +164,7 @@ internal static class HostCertificateReadiness
                             http.Server, http.UseProxy, probed, notProbed);
                         // With OAuth 2 authentication the token endpoint is a second TLS
                         // destination. It uses the sender's own proxy setting.
-                        if (http.AuthenticationMode == HttpAuthenticationModes.OAuth2Http
+                        if (http.AuthenticationMode == HttpAuthenticationModes.OAuth2
                             && http.OAuthSettings is { } oauth)
                         {
                             AddHttps(setting.Id,
@@ -221,8 +221,8 @@ internal static class HostCertificateReadiness
         // By operator precedence this is Custom || (default proxy present && not bypassed). A
         // Deployment setting counts only when the process default proxy exists and does not bypass
         // this URI. Any other setting goes direct.
-        if (proxy == ProxySettings.Custom
-            || (proxy == ProxySettings.Deployment
+        if (proxy == ProxySettings.ManualProxy
+            || (proxy == ProxySettings.UseDefaultProxy
                 ? System.Net.WebRequest.DefaultWebProxy
                 : null) is { } defaultProxy
             && !defaultProxy.IsBypassed(uri))
@@ -288,7 +288,7 @@ internal static class HostCertificateReadiness
                         // An MLLP receiver with TLS on the default certificate adds to the count,
                         // and mutual TLS also checks its client thumbprints.
                         if (mllp.UseDefaultSSLCertificate) { defaultCertificateReceivers++; }
-                        if (mllp.AuthenticationType == AuthenticationType.MutualTls)
+                        if (mllp.AuthenticationType == AuthenticationType.Certificate)
                         { AddClientCertificate(items, workflowId, $"MLLP receiver '{((ISetting)mllp).Name}'", mllp.ClientCertificateThumbPrint); }
                         break;
                     case IHttpReceiverSetting { UseSsl: true } http:
@@ -459,7 +459,7 @@ internal static class HostCertificateReadiness
         catch (Exception) { return; }
         // Only email alerts with a server set are listed, under Guid.Empty because they belong to
         // no workflow.
-        foreach (var alert in alerts.Where(alert => alert.AlertMethod == AlertMethods.EMail
+        foreach (var alert in alerts.Where(alert => alert.AlertMethod == AlertMethods.SmtpEmail
                                                     && !string.IsNullOrWhiteSpace(alert.SmtpServer)))
         {
             items.Add(Item(
@@ -476,14 +476,14 @@ internal static class HostCertificateReadiness
         // Every server certificate role is checked, and only those whose selection source is
         // LegacyDefault count.
         var legacyRoles = Enum.GetValues<ServerCertificateRole>()
-            .Where(role => context.Roles.Selection(role).Source == ServerCertificateSource.LegacyDefault).ToList();
+            .Where(role => context.Roles.Selection(role).Source == ServerCertificateSource.IntegrationHostDefault).ToList();
         if (legacyRoles.Count == 0) { return; }
         // The first legacy role's current certificate is loaded and described for all the legacy
         // roles.
         var legacyCertificate = context.Roles.Current(legacyRoles[0]);
         // The listener role becomes a fixed phrase and every other role the receiver count. A
         // listener plus one other role with 3 receivers joins both phrases with 'and'.
-        var roleNoun = string.Join(" and ", legacyRoles.Select(role => role == ServerCertificateRole.IntegrationHostListener
+        var roleNoun = string.Join(" and ", legacyRoles.Select(role => role == ServerCertificateRole.HostListener
             ? "the Integration Host listener"
             : $"{defaultCertificateReceivers} TLS receiver(s) set to use the default certificate"));
         // A certificate that cannot be loaded gives an Action item, and the method stops before

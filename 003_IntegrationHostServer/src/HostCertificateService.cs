@@ -546,7 +546,7 @@ internal static class HostCertificateService
     {
         // Intermediates are supplied only for a selection from the imported organisation store
         // that carries a thumbprint; any other selection, or a null store, is assessed with none.
-        var intermediates = imported != null && selection.Source == ServerCertificateSource.ImportedOrganisation
+        var intermediates = imported != null && selection.Source == ServerCertificateSource.OrganisationStore
             && !string.IsNullOrWhiteSpace(selection.StoreThumbprint)
             ? imported.ChainFor(selection.StoreThumbprint)
             : Array.Empty<X509Certificate2>();

@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using IntegrationHost.Authorization;
-using IntegrationHost.Certificates;
 using IntegrationHost.Types;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -37,7 +37,7 @@ namespace IntegrationHost.Server {
         /// The lookup runs on every read, so a map without the Client role throws
         /// KeyNotFoundException here rather than at construction.
         /// </summary>
-        internal EligibleManagedCertificate ClientCertificate => Eligible[ServerCertificateRole.Client];
+        internal EligibleManagedCertificate ClientCertificate => Eligible[ServerCertificateRole.HttpClient];
         internal OutboundObservationTracker OutboundObservations { get; }
         internal ICertificateStateFiles Files { get; }
         internal InstallationCertificateAuthority Authority { get; }

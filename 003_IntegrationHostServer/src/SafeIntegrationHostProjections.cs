@@ -40,7 +40,7 @@ internal static class SafeOperationalProjection
             Status = item.Status,
             StartDate = item.StartDate,
             CompletedDate = item.CompletedDate,
-            ErrorMessage = item.Status == LogItemStatus.Failed ? "Workflow processing failed." : null,
+            ErrorMessage = item.Status == LogItemStatus.Errored ? "Workflow processing failed." : null,
             Activities = new Dictionary<Guid, ActivityLogItem>()
         }).ToArray();
         // Variables per activity is forced false to match the emptied activities.

@@ -7,7 +7,6 @@
  * HttpContext.Items. GetCsrfToken and GetCertificateProof read that entry later in the same
  * request.
  */
-using IntegrationHost.Server.Services;
 using Microsoft.AspNetCore.Connections.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Controllers;

@@ -88,7 +88,7 @@ public sealed class WorkflowDesignerMcpLogTools
                 // parts ?? SupportedParts turns an omitted parts into all three; valueRequest
                 // stays null unless valuePath passed the checks above.
                 return await services.GetRequiredService<WorkflowDesignerMcpPageBroker>().ReadLogsAsync(
-                    client, workflowId, offset, count, parts ?? SupportedParts, cancellationToken,
+                    workflowId, client, cancellationToken, offset, count, parts ?? SupportedParts,
                     valueRequest: valueRequest);
             }
             catch (UnauthorizedAccessException ex)

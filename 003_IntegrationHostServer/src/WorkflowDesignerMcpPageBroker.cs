@@ -33,7 +33,7 @@ namespace IntegrationHost.Server
             // every other status maps to trace.failed.
             var action = completion.Status switch
             {
-                WorkflowDesignerMcpPageCompletionStatus.Succeeded =>
+                WorkflowDesignerMcpPageCompletionStatus.Completed =>
                     completion.TraceResult?.Status == WorkflowDesignerMcpTraceStatus.Completed
                         ? "trace.completed"
                         : "trace.blocked",
@@ -132,7 +132,7 @@ namespace IntegrationHost.Server
             string pageReference,
             Guid turnId,
             Guid requestId,
-            WorkflowDesignerMcpTraceInput input,
+            WorkflowDesignerMcpTracePageInput input,
             CancellationToken cancellationToken)
         {
             ArgumentNullException.ThrowIfNull(input);
@@ -141,7 +141,7 @@ namespace IntegrationHost.Server
             // The request is sent with `CancellationToken.None`, so caller cancellation does not
             // abort the send itself.
             var pending = SendRequestCoreAsync(
-                client, pageReference, WorkflowDesignerMcpPageRequestKind.TracePreview,
+                client, pageReference, WorkflowDesignerMcpPageRequestKind.Trace,
                 turnId, requestId, WorkflowDesignerMcpPageTurnDisposition.Created,
                 null, null, null, null, null, null, CancellationToken.None,
                 null, null, null, null, null, input,

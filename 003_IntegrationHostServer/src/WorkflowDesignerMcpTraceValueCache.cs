@@ -6,7 +6,6 @@
  * prune expired runs, but Add does not.
  */
 using System.Collections.Concurrent;
-using IntegrationHost.Server.Workflows;
 using IntegrationHost.Types;
 
 namespace IntegrationHost.Server

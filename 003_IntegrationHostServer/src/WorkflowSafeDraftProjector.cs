@@ -124,7 +124,7 @@ static class WorkflowSafeDraftProjector
                     var anchorIndex = activities.ToList().FindIndex(item => ReadId(item) == anchor.Id);
                     activities.Insert(change.Operation == WorkflowSafeDraftOperation.MoveBefore ? anchorIndex : anchorIndex + 1, nodeReference);
                     break;
-                case WorkflowSafeDraftOperation.SetMllpSettings:
+                case WorkflowSafeDraftOperation.ConfigureMllp:
                     // At least one setting must be given. A null field leaves that property
                     // unchanged.
                     if (!IsMllp(node) || change.Enabled is not null || !string.IsNullOrEmpty(change.AnchorNodeId) || !HasConfiguration(change))
