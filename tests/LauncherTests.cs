@@ -1,7 +1,6 @@
 // Tests of the desktop launcher (parts 010 + 007). Its window needs Photino.Native, which cannot load on this
 // machine's glibc, so the tests drive what runs without it: the GTK connection dialog under Xvfb (driven with
-// xdotool), the session a second launch joins, and the remote preflight.
-// Still to come: the owner launch (lock, proxy and backend started, ready, torn down) once the backend builds.
+// xdotool), the session a second launch joins, the remote preflight, and the owner launch up to its window.
 extern alias launcher;
 using System.Diagnostics;
 using System.Net;
@@ -137,5 +136,71 @@ public class LauncherTests : IDisposable
         server.Stop();
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync(new Uri(editor, "api/version")));
         Assert.Throws<InvalidOperationException>(() => new DesktopConnectionSettings("remote", "server.example").EditorUri());
+    }
+
+    [Fact, System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public void OwnerLaunchTakesTheLockStartsProxyAndBackendAndTearsBothDown()
+    {
+        foreach (var port in new[] { 42180, 42184 })
+        {
+            var probe = new TcpListener(IPAddress.Loopback, port);
+            try { probe.Start(); }
+            catch (SocketException) { Assert.Fail($"Port {port} is in use; the owner launch needs 42180 and 42184 free."); }
+            finally { probe.Stop(); }
+        }
+        // The folder publish.sh lays out, with the children as scripts that run the dlls built beside the tests.
+        var built = AppContext.BaseDirectory;
+        var app = Path.Combine(root, "app");
+        var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+        var files = new[] { "DravaZoDesktop.dll", "DravaZoDesktop.deps.json", "DravaZoDesktop.runtimeconfig.json", "Photino.NET.dll", "DravaZo.png", "runtimes/linux-x64/native/Photino.Native.so" }
+            .Concat(Directory.GetFiles(Path.Combine(built, "wwwroot"), "*", SearchOption.AllDirectories).Select(file => Path.GetRelativePath(built, file)));
+        foreach (var file in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(app, file))!);
+            File.Copy(Path.Combine(built, file), Path.Combine(app, file));
+        }
+        foreach (var (folder, name) in new[] { ("proxy", "DravaZo.DesktopProxy"), ("backend", "DravaZoDesktopServer") })
+        {
+            var script = Path.Combine(app, folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(script)!);
+            File.WriteAllText(script, $"#!/bin/sh\nexec \"{dotnet}\" \"{Path.Combine(built, name + ".dll")}\" \"$@\"\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        var profile = Path.Combine(root, "profile");
+        Directory.CreateDirectory(profile);
+        var lockPath = Path.Combine(DesktopConnectionSettings.StateDirectory, "desktop.lock");
+        string Log() => File.ReadAllText(Directory.GetFiles(DesktopConnectionSettings.StateDirectory, "run-*.log").Single());
+        using var xvfb = Run("Xvfb", null, "-displayfd", "1", "-screen", "0", "1280x1024x24", "-nolisten", "tcp");
+        try
+        {
+            var display = ":" + xvfb.StandardOutput.ReadLine();
+            using var owner = Run(dotnet, display, Path.Combine(app, "DravaZoDesktop.dll"));
+            // The window cannot open here (Photino.Native needs glibc 2.38): the launch shows that failure in a GTK
+            // message, and the children keep starting until it is dismissed.
+            using var search = Run("xdotool", display, "search", "--sync", "--name", "^DravaZo$");
+            var dialog = search.StandardOutput.ReadLine();
+            Assert.False(string.IsNullOrEmpty(dialog), owner.HasExited ? owner.StandardError.ReadToEnd() : "no message");
+            var waited = Stopwatch.StartNew();
+            while (!(Log().Contains("frontend: PARALLEL_FRONTEND_STARTED ") && Log().Contains("host: DESKTOP_HOST_STARTED ")) && waited.Elapsed < TimeSpan.FromSeconds(90))
+                Thread.Sleep(200);
+            var log = Log();
+            Assert.Contains("frontend: PARALLEL_FRONTEND_STARTED http://127.0.0.1:42180", log);
+            Assert.Contains("host: DESKTOP_HOST_STARTED ", log);
+            Assert.Throws<IOException>(() => new FileStream(lockPath, FileMode.Open, FileAccess.Read, FileShare.None));
+            var children = System.Text.RegularExpressions.Regex.Matches(log, @"(FRONTEND|BACKEND)_PROCESS pid=(\d+)").ToDictionary(m => m.Groups[1].Value, m => int.Parse(m.Groups[2].Value));
+            Assert.EndsWith($" {Path.Combine(app, "wwwroot")} 42180 42184 ", File.ReadAllText($"/proc/{children["FRONTEND"]}/cmdline").Replace('\0', ' '));
+            Assert.EndsWith($" --desktop-experiment {profile} 42184 ", File.ReadAllText($"/proc/{children["BACKEND"]}/cmdline").Replace('\0', ' '));
+            Xdotool(display, "windowfocus", dialog!);
+            Xdotool(display, "key", "Return");
+            Assert.True(owner.WaitForExit(60000));
+            Assert.Equal(1, owner.ExitCode);
+            log = Log();
+            Assert.Contains("BACKEND_EXIT code=0", log);
+            Assert.Contains("FRONTEND_EXIT code=0", log);
+            Assert.DoesNotContain("FORCED_", log);
+            foreach (var pid in children.Values) Assert.DoesNotContain(Process.GetProcesses(), process => process.Id == pid);
+            Assert.False(File.Exists(lockPath));
+        }
+        finally { if (!xvfb.HasExited) xvfb.Kill(); }
     }
 }

@@ -12,6 +12,17 @@ namespace IntegrationHost.Types
     [JsonObject]
     public class Notification
     {
+        public Notification() { }
+
+        public Notification(string text, bool critical, string uniquenessCode)
+        {
+            Id = Guid.NewGuid();
+            Date = DateTime.UtcNow;
+            Text = text;
+            Critical = critical;
+            UniquenessCode = uniquenessCode;
+        }
+
         public Guid Id { get; set; }
         public Guid WorkflowId { get; set; }
         public DateTime Date { get; set; }

@@ -21,6 +21,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using IntegrationHost.Authorization;
+using IntegrationHost.Certificates;
+using IntegrationHost.Certificates.Lifecycle;
 using IntegrationHost.Types;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Authorization;

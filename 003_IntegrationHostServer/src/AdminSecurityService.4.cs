@@ -19,6 +19,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
 using IntegrationHost.Authorization;
+using IntegrationHost.Certificates;
+using IntegrationHost.Certificates.Lifecycle;
 using IntegrationHost.Types;
 using DravaZo;
 using DravaZo.MessageLog;

@@ -47,6 +47,10 @@ internal static class IntegrationAuditService
         }
     }
 
+    /// <summary>An action on one workflow, recorded under the Workflow category.</summary>
+    internal static void RecordWorkflowAction(HttpContext context, string action, string outcome, Guid workflowId, string workflowName, string message)
+        => RecordAction(context, "Workflow", action, outcome, "Workflow", workflowId.ToString("D"), workflowName, message, null);
+
     /// <summary>The session is recorded by a short hash of its cookie, never by the cookie itself.</summary>
     private static string HashedSession(HttpContext context)
     {

@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using IntegrationHost.Authorization;
+using IntegrationHost.Certificates;
 using IntegrationHost.Types;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -150,7 +150,7 @@ internal sealed class WorkflowDesignerMcpLinuxDataProtector : IWorkflowDesignerM
         {
             // Only a failure with native error 2 while creation is allowed leads into generation;
             // every other failure propagates.
-            keyHandle = directoryHandle.OpenPrivateFile(directory, name, write: false);
+            keyHandle = directoryHandle.OpenPrivateFile(directory, name, create: false);
         }
         catch (System.ComponentModel.Win32Exception error) when (
             error.NativeErrorCode == 2 && allowCreate)
@@ -167,7 +167,7 @@ internal sealed class WorkflowDesignerMcpLinuxDataProtector : IWorkflowDesignerM
             var temporaryPath = Path.Combine(directory, temporaryName);
             try
             {
-                using (var temporaryHandle = directoryHandle.OpenPrivateFile(directory, temporaryName, write: true))
+                using (var temporaryHandle = directoryHandle.OpenPrivateFile(directory, temporaryName, create: true))
                 using (var stream = new FileStream(temporaryHandle, FileAccess.Write))
                 {
                     stream.Write(material);
@@ -199,7 +199,7 @@ internal sealed class WorkflowDesignerMcpLinuxDataProtector : IWorkflowDesignerM
 
             // Reopens by the final name, so the caller reads whichever key won a concurrent
             // creation.
-            keyHandle = directoryHandle.OpenPrivateFile(directory, name, write: false);
+            keyHandle = directoryHandle.OpenPrivateFile(directory, name, create: false);
         }
 
         using (keyHandle)

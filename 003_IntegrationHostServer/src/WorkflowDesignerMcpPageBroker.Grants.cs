@@ -54,13 +54,7 @@ public sealed partial class WorkflowDesignerMcpPageBroker
     {
         var now = DateTimeOffset.UtcNow;
         foreach (var expired in grantsById.Values.Where(state => state.Grant.ExpiresAtUtc <= now).ToArray())
-        {
-            grantsById.Remove(expired.Grant.GrantId);
-            expired.ActivePollTimeout?.Cancel();
-            expired.LogRead?.Completion.TrySetException(new McpException(WorkflowDesignerMcpLogSharingContract.ConnectionUnavailableReason));
-            foreach (var request in expired.Requests.Values)
-                request.Completion.TrySetException(new McpException(WorkflowDesignerMcpLogSharingContract.ConnectionUnavailableReason));
-        }
+            RevokeUnderLock(expired);
     }
 
     /// <summary>The grant a page reference names for this connection; stopped grants only when allowed.</summary>
@@ -245,6 +239,7 @@ public sealed partial class WorkflowDesignerMcpPageBroker
         public bool MaterialStorageRead { get; set; }
         public Guid? ActiveTurnId { get; set; }
         public bool VisibilityConfirmed { get; set; }
+        public bool LogReadsApprovedForSession { get; set; }
         public long Sequence { get; set; }
         public PendingLogRead? LogRead { get; set; }
         public CancellationTokenSource? ActivePollTimeout { get; set; }
@@ -269,6 +264,7 @@ public sealed partial class WorkflowDesignerMcpPageBroker
         public string[]? Parts { get; }
         public CancellationToken CancellationToken { get; }
         public WorkflowDesignerMcpValuePageRequest? ValueRequest { get; }
+        public Guid RequestId { get; } = Guid.NewGuid();
         public TaskCompletionSource<WorkflowDesignerMcpLogReadResult> Completion { get; } =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
     }

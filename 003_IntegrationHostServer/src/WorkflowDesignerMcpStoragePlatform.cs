@@ -56,7 +56,7 @@ internal static class WorkflowDesignerMcpStoragePlatform
         // disposed here before the exception is rethrown.
         try
         {
-            platform.EnsureRestrictedDirectory(path, true);
+            platform.EnsureRestrictedDirectory(path, true, Array.Empty<string>());
             return platform;
         }
         catch

@@ -6,7 +6,6 @@
  * by one generic error.
  */
 using IntegrationHost.Authorization;
-using IntegrationHost.Server.Workflows;
 using IntegrationHost.Types;
 using Microsoft.AspNetCore.Mvc;
 

@@ -10,8 +10,10 @@ using System.Security.Cryptography;
 using DravaZo;
 using DravaZo.Functions;
 using DravaZo.Functions.Settings;
+using DravaZo.MessageLog;
 using DravaZo.Notifications;
 using DravaZo.Workflow;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace IntegrationHost.Server;
@@ -57,6 +59,36 @@ public sealed partial class WorkflowHost
                 : "This host has no valid licence.", Guid.Empty, true, "LicenseState");
     }
 
+    /// <summary>The licence check of the management actions: the same as ThrowErrorIfLicenseIsInvalid.</summary>
+    public void RequireManagementLicense() => ThrowErrorIfLicenseIsInvalid();
+
+    /// <summary>The log settings, kept in LogSettings.json beside the workflows folder.</summary>
+    private static string LogSettingsPath => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(WorkflowsDirectory)) ?? WorkflowsDirectory, "LogSettings.json");
+
+    /// <summary>The log setting of a workflow, or the global one with Guid.Empty; null when none is set.</summary>
+    public Types.LogSetting GetLogSetting(Guid workflowId) => MessageLogger.Instance.GetLogSetting(workflowId);
+
+    /// <summary>Sets (null removes) a workflow's log setting, or the global one with Guid.Empty, and saves them all.</summary>
+    public void AddLogSetting(Guid workflowId, Types.LogSetting setting)
+    {
+        lock (gate)
+        {
+            var saved = File.Exists(LogSettingsPath) ? JsonConvert.DeserializeObject<Dictionary<Guid, Types.LogSetting>>(File.ReadAllText(LogSettingsPath)) ?? new() : new();
+            if (setting == null) saved.Remove(workflowId); else saved[workflowId] = setting;
+            Directory.CreateDirectory(Path.GetDirectoryName(LogSettingsPath));
+            File.WriteAllText(LogSettingsPath, JsonConvert.SerializeObject(saved));
+            MessageLogger.Instance.AddLogSetting(workflowId, setting);
+        }
+    }
+
+    /// <summary>The System Database: the global log setting's connection string when logging goes to a database.</summary>
+    public static bool TryGetLoadedSystemDatabaseConnection(out string connection)
+    {
+        var setting = MessageLogger.Instance.GetLogSetting(Guid.Empty);
+        connection = setting?.LogLocation == Types.LogLocations.Database ? setting.ConnectionString ?? string.Empty : string.Empty;
+        return connection.Length > 0;
+    }
+
     public void ThrowErrorIfLicenseIsInvalid()
     {
         if (LicenseState != "valid")
@@ -71,6 +103,9 @@ public sealed partial class WorkflowHost
         NotificationsManager.Instance.CreateNotificationMethod = AddNotification;
         SystemSettings.Instance.FunctionSettings ??= new FunctionSettings { ApplicationName = ApplicationName };
         Directory.CreateDirectory(WorkflowsDirectory);
+        if (File.Exists(LogSettingsPath))
+            foreach (var (id, setting) in JsonConvert.DeserializeObject<Dictionary<Guid, Types.LogSetting>>(File.ReadAllText(LogSettingsPath)) ?? new())
+                MessageLogger.Instance.AddLogSetting(id, setting);
         foreach (var directory in Directory.EnumerateDirectories(WorkflowsDirectory))
         {
             if (!Guid.TryParse(Path.GetFileName(directory), out var id))

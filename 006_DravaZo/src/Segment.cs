@@ -247,10 +247,10 @@ namespace DravaZo
 
                     }
                     Field r = null;
-                    if (!Message.GetIsShown() && Fields != null && Fields.Count > fieldCounter && fieldRepeatCount == 1)
+                    if (!Message.GetIsShown() && Fields != null && fieldRepeatCount == 1 && Fields.FirstOrDefault(f => f.LocationCode == locationCode) is Field oldField)
                     {
 
-                        r = Fields[fieldCounter];
+                        r = oldField;
                         r.IsLoaded = false;
                         r.Initialize(repeatField, this, locationCode, fieldCounter - 1, startLocation, null);
 

@@ -17,6 +17,7 @@ namespace UrlBinder
             string thumbprint = "";
             string clientCertName = "DravaZoClientCertificate";
             bool createClientCertificate = false;
+            bool generateDefaultCertificate = Array.IndexOf(args, "GenerateDefaultCertificate") >= 0; // as MLLPHelpers runs it
 
             Dictionary<string, string> args2 = new Dictionary<string, string>();
             foreach (var arg in args)
@@ -32,7 +33,7 @@ namespace UrlBinder
             if (args2.ContainsKey("certificatename")) { clientCertName = args2["certificatename"]; }
             if (args2.ContainsKey("createclientcertificate")) { createClientCertificate = true; }
 
-            if (!createClientCertificate)
+            if (!createClientCertificate && !generateDefaultCertificate)
             {
                 if (url == "")
                 {
@@ -63,9 +64,17 @@ namespace UrlBinder
 
             try
             {
-                if (createClientCertificate)
+                if (generateDefaultCertificate)
+                {
+                    HttpHelpers.GenerateDefaultCertificateForTls();
+                }
+                else if (createClientCertificate)
                 {
                     HttpHelpers.GenerateClientCertificate(clientCertName);
+                }
+                else if (!OperatingSystem.IsWindows())
+                {
+                    throw new PlatformNotSupportedException("Binding a URL to http.sys needs Windows (netsh and the Local Machine certificate store).");
                 }
                 else if (string.IsNullOrEmpty(thumbprint))
                 {

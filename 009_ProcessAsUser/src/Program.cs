@@ -1,6 +1,5 @@
 using System;
 
-using IntegrationHost.Server;
 using DravaZo.LicenseService;
 using DravaZo;
 

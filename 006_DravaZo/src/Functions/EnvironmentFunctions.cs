@@ -46,5 +46,15 @@ namespace DravaZo.Functions
                     Path.Combine(Instance.ProgramDataPath, "Landario", "IntegrationSoup", "ExtensionProviders");
             }
         }
+
+        /// <summary>How the host's private stores (the MCP credentials and keys) are protected on this system.</summary>
+        public static HostStorageProtectionPlatform StorageProtectionPlatform =>
+            OperatingSystem.IsWindows() ? HostStorageProtectionPlatform.Windows : HostStorageProtectionPlatform.Linux;
+    }
+
+    public enum HostStorageProtectionPlatform
+    {
+        Windows,
+        Linux
     }
 }

@@ -104,7 +104,7 @@ namespace DravaZo.Functions
         {
             if (path.StartsWith("newtonsoft:", StringComparison.Ordinal))
             {
-                return rootNode.SelectToken(path);
+                return rootNode.SelectToken(path.Substring("newtonsoft:".Length));
             }
             else
             {

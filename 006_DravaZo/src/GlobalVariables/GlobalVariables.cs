@@ -107,6 +107,7 @@ namespace DravaZo.GlobalVariables
 
         private void SaveGlobalVariables()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(settingPath));
             Helpers.SerializeNewtonSoftJSON(settingPath, ListGlobalVariableDefinitions());
         }
 
@@ -306,7 +307,7 @@ namespace DravaZo.GlobalVariables
             {
                 case StorageLocations.File:
                     {
-                        string plainText = UnwrapStoredValue(globalVariable,GetSettingFromFile(variableName));
+                        string plainText = UnwrapStoredValue(globalVariable,GetSettingFromFile(globalVariable.Name));
                         lock (InMemoryValues)
                         {
                             InMemoryValues[variableName] = plainText;
@@ -315,7 +316,7 @@ namespace DravaZo.GlobalVariables
                     }
                 case StorageLocations.Database:
                     {
-                        string plainText = UnwrapStoredValue(globalVariable,MessageLogger.Instance.GlobalVariableGet(variableName));
+                        string plainText = UnwrapStoredValue(globalVariable,MessageLogger.Instance.GlobalVariableGet(globalVariable.Name));
                         lock (InMemoryValues)
                         {
                             InMemoryValues[variableName] = plainText;
@@ -382,10 +383,10 @@ namespace DravaZo.GlobalVariables
                             //we cannot write back to the vault, so nothing to do    
                             break;
                         case StorageLocations.File:
-                            SetSetting(variableName, valueToStore);
+                            SetSetting(globalVariable.Name, valueToStore);
                             break;
                         case StorageLocations.Database:
-                            MessageLogger.Instance.GlobalVariableSet(variableName, valueToStore);
+                            MessageLogger.Instance.GlobalVariableSet(globalVariable.Name, valueToStore);
                             break;
                         default:
                             throw new NotImplementedException("Invalid global variable storage type");

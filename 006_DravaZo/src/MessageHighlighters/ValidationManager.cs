@@ -88,6 +88,7 @@ namespace DravaZo.MessageHighlighters
 
             ValidationOutcome outcome = new ValidationOutcome();
             outcome.Profile = profileName;
+            outcome.IsValid = true;
 
             foreach (var result in results)
             {

@@ -106,7 +106,7 @@ namespace DravaZo.MessageLog
             if (messageEvent == null)
                 return;
 
-            Row row = null;
+            bool writeNow = false;
             lock (sync)
             {
                 LogSetting setting = SettingFor(messageEvent.RootFunctionId);
@@ -127,7 +127,7 @@ namespace DravaZo.MessageLog
 
                 if (setting.LogLocation == LogLocations.Database)
                 {
-                    row = new Row
+                    pendingRows[item.Id] = new Row
                     {
                         ConnectionString = ConnectionStringFor(setting),
                         WorkflowId = messageEvent.RootFunctionId,
@@ -138,16 +138,13 @@ namespace DravaZo.MessageLog
                         Json = JsonConvert.SerializeObject(item),
                         PurgeDays = setting.PurgeDays
                     };
+                    writeNow = !setting.WriteBatched;
                     if (setting.WriteBatched)
-                    {
-                        pendingRows[row.ItemId] = row;
                         StartBatchTimer(setting.BatchTimerMilliseconds);
-                        row = null;
-                    }
                 }
             }
-            if (row != null)
-                Write(new List<Row> { row });
+            if (writeNow)
+                Flush();
         }
 
         /// <summary>
@@ -340,18 +337,22 @@ namespace DravaZo.MessageLog
         }
 
         /// <summary>
-        /// Writes the batched records now.
+        /// Writes the waiting records now; taking them inside the write lock keeps a record's newer state from
+        /// being overwritten by an older one.
         /// </summary>
         private void Flush()
         {
-            List<Row> rows;
-            lock (sync)
+            lock (writeSync)
             {
-                rows = pendingRows.Values.ToList();
-                pendingRows.Clear();
+                List<Row> rows;
+                lock (sync)
+                {
+                    rows = pendingRows.Values.ToList();
+                    pendingRows.Clear();
+                }
+                if (rows.Count > 0)
+                    Write(rows);
             }
-            if (rows.Count > 0)
-                Write(rows);
         }
 
         /// <summary>
@@ -520,13 +521,14 @@ namespace DravaZo.MessageLog
                 _ => "TEXT"
             };
             string bigint = provider == DataProviders.OracleClient ? "NUMBER(19)" : "BIGINT";
+            string options = provider == DataProviders.MySql ? " DEFAULT CHARSET=utf8mb4" : string.Empty;
             if (!TableExists(connection, provider, ItemsTable))
             {
-                Execute(connection, null, provider, $"CREATE TABLE {ItemsTable} (ItemId VARCHAR(36) NOT NULL PRIMARY KEY, WorkflowId VARCHAR(36) NOT NULL, InstanceId INT NOT NULL, Status INT NOT NULL, StartTicks {bigint} NOT NULL, ItemJson {text} NOT NULL)");
+                Execute(connection, null, provider, $"CREATE TABLE {ItemsTable} (ItemId VARCHAR(36) NOT NULL PRIMARY KEY, WorkflowId VARCHAR(36) NOT NULL, InstanceId INT NOT NULL, Status INT NOT NULL, StartTicks {bigint} NOT NULL, ItemJson {text} NOT NULL){options}");
                 Execute(connection, null, provider, $"CREATE INDEX IX_{ItemsTable}_Workflow ON {ItemsTable} (WorkflowId, StartTicks)");
             }
             if (!TableExists(connection, provider, GlobalsTable))
-                Execute(connection, null, provider, $"CREATE TABLE {GlobalsTable} (VariableName VARCHAR(200) NOT NULL PRIMARY KEY, VariableValue {text})");
+                Execute(connection, null, provider, $"CREATE TABLE {GlobalsTable} (VariableName VARCHAR(200) NOT NULL PRIMARY KEY, VariableValue {text}){options}");
         }
 
         private static bool TableExists(DbConnection connection, DataProviders provider, string table)
@@ -572,38 +574,48 @@ namespace DravaZo.MessageLog
 
         /// <summary>
         /// The data provider a connection string is for: ODBC (Driver or Dsn), OleDb (Provider), SQLite (a
-        /// Data Source that is a .db/.sqlite file or :memory:), MySQL/MariaDB (Port 3306 or a keyword only
-        /// MySqlConnector knows), PostgreSQL (Host, Port, Username, Search Path or SSL Mode, which SQL Server
-        /// does not use), else SQL Server: Microsoft.Data.SqlClient, or System.Data.SqlClient for a string only the
-        /// older client reads.
+        /// Data Source that is a .db/.sqlite file or :memory:); otherwise the clients whose own connection string
+        /// builders accept every keyword. When several do: Port 3306 means MySQL/MariaDB and 5432 PostgreSQL, then
+        /// SQL Server (Microsoft.Data.SqlClient) wins, then Host or Username means PostgreSQL, else MySQL/MariaDB.
+        /// A string only System.Data.SqlClient reads gives SqlClientOld.
         /// </summary>
         public static DataProviders DetectSqlClientVersion(string connectionString)
         {
             var builder = new DbConnectionStringBuilder { ConnectionString = connectionString ?? string.Empty };
-            bool Has(params string[] keys) => keys.Any(builder.ContainsKey);
             string Value(string key) => builder.TryGetValue(key, out object value) ? Convert.ToString(value)?.Trim() ?? string.Empty : string.Empty;
+            bool Accepts(Func<DbConnectionStringBuilder> create)
+            {
+                try { create(); return true; }
+                catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is KeyNotFoundException) { return false; }
+            }
 
-            if (Has("Driver", "Dsn"))
+            if (builder.ContainsKey("Driver") || builder.ContainsKey("Dsn"))
                 return DataProviders.Odbc;
-            if (Has("Provider"))
+            if (builder.ContainsKey("Provider"))
                 return DataProviders.OleDb;
             string dataSource = Value("Data Source");
             if (dataSource == ":memory:" || Regex.IsMatch(dataSource, @"\.(db|sqlite3?)$", RegexOptions.IgnoreCase))
                 return DataProviders.Sqlite;
-            if (Value("Port") == "3306" || Has("AllowUserVariables", "Allow User Variables", "AllowPublicKeyRetrieval", "TreatTinyAsBoolean", "CharacterSet", "Character Set", "GuidFormat", "AllowZeroDateTime", "ConvertZeroDateTime"))
-                return DataProviders.MySql;
-            if (Has("Host", "Port", "Username", "User Name", "Search Path", "SSL Mode", "SslMode"))
-                return DataProviders.PostgreSql;
-            try
+
+            var accepted = new List<DataProviders>();
+            if (Accepts(() => new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(connectionString))) accepted.Add(DataProviders.SqlClient);
+            if (Accepts(() => new Npgsql.NpgsqlConnectionStringBuilder(connectionString))) accepted.Add(DataProviders.PostgreSql);
+            if (Accepts(() => new MySqlConnector.MySqlConnectionStringBuilder(connectionString))) accepted.Add(DataProviders.MySql);
+            if (accepted.Count == 1)
+                return accepted[0];
+            if (accepted.Count == 0)
             {
+                if (Accepts(() => new System.Data.SqlClient.SqlConnectionStringBuilder(connectionString)))
+                    return DataProviders.SqlClientOld;
                 _ = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(connectionString);
+            }
+            if (Value("Port") == "3306" && accepted.Contains(DataProviders.MySql))
+                return DataProviders.MySql;
+            if (Value("Port") == "5432" && accepted.Contains(DataProviders.PostgreSql))
+                return DataProviders.PostgreSql;
+            if (accepted.Contains(DataProviders.SqlClient))
                 return DataProviders.SqlClient;
-            }
-            catch (ArgumentException)
-            {
-                _ = new System.Data.SqlClient.SqlConnectionStringBuilder(connectionString);
-                return DataProviders.SqlClientOld;
-            }
+            return builder.ContainsKey("Host") || builder.ContainsKey("Username") || builder.ContainsKey("User Name") ? DataProviders.PostgreSql : DataProviders.MySql;
         }
         #endregion
     }

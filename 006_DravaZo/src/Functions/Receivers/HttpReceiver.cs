@@ -23,11 +23,12 @@ namespace DravaZo.Functions.Receivers
 
                 if (!Setting.UseIntegrationHostServiceAddress)
                 {
-                    if (Setting.UseDefaultSSLCertificate)
+                    // URL reservations (netsh, http.sys) exist only on Windows.
+                    if (OperatingSystem.IsWindows() && Setting.UseDefaultSSLCertificate)
                     {
                         HttpHelpers.EnableUrlToBeOpenedWithoutElevation(Setting.GetURL(true), HttpHelpers.AssemblyGuid);
                     }
-                    else
+                    else if (OperatingSystem.IsWindows())
                     {
                         HttpHelpers.EnableUrlToBeOpenedWithoutElevation(Setting.GetURL(true), HttpHelpers.AssemblyGuid, Setting.CertificateThumbPrint);
                     }

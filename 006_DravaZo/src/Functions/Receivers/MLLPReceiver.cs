@@ -183,7 +183,7 @@ namespace DravaZo.Functions.Receivers
                 var initialBuffer = new byte[1000];
                 var messageBuffer = new char[maxCharCount];
 
-                Console.WriteLine("Waiting for a connection...");
+                System.Diagnostics.Debug.WriteLine("Waiting for a connection...");
 
                 // Accept connection if needed
                 if (Setting.KeepConnectionOpen == false || (handler == null || handler.IsBound == false))
@@ -417,7 +417,7 @@ namespace DravaZo.Functions.Receivers
                     executionTraceContext.Record(WorkflowExecutionTraceLevel.Verbose, executionRequest, workflowInstance, "mllp.frame.received", "received", "characters=" + (partialMessage?.Length ?? 0).ToString());
                 }
                 MessageLogger.Instance.AddMessage(new MessageEvent(partialMessage, workflowInstance, Setting.Id, LogItemStatus.Processing, LogItemDataType.Received));
-                Console.WriteLine("Text received : {0}", partialMessage);
+                System.Diagnostics.Debug.WriteLine("Text received : {0}", partialMessage);
 
                 var message = FunctionHelpers.GetFunctionMessage(partialMessage, Setting.MessageType, Setting.MessageTypeOptions);
 

@@ -48,13 +48,14 @@ namespace DravaZo.Functions.Senders
                 {
                     ContentType = ResolveRuntimeValue(Setting.ContentType, workflowInstance),
                     Subject = ResolveRuntimeValue(Setting.Subject, workflowInstance),
-                    MessageId = ResolveRuntimeValue(Setting.MessageId, workflowInstance),
                     CorrelationId = ResolveRuntimeValue(Setting.CorrelationId, workflowInstance),
                     SessionId = ResolveRuntimeValue(Setting.SessionId, workflowInstance),
                     ReplyTo = ResolveRuntimeValue(Setting.ReplyTo, workflowInstance),
                     ReplyToSessionId = ResolveRuntimeValue(Setting.ReplyToSessionId, workflowInstance),
                     To = ResolveRuntimeValue(Setting.To, workflowInstance)
                 };
+                if (!string.IsNullOrWhiteSpace(Setting.MessageId))
+                    message.MessageId = ResolveRuntimeValue(Setting.MessageId, workflowInstance);
 
                 if (Setting.ApplicationProperties != null)
                 {

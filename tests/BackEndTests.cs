@@ -1,0 +1,244 @@
+// The back end (003 + 011) run as its own process, DravaZoDesktopServer --desktop-experiment <empty folder> <port>,
+// on free loopback ports. The licence server is outside and refuses (or is not set): every test runs behind the
+// licence check, so the jobs the code gates on a licence are tested as refused.
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>One back end with an MLLP workflow file in its data folder.</summary>
+public sealed class BackEnd : IDisposable
+{
+    public readonly Guid WorkflowId = Guid.NewGuid();
+    public readonly int Port = Tests.Flow.FreePort(), MllpPort = Tests.Flow.FreePort();
+    public readonly string Folder = Directory.CreateTempSubdirectory("h003-backend-").FullName;
+    public readonly List<string> Lines = new();
+    public readonly HttpClient Http;
+    public readonly Process Process;
+
+    public BackEnd() : this(true) { }
+
+    internal BackEnd(bool withWorkflow)
+    {
+        if (withWorkflow)
+        {
+            // Where the back end keeps its workflows: <ProgramData>/landario/DravaZoIntegrationServer/Workflows/<id>/<version>.hl7Workflow.
+            var directory = Directory.CreateDirectory(Path.Combine(Folder, "landario", "DravaZoIntegrationServer", "Workflows", WorkflowId.ToString())).FullName;
+            var receiver = new JObject
+            {
+                ["$type"] = "DravaZo.Functions.Settings.Receivers.MLLPReceiverSetting, DravaZoWorkflow", ["Id"] = WorkflowId, ["Name"] = "ADT in",
+                ["Server"] = "127.0.0.1", ["Port"] = MllpPort, ["MessageType"] = 1, ["ReturnApplicationAccept"] = true
+            };
+            File.WriteAllText(Path.Combine(directory, "1.hl7Workflow"), new JObject { ["Name"] = "ADT in", ["WorkflowId"] = WorkflowId.ToString(), ["WorkflowPattern"] = new JArray(receiver) }.ToString());
+            File.WriteAllText(Path.Combine(Folder, ".desktop-experiment"), "");
+        }
+        Process = Start("--desktop-experiment", Folder, Port.ToString());
+        Process.OutputDataReceived += (_, line) => { if (line.Data != null) lock (Lines) Lines.Add(line.Data); };
+        Process.BeginOutputReadLine();
+        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/"), Timeout = TimeSpan.FromSeconds(60) };
+        Assert.True(Tests.Flow.Until(() => Output, text => text.Contains("DESKTOP_HOST_STARTED") || Process.HasExited, 60).Contains("DESKTOP_HOST_STARTED"), Output);
+    }
+
+    public string Output { get { lock (Lines) return string.Join("\n", Lines); } }
+
+    public static Process Start(params string[] args)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "DravaZoDesktopServer.dll"));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        var process = Process.Start(start)!;
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    public int Stop()
+    {
+        if (!Process.HasExited)
+        {
+            Process.StandardInput.WriteLine("stop");
+            if (!Process.WaitForExit(60000)) Process.Kill(true);
+        }
+        Process.WaitForExit();
+        return Process.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        Stop();
+        Http.Dispose();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+
+    public async Task<(HttpStatusCode Status, JToken Body)> Send(HttpMethod method, string path, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, path);
+        if (body != null) request.Content = new StringContent(body as string ?? JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+        using var response = await Http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.Length == 0 ? null! : JToken.Parse(text));
+    }
+
+    /// <summary>Creates an MCP connection (Settings > MCP) and returns its id and bearer token.</summary>
+    public async Task<(string ClientId, string Token)> CreateClient(bool mayReadErrors = true, bool mayAskForLogs = true)
+    {
+        var (status, body) = await Send(HttpMethod.Post, "WorkflowHost/WorkflowDesignerMcpConfiguration/Clients", new { Name = "test", MayReadErrorMessages = mayReadErrors, MayAskForLogData = mayAskForLogs });
+        Assert.Equal(HttpStatusCode.OK, status);
+        return ((string)body["clientId"]!, (string)body["token"]!);
+    }
+
+    /// <summary>One MCP request over the HTTP transport; returns the JSON-RPC reply.</summary>
+    public async Task<JObject> Mcp(string token, string method, object parameters)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "mcp")
+        {
+            Content = new StringContent(new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = method, ["params"] = JToken.FromObject(parameters) }.ToString(), Encoding.UTF8, "application/json")
+        };
+        request.Headers.Accept.ParseAdd("application/json");
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        if (token != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        using var response = await Http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        var data = text.Split('\n').Where(line => line.StartsWith("data: ")).Select(line => line[6..]).LastOrDefault() ?? text;
+        return JObject.Parse(data);
+    }
+
+    public Task<JObject> Call(string token, string tool, object arguments) => Mcp(token, "tools/call", new { name = tool, arguments });
+}
+
+public class BackEndStartTests
+{
+    [Fact]
+    public void Starts_prints_its_phases_and_stops_on_stop()
+    {
+        using var backEnd = new BackEnd(false);
+        var output = backEnd.Output;
+        foreach (var phase in new[] { "BACKEND_MAIN", "ISOLATED_PROFILE_READY", "WORKFLOWS_STARTED", "HOST_LISTENING", "DOCUMENT_VALIDATION_PENDING" })
+            Assert.Contains("DESKTOP_PHASE " + phase + " elapsedMs=", output);
+        Assert.Contains($"DESKTOP_HOST_STARTED http://127.0.0.1:{backEnd.Port}/dravazoweb/", output);
+        // Behind the licence check: the outcome is a refusal or an unreachable service, never VALID.
+        Assert.Matches("DESKTOP_PHASE DOCUMENT_VALIDATION_(INVALID|FAILED) ", Tests.Flow.Until(() => backEnd.Output, text => text.Contains("DOCUMENT_VALIDATION_I") || text.Contains("DOCUMENT_VALIDATION_F"), 40));
+        Assert.Equal(0, backEnd.Stop());
+    }
+
+    [Fact]
+    public void Refuses_bad_arguments_with_exit_code_2()
+    {
+        foreach (var args in new[] { new string[0], new[] { "--desktop-experiment", "relative/folder", "47000" }, new[] { "--other", "/tmp/x", "47000" } })
+        {
+            using var process = BackEnd.Start(args);
+            process.StandardInput.Close();
+            Assert.True(process.WaitForExit(30000));
+            Assert.Equal(2, process.ExitCode);
+        }
+    }
+}
+
+public class BackEndTests : IClassFixture<BackEnd>
+{
+    readonly BackEnd backEnd;
+
+    public BackEndTests(BackEnd backEnd) => this.backEnd = backEnd;
+
+    // The workflow file in the data folder runs at start: an HL7 message in over MLLP, an ACK out, and the host
+    // counts it. read_logs waits for the designer page's approval; the approved read is served from the message log
+    // only behind the licence check, so here it is refused.
+    [Fact]
+    public async Task Workflow_file_runs_at_start_and_read_logs_waits_for_page_approval()
+    {
+        Assert.Contains("MSA|AA|MSG0001", Tests.Flow.MllpSend(backEnd.MllpPort, Tests.Flow.Hl7));
+        // Standard output carries the startup lines the launcher reads (and logs): no message text on it.
+        Assert.DoesNotContain("PID|1", backEnd.Output);
+        var (clientId, token) = await backEnd.CreateClient();
+        var runtime = (await backEnd.Call(token, "get_runtime", new { workflowId = backEnd.WorkflowId }))["result"]!["structuredContent"]!;
+        Assert.True((long)runtime["workflows"]![0]!["messagesReceived"]! >= 1);
+        var arguments = new { workflowId = backEnd.WorkflowId, count = 1, parts = new[] { "message", "response" } };
+        // No designer page holds a grant yet.
+        Assert.Contains("Open this workflow in the Workflow Designer", (await backEnd.Call(token, "read_logs", arguments)).ToString());
+
+        var page = new { GrantId = Guid.Empty, PageInstanceId = Guid.NewGuid(), BrowserSessionId = Guid.NewGuid() };
+        var (status, grant) = await backEnd.Send(HttpMethod.Post, "WorkflowHost/WorkflowDesignerMcpPageBroker/Grant", new
+        {
+            WorkflowId = backEnd.WorkflowId, ClientId = clientId, HostPageKey = "log-watch", PageReference = "page-1",
+            page.PageInstanceId, page.BrowserSessionId, AllowLogDataSharing = true
+        });
+        Assert.Equal(HttpStatusCode.OK, status);
+        page = page with { GrantId = (Guid)grant["grantId"]! };
+        var read = backEnd.Call(token, "read_logs", arguments);
+        var query = $"grantId={page.GrantId}&pageInstanceId={page.PageInstanceId}&browserSessionId={page.BrowserSessionId}";
+        JToken approval = null!;
+        for (int i = 0; i < 200 && approval == null; i++, await Task.Delay(50))
+            approval = (await backEnd.Send(HttpMethod.Get, "WorkflowHost/WorkflowDesignerMcpPageBroker/LogApproval?" + query)).Body;
+        Assert.NotNull(approval);
+        Assert.Equal("ADT in", (string)approval["workflowName"]!);
+        Assert.False(read.IsCompleted);
+        var decision = await backEnd.Send(HttpMethod.Post, "WorkflowHost/WorkflowDesignerMcpPageBroker/LogDecision",
+            new { page.GrantId, page.PageInstanceId, page.BrowserSessionId, RequestId = (Guid)approval["requestId"]!, Decision = 1 });
+        Assert.Equal(HttpStatusCode.NoContent, decision.Status);
+        Assert.True((bool)(await read)["result"]!["isError"]!);
+        // A denied read tells the caller so.
+        var denied = backEnd.Call(token, "read_logs", arguments);
+        for (int i = 0; i < 200 && (approval = (await backEnd.Send(HttpMethod.Get, "WorkflowHost/WorkflowDesignerMcpPageBroker/LogApproval?" + query)).Body) == null; i++)
+            await Task.Delay(50);
+        await backEnd.Send(HttpMethod.Post, "WorkflowHost/WorkflowDesignerMcpPageBroker/LogDecision",
+            new { page.GrantId, page.PageInstanceId, page.BrowserSessionId, RequestId = (Guid)approval["requestId"]!, Decision = 0 });
+        Assert.Contains("The user denied sharing the requested log data.", (await denied).ToString());
+    }
+
+    [Fact]
+    public async Task Mcp_lists_its_tools_and_get_runtime_answers_a_registered_client_only()
+    {
+        var (_, token) = await backEnd.CreateClient(mayReadErrors: false);
+        var tools = (await backEnd.Mcp(token, "tools/list", new { }))["result"]!["tools"]!.Select(tool => (string)tool["name"]!).ToArray();
+        Assert.Contains("get_runtime", tools);
+        Assert.Contains("read_logs", tools);
+
+        Assert.True((bool)(await backEnd.Call(null!, "get_runtime", new { }))["result"]!["isError"]!);
+        Assert.True((bool)(await backEnd.Call(token + "0", "get_runtime", new { }))["result"]!["isError"]!);
+        var runtime = (await backEnd.Call(token, "get_runtime", new { }))["result"]!["structuredContent"]!;
+        Assert.NotEqual("valid", (string)runtime["licenseState"]!);
+        var workflow = runtime["workflows"]!.Single(item => (Guid)item["workflowId"]! == backEnd.WorkflowId);
+        Assert.Equal("Running", (string)workflow["state"]!);
+
+    }
+
+    // Both documentation routes capture the workflow only behind the licence check: refused here.
+    [Fact]
+    public async Task Documentation_routes_are_refused_behind_the_licence_check()
+    {
+        foreach (var path in new[] { "Documentation", "Documentation/Full" })
+        {
+            var (status, body) = await backEnd.Send(HttpMethod.Get, $"Workflow/{backEnd.WorkflowId}/{path}");
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+            Assert.Equal("Workflow documentation could not be generated.", (string)body["errorMessage"]!);
+        }
+    }
+
+    // The protected-draft routes: their guards answer first (route, body, size); every operation then captures the
+    // workflow behind the licence check and is refused with the generic draft error.
+    [Fact]
+    public async Task Safe_draft_routes_keep_their_guards_and_are_refused_behind_the_licence_check()
+    {
+        var route = $"Workflow/{backEnd.WorkflowId}/SafeDraft";
+        var version = new { DraftId = "d", DraftRevision = 1, BaseRevision = "sha256:" + new string('0', 64) };
+        Assert.Equal(HttpStatusCode.NotFound, (await backEnd.Send(HttpMethod.Post, "Workflow/not-a-guid/SafeDraft")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await backEnd.Send(HttpMethod.Put, route, "")).Status);
+        // Over 256 KiB: Kestrel refuses the body; the host's error envelope reports it.
+        var large = await backEnd.Send(HttpMethod.Put, route, "\"" + new string('x', 300000) + "\"");
+        Assert.Equal("BadHttpRequestException", (string)large.Body["errorType"]!);
+        foreach (var (method, path, body) in new (HttpMethod, string, object?)[]
+        {
+            (HttpMethod.Get, route, null), (HttpMethod.Post, route, null), (HttpMethod.Put, route, new { version.DraftId, version.DraftRevision, version.BaseRevision, Changes = new object[0] }),
+            (HttpMethod.Delete, route, version), (HttpMethod.Post, route + "/Publish", version)
+        })
+        {
+            var (status, reply) = await backEnd.Send(method, path, body);
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+            Assert.Equal("draft.unavailable", (string)reply["code"]!);
+        }
+    }
+}
