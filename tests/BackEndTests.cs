@@ -20,8 +20,9 @@ public sealed class BackEnd : IDisposable
 
     public BackEnd() : this(true) { }
 
-    internal BackEnd(bool withWorkflow)
+    internal BackEnd(bool withWorkflow, Action<string>? prepare = null)
     {
+        prepare?.Invoke(Folder);
         if (withWorkflow)
         {
             // Where the back end keeps its workflows: <ProgramData>/landario/DravaZoIntegrationServer/Workflows/<id>/<version>.hl7Workflow.
@@ -240,5 +241,60 @@ public class BackEndTests : IClassFixture<BackEnd>
             Assert.Equal(HttpStatusCode.InternalServerError, status);
             Assert.Equal("draft.unavailable", (string)reply["code"]!);
         }
+    }
+}
+
+// The host's own settings routes (WorkflowHostController, LogSettingController, GlobalVariableSettingController). In
+// the desktop back end the user is its administrator and management needs no licence (AdminSecurityService).
+public class HostSettingsBackEndTests
+{
+    [Fact]
+    public async Task Ping_name_and_tint_round_trip_through_the_host()
+    {
+        using var backEnd = new BackEnd(false);
+        var (status, ping) = await backEnd.Send(HttpMethod.Get, "WorkflowHost/Ping");
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.True(Guid.TryParse((string)ping["instanceId"]!, out _));
+        Assert.Equal((string)ping["instanceId"]!, (string)(await backEnd.Send(HttpMethod.Get, "WorkflowHost/Ping")).Body["instanceId"]!);
+
+        Assert.Equal(JTokenType.Null, (await backEnd.Send(HttpMethod.Get, "WorkflowHost/GeneralSettings")).Body["serverTint"]!.Type);
+        var (saved, settings) = await backEnd.Send(HttpMethod.Post, "WorkflowHost/GeneralSettings", new { ServerTint = "Teal" });
+        Assert.Equal(HttpStatusCode.OK, saved);
+        Assert.Equal(2, (int)settings["serverTint"]!);
+        Assert.Equal(2, (int)(await backEnd.Send(HttpMethod.Get, "WorkflowHost/GeneralSettings")).Body["serverTint"]!);
+        var refused = await backEnd.Send(HttpMethod.Post, "WorkflowHost/GeneralSettings", new { ServerTint = 99 });
+        Assert.Equal("The tint is not valid.", (string)refused.Body["errorMessage"]!);
+
+        Assert.Equal("Lab one", await (await backEnd.Http.PostAsync("WorkflowHost/InstanceName/Lab%20one", null)).Content.ReadAsStringAsync());
+        Assert.Equal("Lab one", (string)(await backEnd.Send(HttpMethod.Get, "WorkflowHost/Ping")).Body["instanceName"]!);
+    }
+
+    // The log settings and global variables the host keeps in its data folder are read at start and served.
+    [Fact]
+    public async Task Log_settings_and_global_variable_metadata_come_from_the_hosts_stores()
+    {
+        var workflow = Guid.NewGuid();
+        using var backEnd = new BackEnd(false, folder =>
+        {
+            File.WriteAllText(Path.Combine(folder, ".desktop-experiment"), "");
+            Directory.CreateDirectory(Path.Combine(folder, "landario", "DravaZoIntegrationServer"));
+            File.WriteAllText(Path.Combine(folder, "landario", "DravaZoIntegrationServer", "LogSettings.json"),
+                new JObject { [Guid.Empty.ToString()] = new JObject { ["MaxRecords"] = 42 }, [workflow.ToString()] = new JObject { ["IsEnabled"] = false } }.ToString());
+            Directory.CreateDirectory(Path.Combine(folder, "Landario", "SharedSettings"));
+            File.WriteAllText(Path.Combine(folder, "Landario", "SharedSettings", "GlobalVariables.json"),
+                new JArray(new JObject { ["Name"] = "ApiKey", ["StorageLocation"] = 0, ["Purpose"] = 1, ["EncryptValue"] = true }, new JObject { ["Name"] = "Empty", ["StorageLocation"] = 0 }).ToString());
+            Directory.CreateDirectory(Path.Combine(folder, "Landario", "GlobalVariables"));
+            File.WriteAllText(Path.Combine(folder, "Landario", "GlobalVariables", "ApiKey.txt"), "stored");
+        });
+        Assert.Equal(42, (int)(await backEnd.Send(HttpMethod.Get, $"LogSetting/{Guid.Empty}")).Body["maxRecords"]!);
+        Assert.False((bool)(await backEnd.Send(HttpMethod.Get, $"LogSetting/{workflow}")).Body["isEnabled"]!);
+        Assert.Equal(HttpStatusCode.NoContent, (await backEnd.Send(HttpMethod.Get, $"LogSetting/{Guid.NewGuid()}")).Status);
+
+        var metadata = (JArray)(await backEnd.Send(HttpMethod.Get, "GlobalVariableSetting/Metadata")).Body;
+        Assert.Equal(new[] { "ServerRole", "ApiKey", "Empty" }, metadata.Select(item => (string)item["name"]!));
+        Assert.True((bool)metadata[0]["isReadOnly"]!);
+        Assert.True((bool)metadata[1]["hasStoredValue"]! && (bool)metadata[1]["encryptValue"]! && (int)metadata[1]["purpose"]! == 1);
+        Assert.False((bool)metadata[2]["hasStoredValue"]!);
+        Assert.DoesNotContain("stored", metadata.ToString());
     }
 }

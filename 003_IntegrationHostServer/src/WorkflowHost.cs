@@ -102,6 +102,7 @@ public sealed partial class WorkflowHost
         StartedUtc = DateTime.UtcNow;
         NotificationsManager.Instance.CreateNotificationMethod = AddNotification;
         SystemSettings.Instance.FunctionSettings ??= new FunctionSettings { ApplicationName = ApplicationName };
+        LoadSettings();
         Directory.CreateDirectory(WorkflowsDirectory);
         if (File.Exists(LogSettingsPath))
             foreach (var (id, setting) in JsonConvert.DeserializeObject<Dictionary<Guid, Types.LogSetting>>(File.ReadAllText(LogSettingsPath)) ?? new())
