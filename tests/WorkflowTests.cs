@@ -14,6 +14,9 @@ using Xunit;
 using Receivers = DravaZo.Functions.Settings.Receivers;
 using Senders = DravaZo.Functions.Settings.Senders;
 
+// Tests share the engine's singletons and the machine's shared settings: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 /// <summary>Small builders shared by the workflow and transformer tests.</summary>
