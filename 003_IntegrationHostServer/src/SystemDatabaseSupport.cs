@@ -67,16 +67,23 @@ internal static class SystemDatabasePermissionsUpgrade
     /// <summary>Throws when a current-version database lacks any of the permission store tables.</summary>
     internal static void ValidateCurrent(DbConnection connection)
     {
-        string[] missing = [.. PermissionTables.Where(table => Scalar(connection, null, $"SELECT OBJECT_ID(N'{table}', N'U')") is null or DBNull)];
+        string[] missing = [.. PermissionTables.Where(table => Scalar(connection, null, "SELECT OBJECT_ID(@name, N'U')", table) is null or DBNull)];
         if (missing.Length > 0) throw new InvalidOperationException("The System Database is incomplete: " + string.Join(", ", missing) + " missing.");
     }
 
-    private static object? Scalar(DbConnection connection, DbTransaction? transaction, string sql)
+    private static object? Scalar(DbConnection connection, DbTransaction? transaction, string sql, string? name = null)
     {
         using DbCommand command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = sql;
         command.CommandTimeout = 5;
+        if (name != null)
+        {
+            DbParameter parameter = command.CreateParameter();
+            parameter.ParameterName = "@name";
+            parameter.Value = name;
+            command.Parameters.Add(parameter);
+        }
         return command.ExecuteScalar();
     }
 }

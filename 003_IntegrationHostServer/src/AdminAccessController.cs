@@ -11,10 +11,10 @@ using Microsoft.AspNetCore.Mvc;
 namespace IntegrationHost.Server;
 
 [ApiController]
-public sealed class OidcCallbackController : ControllerBase
+public sealed class AdminAccessController : ControllerBase
 {
     [HttpGet("AdminAccess/Oidc/{*callback}")]
-    public async Task<IActionResult> Callback([FromQuery] string state, [FromQuery] string code, [FromQuery] string error)
+    public async Task<IActionResult> OidcCallback([FromQuery] string state, [FromQuery] string code, [FromQuery] string error)
     {
         Response.Headers.CacheControl = "no-store";
         OidcLoginCompletion completion;
