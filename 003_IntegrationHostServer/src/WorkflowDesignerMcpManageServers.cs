@@ -347,8 +347,8 @@ namespace IntegrationHost.Server
             var globalsController = new GlobalVariableSettingController { ControllerContext = context };
             var globals = await ReadAsync(target, "GET", "GlobalVariableSetting/Metadata", globalsController.GetAllMetadata).ConfigureAwait(false);
             // Drops "ServerRole" regardless of case. Protected is true when a value is encrypted
-            // or its purpose is anything other than Standard.
-            return globals.Where(item => !string.Equals(item.Name, "ServerRole", StringComparison.OrdinalIgnoreCase)).Select(item => new Globals(item.Name, item.HasStoredValue, item.EncryptValue || item.Purpose != GlobalVariablePurpose.Standard, item.IsReadOnly, item.StorageLocation.ToString(), item.Purpose.ToString())).ToArray();
+            // or its purpose is anything other than Text.
+            return globals.Where(item => !string.Equals(item.Name, "ServerRole", StringComparison.OrdinalIgnoreCase)).Select(item => new Globals(item.Name, item.HasStoredValue, item.EncryptValue || item.Purpose != GlobalVariablePurpose.Text, item.IsReadOnly, item.StorageLocation.ToString(), item.Purpose.ToString())).ToArray();
         }
         /// <summary>
         /// Sends the same single-name fingerprint request, with RequireFresh, to both servers. A

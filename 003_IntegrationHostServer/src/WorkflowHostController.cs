@@ -1,7 +1,10 @@
 /*
  * The host's own routes: the liveness ping (which the desktop proxy and attached servers probe for
- * the host's InstanceId), the instance name, and the general settings (the colour tint). Reading
- * the settings needs a signed-in user; changing them needs a management administrator.
+ * the host's InstanceId), the instance name, the general settings (the colour tint), the licence
+ * number and a message posted into a running workflow. Reading the settings needs a signed-in user;
+ * changing them needs a management administrator. Setting the licence number needs an administrator
+ * but no valid licence (it is how a licence is renewed); the licence service then checks it again.
+ * A posted message is receiver traffic: it goes through the workflow as its receiver would take it.
  */
 using System.Reflection;
 using DravaZo;
@@ -15,6 +18,12 @@ namespace IntegrationHost.Server;
 public sealed class GeneralSettings
 {
     public ServerTint? ServerTint { get; set; }
+}
+
+/// <summary>The body of WorkflowHost/LicenseNumber.</summary>
+public sealed class LicenseNumberRequest
+{
+    public Guid LicenseNumber { get; set; }
 }
 
 public sealed class WorkflowHostController : ControllerBase
@@ -54,6 +63,37 @@ public sealed class WorkflowHostController : ControllerBase
         if (settings.ServerTint != null)
             WorkflowHost.Instance.SetTint(settings.ServerTint.Value);
         return new GeneralSettings { ServerTint = WorkflowHost.Instance.Tint };
+    }
+
+    [HttpPost("WorkflowHost/LicenseNumber/{licenseNumber}")]
+    public Task<object> LicenseNumber(Guid licenseNumber) => SetLicenseNumber(licenseNumber);
+
+    [HttpPost("WorkflowHost/LicenseNumber")]
+    public Task<object> LicenseNumberFromBody([FromBody] LicenseNumberRequest request) => SetLicenseNumber(request?.LicenseNumber ?? Guid.Empty);
+
+    /// <summary>Keeps the number and runs the licence check again; the reply is its outcome (valid, required or unavailable).</summary>
+    private async Task<object> SetLicenseNumber(Guid licenseNumber)
+    {
+        AdminSecurityService.ValidateAdministratorRequest(Request.Headers.Cookie.ToString(), User?.Identity?.IsAuthenticated == true,
+            Request.Headers["X-IntegrationHost-CSRF"].ToString(), Request.Method);
+        if (licenseNumber == Guid.Empty)
+            throw new ArgumentException("Supply the licence number.");
+        SharedSettings.SetSetting("LicenseNumber", licenseNumber.ToString("D"));
+        await DesktopStartupLicenseState.Start(null);
+        return new { WorkflowHost.Instance.LicenseState };
+    }
+
+    /// <summary>Runs the body through the running workflow as its receiver would; the reply is the workflow's response, if any.</summary>
+    [HttpPost("WorkflowHost/ProcessMessage/{workflowId}")]
+    public async Task<IActionResult> ProcessMessage(Guid workflowId)
+    {
+        var workflow = WorkflowHost.Instance.GetWorkflows().FirstOrDefault(item => item.Id == workflowId);
+        var manager = workflow?.Manager;
+        if (manager == null)
+            return NotFound("No running workflow has this id.");
+        using var reader = new StreamReader(Request.Body);
+        string message = await reader.ReadToEndAsync();
+        return Content(manager.InjectMessage(workflow.Receiver, message) ?? string.Empty, "text/plain");
     }
 
     private void RequireAdministrator() => AdminSecurityService.RequireManagementAdministratorRequest(Request.Headers.Cookie.ToString(),
