@@ -102,8 +102,8 @@ public class SecurityTests
             Assert.True(callback.StatusCode == HttpStatusCode.Redirect, callback.Content.ReadAsStringAsync().Result);
             Assert.Equal("/permissions", callback.Headers.Location!.OriginalString);
 
-            // The sign-in opened an SSO session (cookie); its changes need its request token, which the page reads from
-            // AdminAccess/State (not in the tree): the test reads it from the security file.
+            // The sign-in opened an SSO session (cookie); its changes need its request token, which the test reads from
+            // the security file (SignInTests reads it from AdminAccess/State).
             Assert.True((bool)host.Get("Admin/Permissions/Current").Body!["isAdministrator"]!);
             Assert.Equal("UnauthorizedAccessException: Authentication and a valid request token are required.",
                 Refusal(host.Send(Post, "Admin/Permissions/Evaluate", new { })));
