@@ -73,6 +73,27 @@ public class CoreLibraryTests
         Assert.Equal("A^B", hl7.GetValueAtPath("ZZ1-2"));
     }
 
+    // A repeat that isn't there yet lands in the repeat its path names, not one further.
+    [Fact]
+    public void SettingAMissingRepeatWritesTheRepeatItsPathNames()
+    {
+        var hl7 = FunctionHelpers.GetFunctionMessage("MSH|^~\\&|S|F|R|F|20240101||ADT^A01|1|P|2.5.1\rPID|1||B55120^^^CITYHOSP^MR||Smith^John", MessageTypes.HL7V2);
+        hl7.SetValueAtPath("PID-3[2].1", "NHS-0042");
+        hl7.SetValueAtPath("PID-5[2].1", "Smyth");
+        Assert.EndsWith("PID|1||B55120^^^CITYHOSP^MR~NHS-0042||Smith^John~Smyth", hl7.Text.TrimEnd('\r'));
+        Assert.Equal("NHS-0042", FunctionHelpers.GetFunctionMessage(hl7.Text, MessageTypes.HL7V2).GetValueAtPath("PID-3[2].1"));
+    }
+
+    // A CSV path that is not a column number names no column: it reads empty and writes nothing.
+    [Fact]
+    public void CsvPathThatIsNoNumberIsNoColumn()
+    {
+        var csv = FunctionHelpers.GetFunctionMessage("12345,Smith,John", MessageTypes.CSV);
+        Assert.Equal("", csv.GetValueAtPath("surname"));
+        csv.SetValueAtPath("surname", "Jones");
+        Assert.Equal("12345,Smith,John", csv.Text);
+    }
+
     [Fact]
     public void AckMessageGivesCodeAndText()
     {

@@ -425,6 +425,43 @@ public class WorkflowTests
         finally { Flow.Stop(manager); }
     }
 
+    // An empty file is moved under its own name: the earlier file's archived copy stays and the scan goes on.
+    [Fact]
+    public void Directory_scan_moves_an_empty_file_under_its_own_name()
+    {
+        var root = Directory.CreateTempSubdirectory("htest4-empty-").FullName;
+        string input = Path.Combine(root, "in"), done = Path.Combine(root, "done");
+        Directory.CreateDirectory(input);
+        Guid receiver = Flow.Id();
+        var manager = Flow.Start(Flow.S<Receivers.DirectoryScanReceiverSetting>(receiver, new
+        {
+            DirectoryPath = input, DirectoryFilter = "*.txt", MessageType = MessageTypes.Text, MoveIntoDirectoryOnComplete = true, DirectoryToMoveInto = done
+        }));
+        try
+        {
+            foreach (var (name, text) in new[] { ("a1.txt", "first\n"), ("a2.txt", ""), ("a3.txt", "third\n") })
+            {
+                File.WriteAllText(Path.Combine(input, name), text);
+                Assert.True(Flow.Until(() => File.Exists(Path.Combine(done, name)), moved => moved), name + "\n" + string.Join("\n", Flow.Errors));
+            }
+            Assert.Equal("first\n", File.ReadAllText(Path.Combine(done, "a1.txt")));
+            Assert.Equal(2, Flow.WaitLogs(receiver, 2).Count);
+        }
+        finally { Flow.Stop(manager); }
+    }
+
+    // An activity that marks its workflow instance errored makes the message's log record Errored.
+    [Fact]
+    public void Errored_activity_logs_its_message_errored()
+    {
+        Guid timer = Flow.Id(), code = Flow.Id();
+        var manager = Flow.Start(
+            Flow.S<Receivers.TimerReceiverSetting>(timer, new { Interval = "00:00:00.1", Iterations = 1, EndAfterProcessing = true, Activities = new[] { code } }),
+            Flow.S<Senders.CodeSenderSetting>(code, new { MessageType = MessageTypes.Text, MessageTemplate = "x", Code = "((DravaZo.WorkflowInstance)workflowInstance).Errored(\"no ward\"); return \"\";" }));
+        try { Assert.Equal((LogItemStatus.Errored, "no ward"), (Flow.WaitLogs(timer).Single().Status, Flow.Logs(timer).Single().ErrorMessage)); }
+        finally { Flow.Stop(manager); }
+    }
+
     // Activity filters: the first activity runs only for female patients, the second (its filter runs its own
     // transformer row first) only for A01 events. A filtered activity is logged as filtered; when every activity
     // filters the message the ACK is AR.

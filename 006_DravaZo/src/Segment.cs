@@ -253,6 +253,8 @@ namespace DravaZo
                         r = oldField;
                         r.IsLoaded = false;
                         r.Initialize(repeatField, this, locationCode, fieldCounter - 1, startLocation, null);
+                        if (r.Components != null)
+                            r.Reload();
 
                     }
                     else

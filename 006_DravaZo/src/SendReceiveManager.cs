@@ -475,7 +475,10 @@ namespace DravaZo
 
 						if (!receiverWorker.CancellationPending)
 						{
-							workflowInstance.MarkReceiverAsCompleted(receivingSettings);
+							if (workflowInstance.HasErrored)
+								MessageLog.MessageLogger.Instance.AddMessage(new MessageLog.MessageEvent(workflowInstance.ErrorMessage, workflowInstance, receivingSettings.Id, MessageLog.LogItemStatus.Errored, MessageLog.LogItemDataType.Error));
+							else
+								workflowInstance.MarkReceiverAsCompleted(receivingSettings);
 						}
 						else
 						{

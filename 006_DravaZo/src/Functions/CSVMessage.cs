@@ -144,7 +144,7 @@ namespace DravaZo.Functions
         {
             string temppath = path.Replace(@"[", "").Replace(@"]", "");
             int intLocation = -1;
-            int.TryParse(temppath, out intLocation);
+            if (!int.TryParse(temppath, out intLocation)) intLocation = -1;
             if (intLocation > -1 && intLocation <= this.Values.Count - 1)
             {
                 if (ContainsQuotes)
@@ -160,7 +160,7 @@ namespace DravaZo.Functions
         {
             string temppath = toPath.Replace(@"[", "").Replace(@"]", "");
             int intLocation = -1;
-            int.TryParse(temppath, out intLocation);
+            if (!int.TryParse(temppath, out intLocation)) intLocation = -1;
             if (intLocation > -1 && this.Values.Count - 1 >= intLocation)
             {
                 if (this.ContainsQuotes)
@@ -187,7 +187,7 @@ namespace DravaZo.Functions
         {
             string temppath = toPath.Replace(@"[", "").Replace(@"]", "");
             int intLocation = -1;
-            int.TryParse(temppath, out intLocation);
+            if (!int.TryParse(temppath, out intLocation)) intLocation = -1;
             if (intLocation > -1 && this.Values.Count - 1 >= intLocation)
             {
                 this.Values[intLocation] = fromValue;

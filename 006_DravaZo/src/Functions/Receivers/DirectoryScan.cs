@@ -161,6 +161,9 @@ namespace DravaZo.Functions.Receivers
                         else
                         {
                             currentFileName = fileInfo.Name;
+                            fileName = fileInfo.Name;
+                            destinationDirectory = workflowInstance.ProcessVariables(Setting.DirectoryToMoveInto);
+                            directoryToMoveIntoOnError = workflowInstance.ProcessVariables(Setting.DirectoryToMoveIntoOnError);
                             WaitForFileToCopy();
                             DocumentManager = new DocumentManager();
                             DocumentManager.MessageType = Setting.MessageType;
