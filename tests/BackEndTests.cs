@@ -25,14 +25,7 @@ public sealed class BackEnd : IDisposable
         prepare?.Invoke(Folder);
         if (withWorkflow)
         {
-            // Where the back end keeps its workflows: <ProgramData>/landario/DravaZoIntegrationServer/Workflows/<id>/<version>.hl7Workflow.
-            var directory = Directory.CreateDirectory(Path.Combine(Folder, "landario", "DravaZoIntegrationServer", "Workflows", WorkflowId.ToString())).FullName;
-            var receiver = new JObject
-            {
-                ["$type"] = "DravaZo.Functions.Settings.Receivers.MLLPReceiverSetting, DravaZoWorkflow", ["Id"] = WorkflowId, ["Name"] = "ADT in",
-                ["Server"] = "127.0.0.1", ["Port"] = MllpPort, ["MessageType"] = 1, ["ReturnApplicationAccept"] = true
-            };
-            File.WriteAllText(Path.Combine(directory, "1.hl7Workflow"), new JObject { ["Name"] = "ADT in", ["WorkflowId"] = WorkflowId.ToString(), ["WorkflowPattern"] = new JArray(receiver) }.ToString());
+            WriteWorkflow(Workflows(Folder), WorkflowId, "1", MllpReceiver(WorkflowId, MllpPort));
             File.WriteAllText(Path.Combine(Folder, ".desktop-experiment"), "");
         }
         Process = Start("--desktop-experiment", Folder, Port.ToString());
@@ -43,6 +36,19 @@ public sealed class BackEnd : IDisposable
     }
 
     public string Output { get { lock (Lines) return string.Join("\n", Lines); } }
+
+    /// <summary>Where the back end keeps its workflows: <ProgramData>/landario/DravaZoIntegrationServer/Workflows/<id>/<version>.hl7Workflow.</summary>
+    public static string Workflows(string programData) => Path.Combine(programData, "landario", "DravaZoIntegrationServer", "Workflows");
+
+    public static void WriteWorkflow(string workflows, Guid id, string version, params JObject[] settings)
+    {
+        var directory = Directory.CreateDirectory(Path.Combine(workflows, id.ToString())).FullName;
+        File.WriteAllText(Path.Combine(directory, version + ".hl7Workflow"), new JObject { ["Name"] = "ADT in", ["WorkflowId"] = id.ToString(), ["WorkflowPattern"] = new JArray(settings) }.ToString());
+    }
+
+    /// <summary>An MLLP receiver (the workflow's id) that ACKs each message AA.</summary>
+    public static JObject MllpReceiver(Guid id, int port) => Tests.Flow.S<DravaZo.Functions.Settings.Receivers.MLLPReceiverSetting>(id,
+        new { Name = "ADT in", Server = "127.0.0.1", Port = port, MessageType = 1, ReturnApplicationAccept = true });
 
     public static Process Start(params string[] args)
     {
@@ -126,6 +132,29 @@ public class BackEndStartTests
         Assert.Equal(0, backEnd.Stop());
     }
 
+    // Workflow files started together, each on its own engine: every one of them listens. The back end runs as on a
+    // 64-core machine, so that its thread pool starts all the receivers at once (on two cores they start one by one).
+    [Fact]
+    public void Many_workflow_files_all_listen_after_one_start()
+    {
+        var ports = Enumerable.Range(0, 30).Select(_ => Tests.Flow.FreePort()).Distinct().ToArray();
+        Environment.SetEnvironmentVariable("DOTNET_PROCESSOR_COUNT", "64");
+        try
+        {
+            using var backEnd = new BackEnd(false, folder =>
+            {
+                foreach (var port in ports)
+                {
+                    var id = Guid.NewGuid();
+                    BackEnd.WriteWorkflow(BackEnd.Workflows(folder), id, "1", BackEnd.MllpReceiver(id, port));
+                }
+                File.WriteAllText(Path.Combine(folder, ".desktop-experiment"), "");
+            });
+            Assert.All(ports, port => Assert.Contains("MSA|AA", Tests.Flow.MllpSend(port, Tests.Flow.Hl7)));
+        }
+        finally { Environment.SetEnvironmentVariable("DOTNET_PROCESSOR_COUNT", null); }
+    }
+
     [Fact]
     public void Refuses_bad_arguments_with_exit_code_2()
     {
@@ -190,6 +219,17 @@ public class BackEndTests : IClassFixture<BackEnd>
         Assert.Contains("The user denied sharing the requested log data.", (await denied).ToString());
     }
 
+    // A message posted to the running workflow (with curl's form content type) goes through it as its receiver would
+    // take it, and the workflow still answers on its own port afterwards.
+    [Fact]
+    public async Task Posted_message_runs_through_the_workflow_which_keeps_listening()
+    {
+        using var content = new StringContent(Tests.Flow.Hl7.Replace("MSG0001", "POST0001"), Encoding.UTF8, "application/x-www-form-urlencoded");
+        var reply = await (await backEnd.Http.PostAsync($"WorkflowHost/ProcessMessage/{backEnd.WorkflowId}", content)).Content.ReadAsStringAsync();
+        Assert.Contains("MSA|AA|POST0001", reply);
+        Assert.Contains("MSA|AA|MSG0001", Tests.Flow.MllpSend(backEnd.MllpPort, Tests.Flow.Hl7));
+    }
+
     [Fact]
     public async Task Mcp_lists_its_tools_and_get_runtime_answers_a_registered_client_only()
     {
@@ -241,6 +281,64 @@ public class BackEndTests : IClassFixture<BackEnd>
             Assert.Equal(HttpStatusCode.InternalServerError, status);
             Assert.Equal("draft.unavailable", (string)reply["code"]!);
         }
+    }
+}
+
+// The documentation and protected-draft routes check the licence first; each job here begins behind that check with
+// what the route calls next, as the back end joins it (the licence is never made to pass).
+[Collection("Engine")]
+public class BehindTheLicenceTests
+{
+    public BehindTheLicenceTests() => Tests.Flow.Init();
+
+    static string Workflows => IntegrationHost.Server.WorkflowHost.WorkflowsDirectory;
+
+    static (string Json, string Revision) Capture(Guid id)
+    {
+        var document = IntegrationHost.Server.WorkflowHost.Instance.CaptureWorkflowDesignerDocument(id, "documentation");
+        return (document.WorkflowPatternJson, document.Revision);
+    }
+
+    [Fact]
+    public void Documentation_names_a_filter_step_a_filter()
+    {
+        Guid id = Guid.NewGuid(), filter = Guid.NewGuid();
+        var receiver = BackEnd.MllpReceiver(id, 2575);
+        receiver["Filters"] = filter;
+        BackEnd.WriteWorkflow(Workflows, id, "1", receiver, Tests.Flow.Filter(filter, id, "MSH-9.1", DravaZo.MessageFilters.StringMessageFilterComparers.Equals, "ADT"));
+        var (json, revision) = Capture(id);
+        var full = IntegrationHost.Server.SafeWorkflowDocumentationProjection.BuildFull(id, revision, JObject.Parse(json));
+        Assert.Contains("<small>Filter</small>", full.Html);
+    }
+
+    [Fact]
+    public void Published_draft_over_version_3_is_what_the_host_then_loads()
+    {
+        var id = Guid.NewGuid();
+        foreach (var version in new[] { 1, 2, 3 })
+            BackEnd.WriteWorkflow(Workflows, id, version.ToString(), BackEnd.MllpReceiver(id, 43900 + version));
+        var store = new IntegrationHost.Server.WorkflowSafeDraftStore(new IntegrationHost.Server.WorkflowSafeDraftFilePersistence(Directory.CreateTempSubdirectory("h003-drafts-").FullName));
+        var owner = IntegrationHost.Server.WorkflowSafeDraftStore.HashScope("local-principal", "tests");
+        var live = Capture(id);
+        var draft = store.Open(owner, "server", id, live.Json, live.Revision);
+        draft = store.Update(owner, "server", id, new IntegrationHost.Types.WorkflowSafeDraftUpdateRequest
+        {
+            DraftId = draft.DraftId, ExpectedDraftRevision = draft.DraftRevision, ExpectedBaseRevision = draft.BaseRevision,
+            Changes = { new IntegrationHost.Types.WorkflowSafeDraftChange { Operation = IntegrationHost.Types.WorkflowSafeDraftOperation.ConfigureMllp, NodeId = draft.Nodes[0].NodeId, Port = 43999 } }
+        }, live.Revision);
+        var host = IntegrationHost.Server.WorkflowHost.Instance;
+        var published = host.ExecuteProtectedWorkflowDraftPublish(() => store.Publish(owner, "server", id,
+            new IntegrationHost.Types.WorkflowSafeDraftVersionRequest { DraftId = draft.DraftId, ExpectedDraftRevision = draft.DraftRevision, ExpectedBaseRevision = draft.BaseRevision },
+            () => Capture(id), (json, expectedRevision) =>
+            {
+                IntegrationHost.Server.WorkflowController.ValidateWorkflowDesignerSavePreflight(json);
+                var bytes = Encoding.UTF8.GetBytes(json);
+                host.PreflightWorkflowPatternRevisioned(id, bytes, expectedRevision);
+                var response = host.ReplaceWorkflowPatternRevisioned(id, bytes, expectedRevision, "Published protected structural draft");
+                return (response.WorkflowPatternJson, response.Revision);
+            }));
+        Assert.Equal(published.BaseRevision, (string)host.GetWorkflow(id).WorkflowRevision["Id"]!);
+        Assert.Equal(43999, (int)JObject.Parse(Capture(id).Json)["WorkflowPattern"]![0]!["Port"]!);
     }
 }
 

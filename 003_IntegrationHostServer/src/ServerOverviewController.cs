@@ -146,7 +146,7 @@ public sealed class ServerOverviewController : ControllerBase
                 return Conflict(ChangedMessage);
             TableUndo.TryRemove(request.ExpectedUndoToken, out _);
             if (undo.Previous != null) WriteTable(request.Kind, request.Name, undo.Previous);
-            else System.IO.File.Delete(TablePath(request.Kind, request.Name));
+            else foreach (var extension in new[] { ".csv", ".json" }) System.IO.File.Delete(Path.ChangeExtension(TablePath(request.Kind, request.Name), extension));
             return new ServerOverviewUndoResult { Outcome = undo.Previous != null ? ServerOverviewTableOutcomes.Restored : ServerOverviewTableOutcomes.Removed };
         }
     }
@@ -341,7 +341,7 @@ public sealed class ServerOverviewController : ControllerBase
             return new ServerOverviewWorkflowDocument { Exists = true, Revision = WorkflowHost.Instance.ReplaceWorkflowPatternRevisioned(id, bytes, document.ExpectedRevision, document.Comment).Revision };
         if (LocalWorkflow(id).Exists) throw new WorkflowDesignerRevisionConflictException();
         Directory.CreateDirectory(WorkflowArchivePathSecurity.ResolveDirectory(WorkflowHost.WorkflowsDirectory, id.ToString()));
-        System.IO.File.WriteAllBytes(WorkflowArchivePathSecurity.ResolveVersion(WorkflowHost.WorkflowsDirectory, id.ToString(), DateTime.UtcNow.ToString("yyyyMMddHHmmssfffffff") + ".hl7Workflow"), bytes);
+        System.IO.File.WriteAllBytes(WorkflowArchivePathSecurity.ResolveVersion(WorkflowHost.WorkflowsDirectory, id.ToString(), "1.hl7Workflow"), bytes);
         return LocalWorkflow(id);
     }
 

@@ -635,7 +635,7 @@ internal static class WorkflowDocumentationSanitizer
         "DatabaseReceiverSetting", "TimerReceiverSetting", "DicomReceiverSetting", "AzureServiceBusReceiverSetting",
         "MLLPSenderSetting", "HttpSenderSetting", "WebServiceSenderSetting", "TcpSenderSetting", "DatabaseSenderSetting",
         "FileWriterSenderSetting", "CodeSenderSetting", "DicomSenderSetting", "AzureServiceBusSenderSetting",
-        "CustomActivityContainerSetting", "FilterHostSetting", "TransformerSetting", "AppendLineTransformerAction",
+        "CustomActivityContainerSetting", "FilterSetting", "TransformerSetting", "AppendLineTransformerAction",
         "BeginConditionalTransformerAction", "CodeTransformerAction", "CommentTransformerAction", "CreateMappingTransformerAction",
         "CreateVariableTransformerAction", "CustomTransformerAction", "EndConditionalTransformerAction", "ForEachTransformerAction",
         "NextTransformerAction", "NotificationTransformerAction", "StringMessageFilter", "DateMessageFilter",

@@ -56,7 +56,7 @@ public sealed partial class WorkflowHost
         {
             var file = Preflight(workflowId, bytes, expectedRevision);
             var directory = WorkflowArchivePathSecurity.ResolveDirectory(WorkflowsDirectory, workflowId.ToString());
-            var version = DateTime.UtcNow.ToString("yyyyMMddHHmmssfffffff") + WorkflowExtension;
+            var version = NextVersionName(directory);
             File.WriteAllBytes(WorkflowArchivePathSecurity.ResolveVersion(WorkflowsDirectory, workflowId.ToString(), version), bytes);
             Log.Instance.Info("Workflow " + workflowId + " replaced (" + comment + ") as " + Path.Combine(directory, version));
             var replaced = Load(workflowId);
@@ -98,11 +98,22 @@ public sealed partial class WorkflowHost
     {
         var directory = WorkflowArchivePathSecurity.ResolveDirectory(WorkflowsDirectory, workflowId.ToString());
         var newest = Directory.Exists(directory)
-            ? Directory.EnumerateFiles(directory, "*" + WorkflowExtension).Select(Path.GetFileName).OrderByDescending(name => name, StringComparer.Ordinal).FirstOrDefault()
+            ? NewestVersionName(directory)
             : null;
         return newest == null
             ? throw new KeyNotFoundException("No workflow with that ID is hosted here.")
             : WorkflowArchivePathSecurity.ResolveVersion(WorkflowsDirectory, workflowId.ToString(), newest);
+    }
+
+    /// <summary>The newest version file's name in a workflow's folder, or null: versions are numbers, a longer number is a later one.</summary>
+    private static string NewestVersionName(string directory) => Directory.EnumerateFiles(directory, "*" + WorkflowExtension).Select(Path.GetFileName)
+        .OrderByDescending(name => name.Length).ThenByDescending(name => name, StringComparer.Ordinal).FirstOrDefault();
+
+    /// <summary>The file name of the version after the newest in a workflow's folder (1 when it holds none).</summary>
+    private static string NextVersionName(string directory)
+    {
+        System.Numerics.BigInteger.TryParse(Path.GetFileNameWithoutExtension(NewestVersionName(directory) ?? "0"), out var number);
+        return (number + 1) + WorkflowExtension;
     }
 
     private static string RevisionOf(byte[] bytes) => "sha256:" + Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();

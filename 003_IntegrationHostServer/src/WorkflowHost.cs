@@ -107,6 +107,7 @@ public sealed partial class WorkflowHost
         if (File.Exists(LogSettingsPath))
             foreach (var (id, setting) in JsonConvert.DeserializeObject<Dictionary<Guid, Types.LogSetting>>(File.ReadAllText(LogSettingsPath)) ?? new())
                 MessageLogger.Instance.AddLogSetting(id, setting);
+        var loaded = new List<HostedWorkflowRuntime>();
         foreach (var directory in Directory.EnumerateDirectories(WorkflowsDirectory))
         {
             if (!Guid.TryParse(Path.GetFileName(directory), out var id))
@@ -119,8 +120,7 @@ public sealed partial class WorkflowHost
                 lock (gate)
                     workflows[id] = workflow;
                 Register(workflow.File);
-                if (!workflow.Receiver.Disabled)
-                    StartWorkflow(workflow);
+                loaded.Add(workflow);
             }
             catch (Exception exception)
             {
@@ -128,6 +128,9 @@ public sealed partial class WorkflowHost
                 AddNotification("The workflow could not be loaded: " + exception.Message, id, true, "WorkflowLoad");
             }
         }
+        SystemSettings.Instance.FunctionSettings.UpgradeAllWorkflowsToTheCurrentVersion();
+        foreach (var workflow in loaded.Where(workflow => !workflow.Receiver.Disabled))
+            StartWorkflow(workflow);
     }
 
     public void Stop()
@@ -203,10 +206,7 @@ public sealed partial class WorkflowHost
     private static HostedWorkflowRuntime Load(Guid id)
     {
         var directory = WorkflowArchivePathSecurity.ResolveDirectory(WorkflowsDirectory, id.ToString());
-        var newest = Directory.EnumerateFiles(directory, "*" + WorkflowExtension)
-            .Select(Path.GetFileName)
-            .OrderByDescending(name => name, StringComparer.Ordinal)
-            .FirstOrDefault();
+        var newest = NewestVersionName(directory);
         if (newest == null)
             return null;
         var bytes = File.ReadAllBytes(WorkflowArchivePathSecurity.ResolveVersion(WorkflowsDirectory, id.ToString(), newest));
@@ -245,6 +245,14 @@ public sealed partial class WorkflowHost
 
     private void StartWorkflow(HostedWorkflowRuntime workflow)
     {
+        var manager = CreateManager(workflow);
+        workflow.Manager = manager;
+        manager.StartReceiving(workflow.Receiver);
+    }
+
+    /// <summary>An engine loaded with the workflow's settings, its messages and errors counted on the workflow.</summary>
+    internal SendReceiveManager CreateManager(HostedWorkflowRuntime workflow)
+    {
         var manager = new SendReceiveManager { IsHosted = true, IsDevelopmentLicense = LicenseState != "valid" };
         foreach (var setting in workflow.File.WorkflowPattern)
             manager.DictionaryOfSettings[setting.Id] = setting;
@@ -261,8 +269,7 @@ public sealed partial class WorkflowHost
             Log.Instance.Warn("Workflow " + workflow.Name + ": " + text);
             AddNotification(text, workflow.Id, true, "WorkflowError");
         };
-        workflow.Manager = manager;
-        manager.StartReceiving(workflow.Receiver);
+        return manager;
     }
 
     /// <summary>One hosted workflow: its live file, its engine while it runs, and its counters.</summary>

@@ -83,16 +83,19 @@ public sealed class WorkflowHostController : ControllerBase
         return new { WorkflowHost.Instance.LicenseState };
     }
 
-    /// <summary>Runs the body through the running workflow as its receiver would; the reply is the workflow's response, if any.</summary>
+    /// <summary>Runs the body through the running workflow as its receiver would, on an engine of its own (an injection
+    /// closes its engine's providers); the reply is the workflow's response, if any. The id is read from the route, not
+    /// bound: binding reads a form-encoded body as a form first, and the body must reach the workflow whatever its type.</summary>
     [HttpPost("WorkflowHost/ProcessMessage/{workflowId}")]
-    public async Task<IActionResult> ProcessMessage(Guid workflowId)
+    public async Task<IActionResult> ProcessMessage()
     {
+        Guid.TryParse(RouteData.Values["workflowId"]?.ToString(), out var workflowId);
         var workflow = WorkflowHost.Instance.GetWorkflows().FirstOrDefault(item => item.Id == workflowId);
-        var manager = workflow?.Manager;
-        if (manager == null)
+        if (workflow?.Manager == null)
             return NotFound("No running workflow has this id.");
         using var reader = new StreamReader(Request.Body);
         string message = await reader.ReadToEndAsync();
+        using var manager = WorkflowHost.Instance.CreateManager(workflow);
         return Content(manager.InjectMessage(workflow.Receiver, message) ?? string.Empty, "text/plain");
     }
 

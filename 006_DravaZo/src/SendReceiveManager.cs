@@ -774,7 +774,7 @@ namespace DravaZo
         /// </summary>
         public int GetNextWorkflowInstanceID(Guid rootFunctionId)
         {
-            lock (this)
+            lock (SystemSettings.Instance.WorkflowInstanceIdDictionary)
             {
                 if (!SystemSettings.Instance.WorkflowInstanceIdDictionary.ContainsKey(rootFunctionId))
                 {
