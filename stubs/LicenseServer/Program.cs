@@ -25,6 +25,10 @@ catch (Exception ex)
 }
 Console.WriteLine($"LICENSE_SERVER_READY url=http://127.0.0.1:{port}/ (every request is refused)");
 
+// One line per request, written by a thread of its own: standard output that nobody reads blocks only that thread.
+var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+new Thread(() => { foreach (string line in lines.GetConsumingEnumerable()) Console.WriteLine(line); }) { IsBackground = true }.Start();
+
 var serving = Task.Run(async () =>
 {
     while (listener.IsListening)
@@ -32,15 +36,30 @@ var serving = Task.Run(async () =>
         HttpListenerContext context;
         try { context = await listener.GetContextAsync(); }
         catch (Exception) when (!listener.IsListening) { break; }
+        catch (HttpListenerException) { continue; }
+        _ = Refuse(context);
+    }
+});
+
+// Each answer on its own: a request the listener has answered itself (a POST with no body gets 411) or a client that
+// goes away mid-answer ends only that answer.
+async Task Refuse(HttpListenerContext context)
+{
+    try
+    {
         byte[] body = Encoding.UTF8.GetBytes("{\"error\":\"refused\",\"message\":\"This stand-in licence server refuses every request.\"}");
         context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
         context.Response.ContentType = "application/json";
         context.Response.ContentLength64 = body.Length;
         await context.Response.OutputStream.WriteAsync(body);
         context.Response.Close();
-        Console.WriteLine($"refused {context.Request.HttpMethod} {context.Request.Url?.AbsolutePath}");
     }
-});
+    catch (Exception)
+    {
+        try { context.Response.Abort(); } catch (Exception) { }
+    }
+    lines.Add($"refused {context.Request.HttpMethod} {context.Request.Url?.AbsolutePath}");
+}
 
 while (Console.ReadLine() is string line && line.Trim() != "stop")
 {
