@@ -22,20 +22,22 @@ public class ProxyTests
         try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
     }
 
-    static Process Start(params string[] args)
+    /// <summary>Starts the proxy; hostData is the installed host service's data folder (DRAVAZO_HOST_DATA), if any.</summary>
+    static Process Start(string? hostData, params string[] args)
     {
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+        if (hostData != null) start.Environment["DRAVAZO_HOST_DATA"] = hostData;
         start.ArgumentList.Add(typeof(proxy::Program).Assembly.Location);
         foreach (var arg in args) start.ArgumentList.Add(arg);
         return Process.Start(start)!;
     }
 
     // Starts the proxy on two free ports and returns once it reports that it listens.
-    static (Process Proxy, string Origin, int BackendPort) StartProxy()
+    static (Process Proxy, string Origin, int BackendPort) StartProxy(string? hostData = null)
     {
         int publicPort = FreePort(), backendPort = FreePort();
-        var proxy = Start(Root, publicPort.ToString(), backendPort.ToString());
+        var proxy = Start(hostData, Root, publicPort.ToString(), backendPort.ToString());
         while (proxy.StandardOutput.ReadLine() is { } line && !line.StartsWith("PARALLEL_FRONTEND_STARTED")) { }
         _ = proxy.StandardOutput.ReadToEndAsync();
         return (proxy, $"http://127.0.0.1:{publicPort}", backendPort);
@@ -56,7 +58,7 @@ public class ProxyTests
     [InlineData(null, "42180", null)]
     public void BadArgumentsExitWithTwo(string? root, string publicPort, string? backendPort)
     {
-        using var proxy = Start(new[] { root ?? Root, publicPort, backendPort }.Where(a => a != null).ToArray());
+        using var proxy = Start(null, new[] { root ?? Root, publicPort, backendPort }.Where(a => a != null).ToArray());
         Assert.True(proxy.WaitForExit(30000));
         Assert.Equal(2, proxy.ExitCode);
     }
@@ -110,6 +112,25 @@ public class ProxyTests
             Send(proxy, "backend-failed");
             Assert.Equal(HttpStatusCode.ServiceUnavailable, (await answer).StatusCode);
             Assert.Equal(HttpStatusCode.ServiceUnavailable, (await Http.GetAsync(origin + "/WorkflowHost/Ping")).StatusCode);
+        }
+        finally { Stop(proxy); }
+    }
+
+    // The relay finds the installed host where the service keeps its address (its data folder) and reports a started
+    // service connected once the routes it probes answer (local access without sign-in on).
+    [Fact]
+    public async Task RelayReportsAStartedServiceConnected()
+    {
+        using var host = new Tests.HostProcess();
+        Directory.CreateDirectory(host.Security);
+        File.WriteAllText(Path.Combine(host.Security, "AdminSecurity.json"), "{\"Providers\":{\"LocalAccessWithoutSignInEnabled\":true}}");
+        host.Start();
+        var (proxy, origin, _) = StartProxy(host.Data);
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, origin + "/DesktopIntegration/status");
+            request.Headers.Add("X-Soup-Desktop-Integrations", "1");
+            Assert.Equal("{\"status\":\"connected\"}", await (await Http.SendAsync(request)).Content.ReadAsStringAsync());
         }
         finally { Stop(proxy); }
     }

@@ -40,7 +40,9 @@ internal static class DesktopIntegrationRelay
     {
         host = null!;
         if (OperatingSystem.IsWindows() && !HasWindowsService()) return false;
-        var root = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        // Where the host service keeps its shared settings: on Linux its data folder, / unless DRAVAZO_HOST_DATA names another.
+        var root = OperatingSystem.IsWindows() ? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
+            : Environment.GetEnvironmentVariable("DRAVAZO_HOST_DATA") is { Length: > 0 } data ? data : "/";
         var file = Path.Combine(root, "Landario", "SharedSettings", "HostUrl.txt");
         string? value;
         try { value = File.Exists(file) ? File.ReadAllText(file).Trim() : null; }

@@ -37,6 +37,22 @@ public sealed class WorkflowController : ControllerBase
         return result;
     }
 
+    /// <summary>The workflows as GET Workflow gives them, and whether the server holds a critical notification of its own.</summary>
+    [HttpGet("WorkflowListWithServerNotifications")]
+    public WorkflowsListWithServerNotifications GetAllWithServerNotifications() => new()
+    {
+        Workflows = GetAll(),
+        HasCriticalServerNotification = host.GetNotifications().Any(notice => notice.WorkflowId == Guid.Empty && notice.Critical)
+    };
+
+    /// <summary>The notifications raised through NotificationsManager: the server's, and those of the workflows the caller sees.</summary>
+    [HttpGet("Notification")]
+    public IEnumerable<Notification> GetNotifications()
+    {
+        var visible = GetAll().Select(workflow => workflow.Id).ToHashSet();
+        return host.GetNotifications().Where(notice => notice.WorkflowId == Guid.Empty || visible.Contains(notice.WorkflowId));
+    }
+
     /// <summary>The status view of a workflow: its id, name, state and revision, without its file metadata.</summary>
     internal static Workflow ProjectWorkflowMetadata(Workflow workflow) => workflow == null ? null : new Workflow
     {
