@@ -11,6 +11,7 @@ namespace IntegrationHost.Types
 
         [JsonProperty]
         public string Name { get; private set; }
+        [JsonProperty]
         public string ServerName { get; private set; }
         public bool IsFile { get; set; }
         public List<DirectoryStructure> SubDirectories { get; set; }
