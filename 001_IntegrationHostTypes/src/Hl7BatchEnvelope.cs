@@ -112,7 +112,7 @@ namespace IntegrationHost.Types
             if (string.IsNullOrEmpty(before) && string.IsNullOrEmpty(after))
                 return text ?? string.Empty;
 
-            string message = (text ?? string.Empty).TrimEnd('\r').TrimEnd('\n');
+            string message = (text ?? string.Empty).TrimEnd('\r', '\n');
             return JoinSegments(JoinSegments(before, message), after);
         }
 
@@ -242,7 +242,7 @@ namespace IntegrationHost.Types
             parts.AddRange(headers);
             bool hadEnvelope = headers.Count > 0 || trailers.Count > 0;
             // Without envelope lines the original text is used, trimmed only at its end.
-            if (!hadEnvelope) content = text.TrimEnd('\r').TrimEnd('\n');
+            if (!hadEnvelope) content = text.TrimEnd('\r', '\n');
             if (!deleted && (!hadEnvelope || content.Length > 0)) parts.Add(new Part { Kind = PartKind.Message, Text = content, Included = included });
             parts.AddRange(trailers);
             return hadEnvelope;
