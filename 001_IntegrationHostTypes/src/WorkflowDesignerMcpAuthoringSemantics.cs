@@ -1520,7 +1520,7 @@ namespace IntegrationHost.Types
 
         /// <summary>
         /// The continuation is compared first through InspectionEquals, then the versions, activity
-        /// type and ordinal string members.
+        /// type, initial message type and ordinal string members.
         /// </summary>
         public static bool Equals(
             WorkflowDesignerMcpActivityCreateResult? first,
@@ -1534,6 +1534,7 @@ namespace IntegrationHost.Types
                     first.PreSessionVersion == second.PreSessionVersion &&
                     first.PostSessionVersion == second.PostSessionVersion &&
                     first.ActivityType == second.ActivityType &&
+                    first.InitialMessageType == second.InitialMessageType &&
                     string.Equals(
                         first.ActivityOpaqueReference,
                         second.ActivityOpaqueReference,
