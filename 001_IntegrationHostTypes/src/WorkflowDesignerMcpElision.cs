@@ -160,11 +160,12 @@ namespace IntegrationHost.Types
             switch (Detect(text, out json, out xml))
             {
                 case Format.Hl7:
+                    char[] separators = Hl7Separators(text);
                     // The callback returns null, so WalkHl7 keeps every value and its rebuilt
                     // output is discarded; the walk only produces paths.
                     WalkHl7(text, delegate(string leafPath, string leaf)
                     {
-                        if (leafPath == path) found.Add(new KeyValuePair<string, string>(leafPath, leaf));
+                        if (leafPath == path || Sanitize(leafPath, separators) == path) found.Add(new KeyValuePair<string, string>(leafPath, leaf));
                         return null;
                     });
                     break;
@@ -243,8 +244,9 @@ namespace IntegrationHost.Types
                     foreach (XmlLeaf leaf in XmlLeaves(xml))
                     {
                         // The marker is matched as it stands in the XML output, and the original
-                        // goes back with XML special characters escaped by SecurityElement.Escape.
-                        replacements.Add(new KeyValuePair<string, string>(Marker(leaf.Path, leaf.Value.Length, "characters", Hint(leaf.Value)), SecurityElement.Escape(leaf.Value)));
+                        // goes back with XML special characters escaped by SecurityElement.Escape,
+                        // except inside a CDATA section, where it goes back as is.
+                        replacements.Add(new KeyValuePair<string, string>(Marker(leaf.Path, leaf.Value.Length, "characters", Hint(leaf.Value)), leaf.Raw ? leaf.Value : SecurityElement.Escape(leaf.Value)));
                     }
                     break;
             }
@@ -327,6 +329,8 @@ namespace IntegrationHost.Types
                     using (JsonTextReader reader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Decimal, MaxDepth = 128 })
                     {
                         json = JToken.ReadFrom(reader);
+                        // Content after the first value throws, so the message becomes Text.
+                        while (reader.Read()) { }
                     }
                     return Format.Json;
                 }
@@ -562,6 +566,7 @@ namespace IntegrationHost.Types
             internal string Path;
             internal string Value;
             internal Action<string> Replace;
+            internal bool Raw;
         }
 
         private static IEnumerable<XmlLeaf> XmlLeaves(XDocument xml)
@@ -593,7 +598,7 @@ namespace IntegrationHost.Types
                         if (text.Value.Length > ElideValueCharacters)
                         {
                             XText target = text;
-                            yield return new XmlLeaf { Path = current.Value + "/text()[" + textIndex.ToString(CultureInfo.InvariantCulture) + "]", Value = text.Value, Replace = value => target.Value = value };
+                            yield return new XmlLeaf { Path = current.Value + "/text()[" + textIndex.ToString(CultureInfo.InvariantCulture) + "]", Value = text.Value, Replace = value => target.Value = value, Raw = text is XCData };
                         }
                     }
                     else
