@@ -542,8 +542,16 @@ namespace IntegrationHost.Types
 
             private void Visit(JToken token, Guid id, string path)
             {
-                // Objects and arrays are walked; plain values are ignored here because VisitObject
-                // has already reported them.
+                // Objects and arrays are walked; non-null plain values are reported, and a value
+                // VisitObject already reported is dropped by the shared dedupe set.
+                JValue scalar = token as JValue;
+                if (scalar != null && scalar.Type != JTokenType.Null
+                    && (scalar.Type != JTokenType.String || !IsBlank((string)scalar)))
+                {
+                    Unchecked(id, path, WorkflowExportCredentialReason.UnclassifiedProperty);
+                    return;
+                }
+
                 JObject obj = token as JObject;
                 if (obj != null)
                 {
