@@ -188,6 +188,8 @@ internal static class HostCertificateService
             // A second call after a successful start, or a call on a host that does not manage
             // certificates, only records the address.
             if (Context != null || !ShouldManage) return;
+            var previousReceiverCertificate = HostServerCertificates.DefaultReceiverCertificate;
+            var previousReferenceResolver = ManagedCertificateReferences.Resolver;
             try
             {
                 Context = Create(hostUrl);
@@ -233,7 +235,8 @@ internal static class HostCertificateService
                 // every registration rebuilds the policy and asks the monitor to refresh.
                 HostServerCertificates.RegisterDefaultReceiverListener = (address, port, description) =>
                 {
-                    var registration = Context.Listeners.Register(ServerCertificateRole.ReceiverServer, new(ConnectAddress(address), port, "localhost", description));
+                    var current = Context ?? throw new InvalidOperationException("Certificate management is not available, so the receiver listener cannot be registered.");
+                    var registration = current.Listeners.Register(ServerCertificateRole.ReceiverServer, new(ConnectAddress(address), port, "localhost", description));
                     RefreshOutboundPolicy();
                     HostCertificateMonitor.RequestRefresh();
                     return registration;
@@ -291,6 +294,8 @@ internal static class HostCertificateService
                 {
                     // Keeping the previous configuration disables the managed bindings instead of
                     // starting them empty, and FailedClosed is left as it was.
+                    HostServerCertificates.DefaultReceiverCertificate = previousReceiverCertificate;
+                    ManagedCertificateReferences.Resolver = previousReferenceResolver;
                     HostHttpSysBindings.Disable();
                     InitializationError = exception.Message + " The host is using its previous certificate configuration.";
                     Log.Instance.Error(exception, "Certificate management could not be initialized for the first time; the previous certificate configuration remains in use.");
