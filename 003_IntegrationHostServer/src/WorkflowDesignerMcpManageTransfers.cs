@@ -200,7 +200,7 @@ internal sealed class WorkflowDesignerMcpManageTransfers
                 // were undone.
                 restored.Add(item);
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception)
             {
                 // Persist enough state for the new undo operation to finish
                 // without repeating an already-restored native item.
