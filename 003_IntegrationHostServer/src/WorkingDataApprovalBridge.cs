@@ -293,7 +293,7 @@ public static class WorkingDataApprovalBridge
         // case.
         result.WithinWorkingDataRoot =
             !string.IsNullOrWhiteSpace(approvedRoot) &&
-            (string.Equals(result.Folder, approvedRoot, StringComparison.OrdinalIgnoreCase) ||
+            (string.Equals(result.Folder, approvedRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) ||
              result.Folder.StartsWith(approvedRoot.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
         var hasExpiry = root.TryGetProperty("ExpiresAt", out var expires);
         var hasApproval = root.TryGetProperty("ApprovedAt", out var approved);
