@@ -159,7 +159,7 @@ namespace IntegrationHost.Configurator
 
             // The panel is collapsed only in silent mode, so installer runs skip both the restart
             // and the message boxes.
-            if (UIPanel.Visibility == System.Windows.Visibility.Visible)
+            if (Dispatcher.Invoke(() => UIPanel.Visibility) == System.Windows.Visibility.Visible)
             {
                 // Waits up to 15 seconds in total for the stop and the start together; a false
                 // result only changes which message the user sees.
@@ -241,6 +241,10 @@ namespace IntegrationHost.Configurator
             {
                 return false;
             }
+            finally
+            {
+                service.Dispose();
+            }
 
             return true;
         }
@@ -304,7 +308,7 @@ namespace IntegrationHost.Configurator
 
 
             int index = url.LastIndexOf(":");
-            index = Convert.ToInt32(url.Substring(index + 1, (url.Substring(index + 1).IndexOf("/") > 0 ? url.Substring(index + 1).IndexOf("/") : url.Length - (index + 1))));
+            index = url.Substring(index + 1).StartsWith("//") ? (url.StartsWith("https", StringComparison.InvariantCultureIgnoreCase) ? 443 : 80) : Convert.ToInt32(url.Substring(index + 1, (url.Substring(index + 1).IndexOf("/") > 0 ? url.Substring(index + 1).IndexOf("/") : url.Length - (index + 1))));
             portTextBox.Text = index.ToString();
 
             UpdateURL();
