@@ -325,6 +325,10 @@ namespace IntegrationHost.Configurator
             {
                 return false;
             }
+            finally
+            {
+                service.Dispose();
+            }
 
             return true;
         }
@@ -401,11 +405,14 @@ namespace IntegrationHost.Configurator
             // Get the port from the end of the URL
             int index = url.LastIndexOf(":");
 
-            index = Convert.ToInt32(url.Substring(index + 1,
+            string portText = url.Substring(index + 1,
                 url.Substring(index + 1).IndexOf("/") > 0
                     ? url.Substring(index + 1).IndexOf("/")
-                    : (url.Length - (index + 1))))
-                ;
+                    : (url.Length - (index + 1)));
+            if (!int.TryParse(portText, out index))
+            {
+                index = new Uri(url).Port;
+            }
 
             // Not needed for silent run, but...
             portTextBox.Text = index.ToString();
