@@ -412,6 +412,7 @@ namespace IntegrationHost.Client.WorkflowDesigner
                 // The dialog closed without producing a setting, so no editor window is created.
                 if (wf.RecieverSetting == null)
                 {
+                    Shutdown();
                     return;
                 }
 
