@@ -237,7 +237,11 @@ namespace IntegrationHost.Client.WorkflowDesigner
                 // Allow windows to close again now.
                 Application.Current.ShutdownMode = ShutdownMode.OnLastWindowClose;
 
-                if (createWorkflowAI.RecieverSetting == null) return;
+                if (createWorkflowAI.RecieverSetting == null)
+                {
+                    Application.Current.Shutdown();
+                    return;
+                }
 
                 aICallLogItems = createWorkflowAI.GetAllLogItems();
                 workflowFunctionComboBox.Setting = createWorkflowAI.RecieverSetting;
