@@ -173,7 +173,7 @@ namespace DravaZo
         {
             string text = "";
 
-            if (SubComponents != null)
+            if (SubComponents != null && SubComponents.Count > 0)
             {
                 foreach (var subComponent in ChildParts)
                 {
