@@ -20,7 +20,7 @@ namespace DravaZo
 
 		public override string ToString()
 		{
-			return string.Join("&", Items);
+			return string.Join("^", Items);
 		}
 	}
 }
