@@ -83,6 +83,7 @@ namespace DravaZo
         // This is used to store the paths to message headers (date, message type etc)
         public Collection<FastHL7Header> MessageHeaders = new Collection<FastHL7Header>();
         private bool isCopyingFile;
+        private readonly object copyFileLock = new object();
 
         public Dictionary<int, string> UpdatedMessages = new Dictionary<int, string>();
         public List<IDocumentManagerMessage> AddedMessages = new List<IDocumentManagerMessage>();
@@ -324,7 +325,7 @@ namespace DravaZo
                         if (getPointers)
                         {
                             // Subtract the amount of text captured this time round and store the start location for the previous message
-                            currentPosition = ActualPosition(reader) - line.Length - ignoredLines;
+                            currentPosition = ActualPosition(reader) - reader.CurrentEncoding.GetByteCount(line) - ignoredLines;
                             
                             // There is a danger that the first line of the message does not have line breaks exported... (at the time of writing we are unsure but have seen this in certain cases)
                             if (!foundMessagePointer && currentPosition != 0)
@@ -533,9 +534,10 @@ namespace DravaZo
         
         public void CopyFileToTempFile(string oldFilePath, string filePath)
         {
+            bool lockTaken = false;
             try
             {
-                Task.Run(() => SpinWait.SpinUntil(() => !this.isCopyingFile, 1000 * 60 * 2)).GetAwaiter().GetResult();
+                Monitor.Enter(this.copyFileLock, ref lockTaken);
                 isCopyingFile = true;
                 File.Copy(oldFilePath, filePath, true);
                 this.FilePath = filePath;
@@ -543,14 +545,19 @@ namespace DravaZo
             finally
             {
                 this.isCopyingFile = false;
+                if (lockTaken)
+                {
+                    Monitor.Exit(this.copyFileLock);
+                }
             }
         }
 
         public string UpdateFastHL7Messages(MessageUpdater updater)
         {
+            bool lockTaken = false;
             try
             {
-                Task.Run(() => SpinWait.SpinUntil(() => !this.isCopyingFile, 1000 * 60 * 2)).GetAwaiter().GetResult();
+                Monitor.Enter(this.copyFileLock, ref lockTaken);
                 isCopyingFile = true;
                 string tempFilePath = Path.GetTempFileName();
                 Encoding encoding = Helpers.GetEncoding(false);
@@ -568,7 +575,7 @@ namespace DravaZo
                     foreach (string text in this.YieldText())
                     {
                         string updatedMessage = null;
-                        if (! this.HasFilter || (filterIndex < this.FilteredMessagePointers.Count && this.FilteredMessagePointers[filterIndex] == index))
+                        if (! this.HasFilter || (filterIndex < this.FilteredMessagePointers.Count && this.FilteredMessagePointers[filterIndex] == this.filterYieldTextPointerLocation))
                         {
                             filterIndex++;
                             message.SetTextQuietly(text);
@@ -595,6 +602,10 @@ namespace DravaZo
             finally
             {
                 isCopyingFile = false;
+                if (lockTaken)
+                {
+                    Monitor.Exit(this.copyFileLock);
+                }
             }
         }
 
@@ -611,7 +622,7 @@ namespace DravaZo
 
             foreach (string text in this.YieldText())
             {
-                if (!this.HasFilter || this.FilteredMessagePointers[filterIndex] == counter)
+                if (!this.HasFilter || this.FilteredMessagePointers[filterIndex] == this.filterYieldTextPointerLocation)
                 {
                     filterIndex++;
                     yield return text;
@@ -640,14 +651,14 @@ namespace DravaZo
             foreach (string text in this.YieldText())
             {
 
-                if (!this.HasFilter || this.FilteredMessagePointers[filterIndex] == counter)
+                if (!this.HasFilter || this.FilteredMessagePointers[filterIndex] == this.filterYieldTextPointerLocation)
                 {
                     filterIndex++;
 
                     message.IsLoaded = false;
                     message.Initialize(text, null, "", 0, 0, null);
                     message.Reload();
-                    message.FastMessagePointer = counter;
+                    message.FastMessagePointer = this.filterYieldTextPointerLocation;
 
                     yield return message;
                     if (this.HasFilter && this.FilteredMessagePointers.Count == filterIndex)
@@ -976,6 +987,7 @@ namespace DravaZo
         {
             this.FastHL7Messages = new FastHL7Messages();
             FastHL7Messages.Load(filePath);
+            this.Reset();
         }
 
         public FastHL7MessagesCollection(FastHL7Messages fastHL7Messages)
@@ -995,7 +1007,7 @@ namespace DravaZo
         {
             get
             {
-                return FastHL7Messages.MessageCount + FastHL7Messages.AddedMessages.Count;
+                return FastHL7Messages.HasFilter ? FastHL7Messages.MessageCount : FastHL7Messages.MessageCount + FastHL7Messages.AddedMessages.Count;
             }
         }
 
@@ -1024,7 +1036,7 @@ namespace DravaZo
 
         public void CopyTo(IDocumentManagerMessage[] array, int arrayIndex)
         {
-            var i = 0;
+            var i = arrayIndex;
             foreach( var doc in this)
             {
                 array[i++] = doc ;
@@ -1038,12 +1050,12 @@ namespace DravaZo
 
         public IEnumerator<IDocumentManagerMessage> GetEnumerator()
         {
-            return this;
+            return new FastHL7MessagesCollection(this.FastHL7Messages);
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return this;
+            return new FastHL7MessagesCollection(this.FastHL7Messages);
         }
 
         int current;
@@ -1084,7 +1096,7 @@ namespace DravaZo
 
         public void Reset()
         {
-            this.current = FastHL7Messages.MessagePointers.Count + this.FastHL7Messages.AddedMessages.Count;
+            this.current = this.FastHL7Messages.HasFilter ? this.FastHL7Messages.FilteredMessagePointers.Count : FastHL7Messages.MessagePointers.Count + this.FastHL7Messages.AddedMessages.Count;
         }
     }
 
