@@ -85,7 +85,7 @@ namespace DravaZo.Extensions
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or
                     InvalidOperationException or Newtonsoft.Json.JsonException or System.Text.Json.JsonException)
                 {
-                    errors.Add($"Extension provider '{providerId}' registration is invalid or unavailable ({ex.GetType().Name}).");
+                    errors?.Add($"Extension provider '{providerId}' registration is invalid or unavailable ({ex.GetType().Name}).");
                 }
             }
             return result.Where(static item => item.Enabled).ToList();
@@ -107,10 +107,10 @@ namespace DravaZo.Extensions
                 {
                     var providerId = Path.GetFileNameWithoutExtension(file);
                     try { var manifest = ReadManifest(providerId, file); if (manifest.Enabled) result.Add(manifest); }
-                    catch (Exception ex) when (IsRegistrationFailure(ex)) { errors.Add($"An extension provider registration is invalid or unavailable ({ex.GetType().Name})."); }
+                    catch (Exception ex) when (IsRegistrationFailure(ex)) { errors?.Add($"An extension provider registration is invalid or unavailable ({ex.GetType().Name})."); }
                 }
             }
-            catch (Exception ex) when (IsRegistrationFailure(ex)) { errors.Add($"The extension registration directory is unavailable ({ex.GetType().Name})."); }
+            catch (Exception ex) when (IsRegistrationFailure(ex)) { errors?.Add($"The extension registration directory is unavailable ({ex.GetType().Name})."); }
             return result;
         }
 
