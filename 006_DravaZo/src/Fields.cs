@@ -333,6 +333,6 @@ public class Fields : Collection<IHL7Field>, IHL7Fields
     }
     public override string ToString()
     {
-        return string.Join("I", Items);
+        return string.Join("|", Items);
     }
 }
