@@ -69,7 +69,7 @@ namespace DravaZo.Functions
             for (int i = 0; i < segments.Count; i++)
             {
                 FormatterCategory category = segments[i].Category;
-                if (category == FormatterCategory.Opaque || !changedCategories.Contains(category))
+                if (category == FormatterCategory.Opaque || !changedCategories.Contains(category) || firstSegmentIndexByCategory.ContainsKey(category))
                     continue;
 
                 firstSegmentIndexByCategory[category] = i;
