@@ -87,7 +87,7 @@ namespace DravaZo.Functions
             {
                 if (text.Contains('\0'))
                 {
-                    _dicomBytes = Encoding.Default.GetBytes(text);
+                    _dicomBytes = Encoding.Latin1.GetBytes(text);
                 }
                 else
                 {
@@ -96,7 +96,7 @@ namespace DravaZo.Functions
 
                 using (MemoryStream memoryStream = new MemoryStream(_dicomBytes))
                 {
-                    base.SetText(ConvertAndSimplifyDicomToJson(DicomFile.Open(memoryStream)));
+                    base.SetText(ConvertAndSimplifyDicomToJson(DicomFile.Open(memoryStream), _messageTypeOptions));
                 }
             }
         }
