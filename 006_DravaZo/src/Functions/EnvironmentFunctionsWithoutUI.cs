@@ -74,11 +74,18 @@ namespace DravaZo.Functions
             {
                 certStore = new System.Security.Cryptography.X509Certificates.X509Store(StoreName.My, StoreLocation.LocalMachine);
             }
-            certStore.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection certCollection = certStore.Certificates.Find(X509FindType.FindByThumbprint, certificateThumbPrint, false);
-            if (certCollection.Count == 0)
-                throw new Exception($"The certificate with thumbprint '{certificateThumbPrint}' was not found.  Certificate must be installed in the {storeStore} Store under {storeLocation} -> Personal");
-            return certCollection[0];
+            try
+            {
+                certStore.Open(OpenFlags.ReadOnly);
+                X509Certificate2Collection certCollection = certStore.Certificates.Find(X509FindType.FindByThumbprint, certificateThumbPrint, false);
+                if (certCollection.Count == 0)
+                    throw new Exception($"The certificate with thumbprint '{certificateThumbPrint}' was not found.  Certificate must be installed in the {storeStore} Store under {storeLocation} -> Personal");
+                return certCollection[0];
+            }
+            finally
+            {
+                certStore.Close();
+            }
         }
 
         public virtual string GetIndexHtml()
