@@ -272,6 +272,7 @@ namespace DravaZo.Functions
 			if (tempPart != null)
 				tempPart.Text = "ACK";
 
+			_ackmsh = null;
 			return msh;
 		}
 
