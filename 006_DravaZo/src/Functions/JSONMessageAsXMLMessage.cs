@@ -166,15 +166,21 @@ namespace DravaZo.Functions
                 if (node.ParentNode is XmlDocument)
                 {
                     doc = JsonConvert.DeserializeXmlNode(value);
+                    root = doc.DocumentElement;
                 }
                 else
                 {
                     var firstChildNodesFirstChild = JsonConvert.DeserializeXmlNode(value, "DocTopLevel").FirstChild;
 
+                    XmlNode lastInserted = null;
                     foreach (XmlNode xmlNode in firstChildNodesFirstChild.ChildNodes)
                     {
                         var importedNode = node.OwnerDocument.ImportNode(xmlNode, true);
-                        node.ParentNode.ReplaceChild(importedNode, node);
+                        if (lastInserted == null)
+                            node.ParentNode.ReplaceChild(importedNode, node);
+                        else
+                            lastInserted.ParentNode.InsertAfter(importedNode, lastInserted);
+                        lastInserted = importedNode;
                     }
                 }
             }
