@@ -53,12 +53,14 @@ namespace DravaZo.Functions
 
         public static byte[] WrapInFrame(byte[] data, IMLLPConnectionSetting connection)
         {
-            int newMessageLength = data.Length + connection.FrameStart.Length + connection.FrameEnd.Length;
+            var frameStartBytes = connection.MessageEncoding.GetBytes(connection.FrameStart);
+            var frameEndBytes = connection.MessageEncoding.GetBytes(connection.FrameEnd);
+            int newMessageLength = data.Length + frameStartBytes.Length + frameEndBytes.Length;
             var framedData = new byte[newMessageLength];
 
-            connection.MessageEncoding.GetBytes(connection.FrameStart).CopyTo(framedData, 0);
-            data.CopyTo(framedData, connection.FrameStart.Length);
-            connection.MessageEncoding.GetBytes(connection.FrameEnd).CopyTo(framedData, newMessageLength - connection.FrameEnd.Length);
+            frameStartBytes.CopyTo(framedData, 0);
+            data.CopyTo(framedData, frameStartBytes.Length);
+            frameEndBytes.CopyTo(framedData, newMessageLength - frameEndBytes.Length);
 
             return framedData;
         }
@@ -72,7 +74,7 @@ namespace DravaZo.Functions
             {
                 found = false;
                 match = data.IndexOf(frame[0], start);
-                if (match > 0)
+                if (match >= 0)
                 {
                     for (var i = 1; i < frame.Length; i++)
                     {
