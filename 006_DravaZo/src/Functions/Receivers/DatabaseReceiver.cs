@@ -103,7 +103,7 @@ namespace DravaZo.Functions.Receivers
 							{
 								var dbType = dataReader.GetFieldType(i);
 
-								if (typeof(byte[]).IsAssignableFrom(dbType))
+								if (typeof(byte[]).IsAssignableFrom(dbType) && !dataReader.IsDBNull(i))
 								{
 									sb.Append($"\"{Convert.ToBase64String((byte[])dataReader.GetValue(i))}\"{(i == dataReader.FieldCount - 1 ? "" : ",")}");
 								}
@@ -131,7 +131,7 @@ namespace DravaZo.Functions.Receivers
 				Manager.ProcessTransformers(Setting.Transformers, workflowInstance);
 			}
 
-			string connectionString = GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.ConnectionString);
+			string connectionString = DatabaseSender.GetConnectionStringFromConfig(GlobalVariables.GlobalVariables.Instance.ReplaceVariablePlaceHoldersWithGlobalVaraibleValues(Setting.ConnectionString));
 
 			using (DbConnection cnn = DatabaseSender.GetDbConnection(Setting.DataProvider, connectionString))
 			{
