@@ -140,7 +140,7 @@ namespace DravaZo.Functions.Receivers
                 string[] acceptedAets = _parentReceiver.Setting.AcceptedCallingAETs.Split(',');
                 string callingAET = association.CallingAE.Trim();
                 
-                if (acceptedAets.Contains("*") || acceptedAets.Any(aet => aet.Trim().Equals(callingAET, StringComparison.OrdinalIgnoreCase)))
+                if (acceptedAets.Any(aet => aet.Trim() == "*") || acceptedAets.Any(aet => aet.Trim().Equals(callingAET, StringComparison.OrdinalIgnoreCase)))
                 {
                     foreach (var pc in association.PresentationContexts)
                     {
