@@ -87,6 +87,8 @@ namespace DravaZo.Functions.Receivers
             {
                 watcher.Created -= OnCreated;
                 watcher.Error -= Watcher_Error;
+                watcher.EnableRaisingEvents = false;
+                watcher.Dispose();
                 watcher = null;
             }
 
@@ -154,7 +156,10 @@ namespace DravaZo.Functions.Receivers
                     {
                         if (!File.Exists(fileInfo.FullName))
                         {
-                            Files.RemoveAt(0);
+                            lock (Files)
+                            {
+                                Files.RemoveAt(0);
+                            }
                             Pending = true;
                             return;
                         }
@@ -172,7 +177,10 @@ namespace DravaZo.Functions.Receivers
                             DocumentManager.LineSeperator = Setting.LineSeperator;
                             var messageEnumerable = DocumentManager.YieldDocuments(fileInfo.FullName);
                             messageEnumerator = messageEnumerable.GetEnumerator();
-                            Files.RemoveAt(0);
+                            lock (Files)
+                            {
+                                Files.RemoveAt(0);
+                            }
                         }
                     }
 
@@ -259,9 +267,11 @@ namespace DravaZo.Functions.Receivers
             if (processInlineMessages)
             {
                 #region Complete Processing FIle
+                string filePath = DocumentManager.FilePath;
+                DisposeDocumentManagerAndUnlockFile();
                 if (Setting.DeleteFileOnComplete)
                 {
-                    File.Delete(DocumentManager.FilePath);
+                    File.Delete(filePath);
                 }
                 if (Setting.MoveIntoDirectoryOnComplete)
                 {
@@ -286,11 +296,11 @@ namespace DravaZo.Functions.Receivers
                         }
                         catch (Exception ex)
                         {
-                            throw new Exception($"Could not move file \"{DocumentManager.FilePath}\" after processing because the destination already has a file of the same name \"{destinationFilename}\" that could not be removed.", ex);
+                            throw new Exception($"Could not move file \"{filePath}\" after processing because the destination already has a file of the same name \"{destinationFilename}\" that could not be removed.", ex);
                         }
                     }
 
-                    File.Move(DocumentManager.FilePath, destinationFilename);
+                    File.Move(filePath, destinationFilename);
                 }
                 #endregion
 
@@ -299,7 +309,6 @@ namespace DravaZo.Functions.Receivers
                     Finished = true;
                 }
                 Pending = true;
-                DisposeDocumentManagerAndUnlockFile();
             }
         }
 
@@ -437,7 +446,7 @@ namespace DravaZo.Functions.Receivers
                             }
                             catch (Exception ex)
                             {
-                                throw new Exception("Failed to delete errored file after processing in the directory '" + DocumentManager.FilePath + "' due to " + ex.Message);
+                                throw new Exception("Failed to delete errored file after processing in the directory '" + filePath + "' due to " + ex.Message);
                             }
                             break;
                         default:
