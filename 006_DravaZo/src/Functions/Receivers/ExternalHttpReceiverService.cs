@@ -57,9 +57,9 @@ namespace DravaZo.Functions.Receivers
 
 		public void ProvideDataExternally(string serviceName, HttpContext context, string message)
 		{
-			if (externalListeners.ContainsKey(serviceName))
+			if (externalListeners.TryGetValue(serviceName, out var listener))
 			{
-				externalListeners[serviceName].Action(context, message);
+				listener.Action(context, message);
 			}
 		}
 
