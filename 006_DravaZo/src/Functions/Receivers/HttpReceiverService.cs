@@ -128,6 +128,10 @@ namespace DravaZo.Functions.Receivers
 		{
 			if (!listener.IsListening || isCancelling)
 			{
+				if (listener.IsListening && result.Status == TaskStatus.RanToCompletion)
+				{
+					result.Result.Response.Abort();
+				}
 				return;
 			}
 			int num = GetNextQueueId();
@@ -135,7 +139,7 @@ namespace DravaZo.Functions.Receivers
 			try
 			{
 				HttpListenerContext result2 = result.Result;
-				if (Setting.UseSsl)
+				if (Setting.UseSsl || Setting.Authentication)
 				{
 					if (Setting.Authentication)
 					{
@@ -148,7 +152,7 @@ namespace DravaZo.Functions.Receivers
 							return;
 						}
 					}
-					if (Setting.RequireClientCertificate)
+					if (Setting.UseSsl && Setting.RequireClientCertificate)
 					{
 						X509Certificate2 clientCertificate = result2.Request.GetClientCertificate();
 						if (clientCertificate == null || !ThumbprintMatches(clientCertificate, Setting.ClientCertificateThumbPrint))
@@ -206,7 +210,7 @@ namespace DravaZo.Functions.Receivers
 				byte[] bytes = null;
 				if (Setting.MessageType == DravaZo.Functions.MessageTypes.Binary)
 				{
-					bytes = Convert.FromBase64String(queueItem.ResponseMessage);
+					bytes = Convert.FromBase64String(queueItem.ResponseMessage ?? "");
 				}
 				else
 				{
@@ -214,7 +218,7 @@ namespace DravaZo.Functions.Receivers
 				}
 				result2.Response.ContentLength64 = bytes.Length;
 				Stream outputStream = result2.Response.OutputStream;
-				outputStream.WriteAsync(bytes, 0, bytes.Length);
+				outputStream.Write(bytes, 0, bytes.Length);
 				outputStream.Close();
 			}
 			catch (System.Exception ex)
@@ -301,7 +305,7 @@ namespace DravaZo.Functions.Receivers
 				byte[] bytes = null;
 				if (Setting.MessageType == DravaZo.Functions.MessageTypes.Binary)
 				{
-					bytes = Convert.FromBase64String(queueItem.ResponseMessage);
+					bytes = Convert.FromBase64String(queueItem.ResponseMessage ?? "");
 				}
 				else
 				{
@@ -309,7 +313,7 @@ namespace DravaZo.Functions.Receivers
 				}
 				context.Response.ContentLength = bytes.Length;
 				Stream body = context.Response.Body;
-				body.WriteAsync(bytes, 0, bytes.Length);
+				body.WriteAsync(bytes, 0, bytes.Length).GetAwaiter().GetResult();
 				body.Close();
 			}
 			catch (System.Exception ex)
