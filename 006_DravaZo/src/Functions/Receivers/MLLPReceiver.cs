@@ -74,13 +74,14 @@ namespace DravaZo.Functions.Receivers
             var endpoint = new IPEndPoint(address, Setting.Port);
             try
             {
-                listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                listener = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, 1);
                 listener.Bind(endpoint);
                 listener.Listen(10);
             }
             catch (SocketException se)
             {
+                listener?.Close();
                 if (se.Message.Contains("Only one usage of each socket address"))
                 {
                     throw new Exception("The TCP address/port for this workflow (" + endpoint.ToString() + ") is already in use.  You probably have another workflow already running on this address.  Either stop the other workflow or change the address of this one before starting.",se);
@@ -193,6 +194,7 @@ namespace DravaZo.Functions.Receivers
                         Pending = true;
                         return;
                     }
+                    SafeCloseConnection();
                     handler = listener.Accept();
 
                     _buffer.Clear();
@@ -332,7 +334,7 @@ namespace DravaZo.Functions.Receivers
                             if (match >= 0)
                             {
                                 var messageEnd = match + endFrame.Length;
-                                partialMessage = _buffer.ToString(0, messageEnd);
+                                partialMessage = _buffer.ToString(searchStart, messageEnd - searchStart);
                                 _buffer.Remove(0, messageEnd);
                                 break;
                             }
@@ -890,7 +892,11 @@ namespace DravaZo.Functions.Receivers
         private string TryToRemoveFrames(string partialMessage)
         {
             partialMessage = partialMessage.TrimStart(Setting.FrameStart);
-            partialMessage = partialMessage.TrimEnd(Setting.FrameEnd);
+            var endFrame = new string(Setting.FrameEnd);
+            if (endFrame.Length > 0 && partialMessage.EndsWith(endFrame, StringComparison.Ordinal))
+            {
+                partialMessage = partialMessage.Substring(0, partialMessage.Length - endFrame.Length);
+            }
             return partialMessage;
         }
 
