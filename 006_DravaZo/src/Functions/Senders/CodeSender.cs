@@ -156,6 +156,7 @@ namespace DravaZo.Functions.Senders
 					activityInstance = workflowInstance.CurrentActivityInstance
 				};
 				Task<string> result = runner.Invoke(context);
+				result.ContinueWith(t => { }).Wait();
 				if (result.Status == TaskStatus.Faulted)
 				{
 					if (result.Exception.InnerException != null)
