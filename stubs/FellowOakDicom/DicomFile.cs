@@ -12,6 +12,12 @@ namespace FellowOakDicom
 		public DicomFileException(string message) : base(message) { }
 	}
 
+	/// <summary>How much of a file Open reads at once; this stand-in always reads the whole file.</summary>
+	public enum FileReadOption
+	{
+		ReadAll
+	}
+
 	public class DicomFile
 	{
 		private const uint UndefinedLength = 0xFFFFFFFF;
@@ -25,6 +31,8 @@ namespace FellowOakDicom
 		internal DicomDataset FileMetaInfo { get; } = new DicomDataset();
 
 		internal string TransferSyntax { get; private set; } = DicomUID.ExplicitVRLittleEndian;
+
+		public static DicomFile Open(Stream stream, FileReadOption readOption) => Open(stream);
 
 		public static DicomFile Open(Stream stream)
 		{

@@ -51,7 +51,7 @@ namespace DravaZo.Functions.Senders
 				DicomCStoreRequest request;
 				using (var ms = new MemoryStream(dicomBytes))
 				{
-					request = new DicomCStoreRequest(DicomFile.Open(ms));
+					request = new DicomCStoreRequest(DicomFile.Open(ms, FileReadOption.ReadAll));
 				}
 
 				DicomStatus responseStatus = null;
