@@ -53,9 +53,6 @@ namespace DravaZo.Functions.Senders
 
                 string response = "";
                 Log.Instance.Debug("Sent: " + Environment.NewLine + (workflowInstance.Message != null ? workflowInstance.Message.Text : null));
-                Log.Instance.Debug("Received: " + Environment.NewLine + response);
-
-                DravaZo.MessageLog.MessageLogger.Instance.AddMessage(new DravaZo.MessageLog.MessageEvent(response, workflowInstance, this.Setting.Id, DravaZo.MessageLog.LogItemStatus.Processing, DravaZo.MessageLog.LogItemDataType.Response));
 
                 System.Text.Encoding encoding = System.Text.Encoding.UTF8;
                 if (!string.IsNullOrEmpty(this.Setting.Encoding))
@@ -102,7 +99,7 @@ namespace DravaZo.Functions.Senders
                             {
                                 webClient.Credentials = new NetworkCredential(this.Setting.UserName, this.Setting.Password);
                             }
-                            else
+                            else if (!webClient.UseDefaultCredentials)
                             {
                                 webClient.Credentials = null;
                             }
@@ -144,7 +141,7 @@ namespace DravaZo.Functions.Senders
                                     }
                                     else
                                     {
-                                        using (var reader = new StreamReader(stream))
+                                        using (var reader = new StreamReader(stream, encoding))
                                         {
                                             received = reader.ReadToEnd();
                                         }
@@ -214,7 +211,11 @@ namespace DravaZo.Functions.Senders
                 string error = "";
                 if (web.Response != null)
                 {
-                    error = new System.IO.StreamReader(web.Response.GetResponseStream()).ReadToEnd();
+                    using (WebResponse errorResponse = web.Response)
+                    using (var errorReader = new System.IO.StreamReader(errorResponse.GetResponseStream()))
+                    {
+                        error = errorReader.ReadToEnd();
+                    }
                 }
                 if (error == "")
                 {
@@ -652,8 +653,8 @@ namespace DravaZo.Functions.Senders
 
                 if (setting.AuthenticationMode == HttpAuthenticationModes.Basic && setting.Authentication)
                 {
-                    request.Credentials = new NetworkCredential(setting.UserName, setting.Password);
                     request.UseDefaultCredentials = setting.UseDefaultCredentials;
+                    request.Credentials = new NetworkCredential(setting.UserName, setting.Password);
                 }
                 else if (setting.AuthenticationMode == HttpAuthenticationModes.OAuth2 && accessToken != null)
                 {
