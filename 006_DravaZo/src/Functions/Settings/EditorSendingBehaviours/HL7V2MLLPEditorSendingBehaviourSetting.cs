@@ -126,6 +126,20 @@ namespace DravaZo.Functions.Settings.EditorSendingBehaviours
         {
             get
             {
+                if (messageEncoding != null)
+                {
+                    return messageEncoding;
+                }
+                if (!string.IsNullOrEmpty(Encoding))
+                {
+                    try
+                    {
+                        return System.Text.Encoding.GetEncoding(Encoding);
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
+                }
                 return Helpers.GetEncoding(true);
             }
             set
