@@ -7,7 +7,7 @@ namespace DravaZo.Functions.Settings
     [AiIgnore("FromPath")]
     [AiIgnore("FromSetting")]
     [AiIgnore("FromDirection")]
-    [AiIgnore("FromType ")]
+    [AiIgnore("FromType")]
     [Serializable()]
     public class NextTransformerAction : TransformerAction, ITransformerActionWithPair
     {
