@@ -68,7 +68,7 @@ namespace DravaZo.Functions.Settings.Receivers
         {
             get
             {
-                return Helpers.GetEncoding(true);
+                return this.messageEncoding ?? Helpers.GetEncoding(true);
             }
 
             set
