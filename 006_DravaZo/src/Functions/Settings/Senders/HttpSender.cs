@@ -70,6 +70,20 @@ namespace DravaZo.Functions.Settings.Senders
         {
             get
             {
+                if (messageEncoding != null)
+                {
+                    return messageEncoding;
+                }
+                if (!string.IsNullOrEmpty(Encoding))
+                {
+                    try
+                    {
+                        return System.Text.Encoding.GetEncoding(Encoding);
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
+                }
                 return Helpers.GetEncoding(true);
             }
             set
