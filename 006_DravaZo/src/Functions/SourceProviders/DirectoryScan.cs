@@ -10,6 +10,7 @@ namespace DravaZo.Functions.SourceProviders
     {
         int currentLocation = 0;
         FileSystemWatcher watcher = new FileSystemWatcher();
+        readonly object filesLock = new object();
 
         public Settings.SourceProviders.IDirectoryScanSourceProviderSetting Setting
         {
@@ -40,6 +41,7 @@ namespace DravaZo.Functions.SourceProviders
             base.FunctionClosed();
             watcher.Created -= OnCreated;
             watcher.Deleted -= OnDeleted;
+            watcher.Dispose();
             watcher = null;
             if (DocumentManager != null)
             {
@@ -63,13 +65,19 @@ namespace DravaZo.Functions.SourceProviders
 
         void OnCreated(object source, FileSystemEventArgs e)
         {
-            Files.Add(new FileInfo(e.FullPath));
+            lock (filesLock)
+            {
+                Files.Add(new FileInfo(e.FullPath));
+            }
 
         }
 
         void OnDeleted(object source, FileSystemEventArgs e)
         {
-            Files.Remove(new FileInfo(e.FullPath));
+            lock (filesLock)
+            {
+                Files.Remove(new FileInfo(e.FullPath));
+            }
         }
 
         public DocumentManager DocumentManager { get; set; }
@@ -79,34 +87,37 @@ namespace DravaZo.Functions.SourceProviders
             Pending = false;
             if (DocumentManager == null)
             {
-                if (Files.Count > 0)
+                lock (filesLock)
                 {
-                    if (!File.Exists(Files[0].FullName))
+                    if (Files.Count > 0)
                     {
-                        Files.RemoveAt(0);
-                        Pending = true;
-                        return;
-                    }
+                        if (!File.Exists(Files[0].FullName))
+                        {
+                            Files.RemoveAt(0);
+                            Pending = true;
+                            return;
+                        }
 
-                    DocumentManager = new DocumentManager();
-                    DocumentManager.MessageType = Setting.MessageType;
-                    DocumentManager.AutomaticValidation = false;
-                    DocumentManager.Load(Files[0].FullName, false);
-                    Files.RemoveAt(0);
-                }
-                else
-                {
-                    if (Setting.EndAfterProcessing)
-                    {
-                        Finished = true;
-                        Pending = true;
+                        DocumentManager = new DocumentManager();
+                        DocumentManager.MessageType = Setting.MessageType;
+                        DocumentManager.AutomaticValidation = false;
+                        DocumentManager.Load(Files[0].FullName, false);
+                        Files.RemoveAt(0);
                     }
                     else
                     {
-                        Pending = true;
-                    }
+                        if (Setting.EndAfterProcessing)
+                        {
+                            Finished = true;
+                            Pending = true;
+                        }
+                        else
+                        {
+                            Pending = true;
+                        }
 
-                    return;
+                        return;
+                    }
                 }
             }
             
