@@ -36,7 +36,7 @@ namespace DravaZo.Functions.Filters
 
         public string GetTransformerThatErrored()
         {
-            var transformer = (Settings.ITransformerAction)this.Setting.Transformers[i];
+            var transformer = this.Setting.Transformers != null && i >= 0 && i < this.Setting.Transformers.Count ? (Settings.ITransformerAction)this.Setting.Transformers[i] : null;
 
             if (transformer != null)
             {
@@ -50,6 +50,7 @@ namespace DravaZo.Functions.Filters
 
         protected override void FunctionTransform(WorkflowInstance workflowInstance)
         {
+            ConditionResults.Clear();
             TransformersDefault.FunctionTransform(workflowInstance, (Settings.ITransformerSetting)Setting, ref i, ConditionResults);
         }
     }

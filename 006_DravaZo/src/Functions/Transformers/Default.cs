@@ -37,13 +37,14 @@ namespace DravaZo.Functions.Transformers
 
         public string GetTransformerThatErrored()
         {
-            ITransformerAction transformerAction = Setting.Transformers[i];
+            ITransformerAction transformerAction = Setting.Transformers != null && i >= 0 && i < Setting.Transformers.Count ? Setting.Transformers[i] : null;
             return transformerAction != null ? "'" + transformerAction.Description + "' at position " + (i + 1) : "Unknown Transformer at position " + (i + 1);
         }
 
 
         protected override void FunctionTransform(WorkflowInstance workflowInstance)
         {
+            ConditionResults.Clear();
             FunctionTransform(workflowInstance, Setting, ref i, ConditionResults);
 
         }
