@@ -522,7 +522,7 @@ namespace DravaZo.Functions
             }
 
             //pad with 0's after all other functions.
-            if (valueCanBeFormatted.PaddingLength > 0 && value != "" && value != Convert.ToString("\""))
+            if (valueCanBeFormatted.PaddingLength > 0 && value != null && value != "" && value != Convert.ToString("\""))
             {
                 value = value.PadLeft(valueCanBeFormatted.PaddingLength, '0');
             }
@@ -589,7 +589,7 @@ namespace DravaZo.Functions
                         return Helpers.Base64Decode(value);
 
                     case Encodings.URLEncode:
-                        return Uri.EscapeUriString(value);
+                        return Uri.EscapeDataString(value);
 
                     case Encodings.URLDecode:
                         return Uri.UnescapeDataString(value);
