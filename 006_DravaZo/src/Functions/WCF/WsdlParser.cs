@@ -158,7 +158,7 @@ public class WsdlParser
             XmlNode port = null;
             foreach (XmlNode node in service.ChildNodes)
             {
-                if (node.LocalName == "documentation")continue;
+                if (node.LocalName != "port")continue;
                 servicesCount++;
 
                 if (SingleBinding && servicesCount > 1)continue;
@@ -562,8 +562,9 @@ public class WsdlParser
                     string elementtype = GetAttributByName(element, "type", false);
                     if (elementtype != "")
                     {
-                        elementNamespaceName = elementtype.Substring(0, elementtype.IndexOf(":", StringComparison.Ordinal));
-                        elementtype = elementtype.Substring(elementNamespaceName.Length + 1);
+                        int prefixLength = elementtype.IndexOf(":", StringComparison.Ordinal);
+                        elementNamespaceName = prefixLength >= 0 ? elementtype.Substring(0, prefixLength) : "";
+                        elementtype = elementtype.Substring(prefixLength + 1);
                     }
 
                     count++;
@@ -611,7 +612,7 @@ public class WsdlParser
 
                         soapMessage.Append(">");
 
-                        innerCount = AddChildProperties(soapMessage, indent + 3, namespaces.GetNamespaceShortcut(currentNamespace), schemaType, types, namespaceForChild, elementtype, new HashSet<string>(parentNamespacesAlreadyDefined.ToList()), clonedNamespaces, ref formQualified);
+                        innerCount = AddChildProperties(soapMessage, indent + 3, currentNamespace, schemaType, types, namespaceForChild, elementtype, new HashSet<string>(parentNamespacesAlreadyDefined.ToList()), clonedNamespaces, ref formQualified);
                     }
                     else
                     {
@@ -715,7 +716,7 @@ public class WsdlParser
                     {
                         string namespaceName = "";
                         string extensiontype = GetAttributByName(node2, "base", false);
-                        if (extensiontype != "")
+                        if (extensiontype.Contains(":"))
                         {
                             namespaceName = extensiontype.Substring(0, extensiontype.IndexOf(":", StringComparison.Ordinal));
                             extensiontype = extensiontype.Substring(namespaceName.Length + 1);
@@ -1001,16 +1002,18 @@ public class WsdlParser
                 {
                     if (fileName != "")
                     {
-                        if (!Imports.ContainsKey(nameSpace))
+                        fileName = ResolveSchemaLocation(fileName);
+                        string importKey = node.LocalName == "include" ? fileName : nameSpace;
+                        if (!Imports.ContainsKey(importKey))
                         {
                             XmlDocument doc = new XmlDocument();
                             LoadWsdl(doc, fileName);
-                            Imports[nameSpace] = doc;
+                            Imports[importKey] = doc;
                         }
 
                         if (nameSpace == schemaNamespace || node.LocalName == "include")
                         {
-                            foreach (XmlNode importedNode in Imports[nameSpace].ChildNodes)
+                            foreach (XmlNode importedNode in Imports[importKey].ChildNodes)
                             {
                                 if (importedNode.LocalName == "schema")
                                 {
@@ -1044,6 +1047,15 @@ public class WsdlParser
         }
 
         return false;
+    }
+
+    private string ResolveSchemaLocation(string location)
+    {
+        if (File.Exists(location) || Uri.TryCreate(location, UriKind.Absolute, out _))
+            return location;
+        if (Uri.TryCreate(Wsdl, UriKind.Absolute, out Uri baseUri) && !baseUri.IsFile)
+            return new Uri(baseUri, location).AbsoluteUri;
+        return location;
     }
 
     private void LoadWsdl(XmlDocument doc, string path)
@@ -1152,6 +1164,7 @@ public class WsdlParser
         private static int nameSpaceCounter;
         private Dictionary<string, string> ReverseNamespaces = new Dictionary<string, string>();
         private Dictionary<string, string> NamespacesShortcutKey = new Dictionary<string, string>();
+        private string DefaultNamespace;
 
         public Namespaces()
         {
@@ -1168,6 +1181,11 @@ public class WsdlParser
             if (NamespacesShortcutKey.ContainsKey(shortcut))
             {
                 return NamespacesShortcutKey[shortcut];
+            }
+
+            if (shortcut == "" && DefaultNamespace != null)
+            {
+                return DefaultNamespace;
             }
 
             if (NamespacesShortcutKey.Count == 0)
@@ -1213,6 +1231,14 @@ public class WsdlParser
                         namespaces.ReverseNamespaces[attribute.Value] = "NamespaceShortcutNotYetDefined";
                     }
                 }
+                else if (attribute.Name == "xmlns")
+                {
+                    namespaces.DefaultNamespace = attribute.Value;
+                    if (!namespaces.ReverseNamespaces.ContainsKey(attribute.Value))
+                    {
+                        namespaces.ReverseNamespaces[attribute.Value] = "NamespaceShortcutNotYetDefined";
+                    }
+                }
             }
 
             return namespaces;
@@ -1223,6 +1249,7 @@ public class WsdlParser
             return new Namespaces()
             {
                 ReverseNamespaces = ReverseNamespaces,
+                DefaultNamespace = DefaultNamespace,
                 NamespacesShortcutKey = new Dictionary<string, string>(NamespacesShortcutKey)
             };
         }
@@ -1230,6 +1257,7 @@ public class WsdlParser
         internal void UseThese(Namespaces namespaces)
         {
             ReverseNamespaces = namespaces.ReverseNamespaces;
+            DefaultNamespace = namespaces.DefaultNamespace;
             NamespacesShortcutKey = namespaces.NamespacesShortcutKey;
         }
     }
