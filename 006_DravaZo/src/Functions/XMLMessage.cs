@@ -371,6 +371,11 @@ namespace DravaZo.Functions
 				if (nodeByPath.ParentNode is XmlDocument)
 				{
 					((XmlDocument)(object)nodeByPath.ParentNode).LoadXml(value);
+					root = doc.DocumentElement;
+					if (currentRootNode != null)
+					{
+						currentRootNode = currentRootNode == nodeByPath ? root : null;
+					}
 					return;
 				}
 
@@ -382,7 +387,7 @@ namespace DravaZo.Functions
 				foreach (XmlNode childNode in xmlDocument.FirstChild!.ChildNodes)
 				{
 					XmlNode node = nodeByPath.OwnerDocument!.ImportNode(childNode, deep: true);
-					nodeByPath.ParentNode!.AppendChild(node);
+					nodeByPath.ParentNode!.InsertBefore(node, nodeByPath);
 				}
 
 				nodeByPath.ParentNode!.RemoveChild(nodeByPath);
