@@ -42,10 +42,11 @@ namespace DravaZo.GlobalVariables
                     {
                         if (instance == null)
                         {
-                            instance = new GlobalVariables();
+                            GlobalVariables newInstance = new GlobalVariables();
                             GlobalVariables.EnsureDirectoryExists();
-                            instance.VariableDictionary = new Dictionary<string, GlobalVariable>(StringComparer.InvariantCultureIgnoreCase);
-                            instance.InMemoryValues = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+                            newInstance.VariableDictionary = new Dictionary<string, GlobalVariable>(StringComparer.InvariantCultureIgnoreCase);
+                            newInstance.InMemoryValues = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+                            instance = newInstance;
                         }
                     }
                 }
