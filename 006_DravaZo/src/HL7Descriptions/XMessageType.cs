@@ -2125,7 +2125,7 @@ namespace DravaZo.HL7Descriptions
                     min = int.Parse(item.Attribute("minOccurs")?.Value ?? string.Empty);
                 }
 
-                var max = int.MaxValue;
+                var max = 1;
                 var maxAttribute = item.Attribute("maxOccurs");
                 if (maxAttribute != null)
                 {
