@@ -45,7 +45,8 @@ namespace DravaZo.HL7Descriptions
         
         public List<XBasePart> GetFieldsBelongingToSegment(string segmentName)
         {
-            return GetByName(segmentName).GetChildParts();
+            var segment = GetByName(segmentName);
+            return segment != null ? segment.GetChildParts() : null;
         }
 
 
