@@ -56,7 +56,10 @@ namespace DravaZo.HL7Descriptions
                 }
             }
 
-            return XDocument.Load(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(path + name), LoadOptions.PreserveWhitespace);
+            using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(path + name))
+            {
+                return XDocument.Load(stream, LoadOptions.PreserveWhitespace);
+            }
             
         }
 
