@@ -418,8 +418,13 @@ namespace DravaZo
                         break;
                     }
                     // A \r followed by anything else is ordinary text, so both characters are
-                    // kept: "A\rB\r\nC" yields "A\rB" then "C".
+                    // kept: "A\rB\r\nC" yields "A\rB" then "C". A following \r is examined again.
                     stringBuilder.Append(c);
+                    if (nextChar == '\r')
+                    {
+                        charCode = nextCharCode;
+                        continue;
+                    }
                     stringBuilder.Append(nextChar);
                 }
                 else
