@@ -266,7 +266,7 @@ namespace DravaZo.Http
 
             if (cert == null)
             {
-                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                using X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadOnly);
                 X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
                 if (certs.Count > 0)
@@ -284,7 +284,7 @@ namespace DravaZo.Http
 
         public static void BindPortToCertificate(int port, StoreLocation storeLocation, StoreName storeName, X509FindType x509FindType, string thumbPrint, string password, string assemblyGuid, bool openCmdWindowOnFailure)
         {
-            X509Store store = new X509Store(storeName, storeLocation);
+            using X509Store store = new X509Store(storeName, storeLocation);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection certs = store.Certificates.Find(x509FindType, thumbPrint, false);
             if (certs.Count > 0)
@@ -318,11 +318,11 @@ namespace DravaZo.Http
                 {
                     throw new Exception("Cannot bind the SSL certificate to this port because another application is already bound here.");
                 }
-                else if (assemblyInfo == MyAssemblies.IntegrationHost && assemblyGuid != AssemblyGuidForIntegrationHost)
+                else if (assemblyInfo == MyAssemblies.IntegrationHost && assemblyGuid.ToLower() != AssemblyGuidForIntegrationHost)
                 {
                     deleteBindingFirst = true;
                 }
-                else if (assemblyInfo == MyAssemblies.DravaZo && assemblyGuid != AssemblyGuidForDravaZo)
+                else if (assemblyInfo == MyAssemblies.DravaZo && assemblyGuid.ToLower() != AssemblyGuidForDravaZo)
                 {
                     deleteBindingFirst = true;
                 }
@@ -500,7 +500,7 @@ namespace DravaZo.Http
         /// </summary>
         public static X509Certificate2 GetDefaultSslCertificate()
         {
-            X509Store store = new X509Store("My", StoreLocation.LocalMachine);
+            using X509Store store = new X509Store("My", StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindByThumbprint, SharedSettings.DefaultSSLCertificateThumbprint, false);
             if (certs.Count == 0)
@@ -625,7 +625,7 @@ namespace DravaZo.Http
             {
                 if (IsUrlRegisteredForNonAdministrators(GetUrlAsHttp(url)))
                 {
-                    DeleteUrlRegistrationForNonAdministrators(url.Replace("https", "http"));
+                    DeleteUrlRegistrationForNonAdministrators("http" + url.Substring("https".Length));
                 }
             }
             else
