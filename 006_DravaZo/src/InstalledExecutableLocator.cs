@@ -58,10 +58,14 @@ namespace DravaZo
                 string normalizedDirectory;
                 try
                 {
-                    // Trimming trailing separators before GetFullPath makes "C:\App\" and "C:\App"
-                    // compare equal; a path that GetFullPath rejects is skipped rather than ending
-                    // the search.
-                    normalizedDirectory = Path.GetFullPath(directory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                    // Trimming trailing separators after GetFullPath, except on a root, makes
+                    // "C:\App\" and "C:\App" compare equal; a path that GetFullPath rejects is
+                    // skipped rather than ending the search.
+                    normalizedDirectory = Path.GetFullPath(directory);
+                    if (!string.Equals(normalizedDirectory, Path.GetPathRoot(normalizedDirectory), StringComparison.OrdinalIgnoreCase))
+                    {
+                        normalizedDirectory = normalizedDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                    }
                 }
                 catch
                 {
