@@ -19,6 +19,7 @@ namespace DravaZo.LookupTables
         private readonly ConcurrentDictionary<string, object> _fileLocks = new ConcurrentDictionary<string, object>();
         private string settingPath = Path.Combine(EnvironmentFunctions.TableProgramDataPath, $"Landario{Path.DirectorySeparatorChar}LookupTables");
         private FileSystemWatcher fileWatcher;
+        private FileSystemWatcher jsonWatcher;
 
         private LookupTables()
         {
@@ -136,11 +137,10 @@ namespace DravaZo.LookupTables
                 {
                     if (!string.IsNullOrEmpty(line))             // ignore blank rows
                     {
-                        var s = new System.Text.RegularExpressions.Regex("((?<=\")[^\"]*(?=\"(,|$)+)|(?<=,|^)[^,\"]*(?=,|$))");
-                        var matches = s.Matches(line);
+                        var matches = SplitCsvLine(line);
                         if (matches.Count > 1)
                         {
-                            tempTable[matches[0].ToString()] = matches[1].ToString();
+                            tempTable[matches[0]] = matches[1];
                         }
                     }
                 }
@@ -180,6 +180,31 @@ namespace DravaZo.LookupTables
                 }
             }
         }
+        private static List<string> SplitCsvLine(string line)
+        {
+            var fields = new List<string>();
+            var sb = new System.Text.StringBuilder();
+            bool inQuotes = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                char c = line[i];
+                if (inQuotes)
+                {
+                    if (c == '"')
+                    {
+                        if (i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; }
+                        else inQuotes = false;
+                    }
+                    else sb.Append(c);
+                }
+                else if (c == '"' && sb.ToString().Trim().Length == 0) { sb.Clear(); inQuotes = true; }
+                else if (c == ',') { fields.Add(sb.ToString()); sb.Clear(); }
+                else sb.Append(c);
+            }
+            fields.Add(sb.ToString());
+            return fields;
+        }
+
         public static string[] ParseCsvRow(string csvrow)
         {
             if (csvrow.Contains("ᖳ"))
@@ -192,8 +217,8 @@ namespace DravaZo.LookupTables
             {
                 for (int x = 0; x <= parts.Length - 1; x++)
                 {
-                    if ((Math.Round(Math.Round((decimal)x / 2) * 2) == x) && (parts[x].Trim() == ","))   // check even fields for lone commas (fields outside of quotes)
-                        parts[x] = "ᖳ";
+                    if (Math.Round(Math.Round((decimal)x / 2) * 2) == x)   // mark commas in even fields (fields outside of quotes)
+                        parts[x] = parts[x].Replace(",", "ᖳ");
                     newdata += (x > 0 ? "\"" : "") + parts[x].Trim();
                 }
 
@@ -269,6 +294,7 @@ namespace DravaZo.LookupTables
                 lock (GetFileLock(path))
                 {
                     int rownum = 0;
+                    File.WriteAllText(path, "");
                     foreach (var kvp in table.ToArray())
                     {
                         string f1 = prepCsvField(kvp.Key);
@@ -395,7 +421,7 @@ namespace DravaZo.LookupTables
             fileWatcher.Renamed += OnFileRenamed;
 
             // Also watch for JSON configuration changes
-            var jsonWatcher = new FileSystemWatcher(settingPath);
+            jsonWatcher = new FileSystemWatcher(settingPath);
             jsonWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
             jsonWatcher.EnableRaisingEvents = true;
             jsonWatcher.Filter = "*.json";
@@ -409,6 +435,7 @@ namespace DravaZo.LookupTables
             System.Threading.Tasks.Task.Delay(100).ContinueWith(_ =>                                     // 100 ms run this code async after a quick pause
             {                                               // (We need to let the file write finish before reading) 
                 var tableName = Path.GetFileNameWithoutExtension(e.FullPath);
+                if (!File.Exists(e.FullPath)) { LookupTablesDictionary.TryRemove(tableName, out LookupTable _); return; }
                 try { LoadLookupTable(tableName); }
                 catch (Exception) { Log.Instance.Error("Error reloading lookup table " + tableName); }
                 });
