@@ -19,7 +19,7 @@ public class MLLPConnectionSetting: IConnectionSetting
     public string Name { get; set; }
     [AiExample("127.0.0.1")]
     public string Server { get; set; }
-    [AiRange(1, 655536)]
+    [AiRange(1, 65535)]
     public int Port { get; set; }
 
     [AiIgnore]
