@@ -646,7 +646,7 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
 
             var startWhitespaceLength = item.Line.Length - trimmedStart.Length;
             var trimmedStart2 = trimmedStart.TrimEnd();
-            if (!trimmedStart2.IsWhiteSpace() && lastLength > 2 && trimmedStart2.Slice(0, 3).StartsWith(segmentName))
+            if (!trimmedStart2.IsWhiteSpace() && trimmedStart2.Length > 2 && trimmedStart2.Slice(0, 3).StartsWith(segmentName))
             {
 
                 segmentCount++;
@@ -685,6 +685,7 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
                             if (repeatCount != path.FieldRepeatIndexInt
                                 || (repeatResults != null && path.FieldRepeatIndex == null))
                             {
+                                var repeatFound = false;
                                 foreach (var item2 in StringExtensions.SplitWithReadonlySpan(valueTrimEnd, '~'))
                                 {
                                     var repeatSplit = item2;
@@ -692,12 +693,13 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
                                     if (repeatCount == path.FieldRepeatIndexInt)
                                     {
                                         valueTrimEnd = repeatSplit.Line;
+                                        repeatFound = true;
                                         break;
                                     }
                                     repeatCount++;
 
                                 }
-                                if (repeatCount != path.FieldRepeatIndexInt)
+                                if (!repeatFound)
                                 {
                                     if (repeatResults != null)
                                         continue;
@@ -1164,7 +1166,8 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
     }
     public void Dispose()
     {
-        DescriptionManager.DataTableUpdated -= DescriptionManager_DataTableUpdated;
+        if (DescriptionManager != null)
+            DescriptionManager.DataTableUpdated -= DescriptionManager_DataTableUpdated;
     }
 
     /// <summary>
