@@ -376,7 +376,7 @@ namespace DravaZo.MessageFilters
                 }
             }
 
-            return andBlockValid && orResult.Value; // Final decision based on the last evaluated result
+            return andBlockValid && orResult == true; // Final decision based on the last evaluated result
         }
 
         private static void RecordRemainingTraceConditionChecks(WorkflowInstance workflowInstance, IReadOnlyList<MessageFilter> filters, int startIndex, string detail)
