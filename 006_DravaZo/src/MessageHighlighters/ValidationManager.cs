@@ -36,11 +36,14 @@ namespace DravaZo.MessageHighlighters
                 {
                     lock (syncRoot)
                     {
-                        if (instance == null) instance = new ValidationManager();
+                        if (instance == null)
+                        {
+                            ValidationManager created = new ValidationManager();
+                            created.MessageHighlighters = new ObservableCollection<MessageHighlighter>();
+                            instance = created;
+                            instance.LoadHighlighters();
+                        }
                     }
-
-                    instance.MessageHighlighters = new ObservableCollection<MessageHighlighter>();
-                    instance.LoadHighlighters();
                 }
 
                 return instance;
@@ -315,6 +318,7 @@ namespace DravaZo.MessageHighlighters
 
             CreateProgramDataDirectory();
             Helpers.SerializeNewtonSoftJSON(ValidatorsPath + Helpers.ReplaceInvalidFileNameChars(instance.CurrentHighlightersCollection.Description, "") + ".DravaZoValidators", instance.CurrentHighlightersCollection);
+            LoadedHighlightersCollection.Clear();
         }
 
         private HighlightersCollection CreateDefaultHighlightersSet()
@@ -518,7 +522,7 @@ namespace DravaZo.MessageHighlighters
         public void CopyCurrentHighlightersToFilePath(string filename)
         {
             SaveHighlighters();
-            File.Copy(ValidatorsPath + Helpers.ReplaceInvalidFileNameChars(instance.CurrentHighlightersCollection.Description, "") + ".DravaZoValidators", filename);
+            File.Copy(ValidatorsPath + Helpers.ReplaceInvalidFileNameChars(instance.CurrentHighlightersCollection.Description, "") + ".DravaZoValidators", filename, true);
         }
 
         public void DeleteHighlighterSet(HighlightersCollection curItem)
@@ -526,10 +530,11 @@ namespace DravaZo.MessageHighlighters
             BackupFileIfExists(Path.Combine(highlightersDir, curItem.Name + HighlighterSetFileExtension));
             BackupFileIfExists(ValidatorsPath + Helpers.ReplaceInvalidFileNameChars(curItem.Description, "") + ".DravaZoValidators");
 
+            LoadedHighlightersCollection.Clear();
             instance.CurrentHighlightersCollection = null;
             Instance.HighlighterSets.Remove(curItem);
 			if(instance.HighlighterSets.Count > 0)
-				instance.currentHighlightersCollection = instance.HighlighterSets[0];
+				instance.CurrentHighlightersCollection = instance.HighlighterSets[0];
         }
 
         private static void BackupFileIfExists(string filePath)
