@@ -10,6 +10,7 @@ namespace DravaZo.MessageLog
         public ErrorEvent(string message, Guid rootFunctionId, int rootFunctionInstanceId, Guid functionId,
             string error) 
         {
+            Message = message;
             RootFunctionId = rootFunctionId;
             FunctionId = functionId;
             Error = error;
