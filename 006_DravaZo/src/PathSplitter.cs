@@ -45,8 +45,9 @@ namespace DravaZo
         }
 
         public PathSplitter(string segment, int field)
-            : this(segment)
         {
+            this.Segment = segment;
+            this.IsValid = true;
             this.Field = field.ToString();
             this.PathTerminationPoint = PathTypes.Field;
         }
