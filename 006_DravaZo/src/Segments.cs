@@ -25,7 +25,7 @@ namespace DravaZo
         /// collection of <see cref="IHL7Segment"/> instances for this object's data.
         /// </summary>
         public Segments(IList<IHL7Segment> segments)
-            : base(segments)
+            : base(segments.ToList())
         { }
 
         /// <summary>
