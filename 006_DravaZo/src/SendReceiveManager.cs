@@ -283,7 +283,7 @@ namespace DravaZo
                             return;
                         }
 
-                        if (CurrentSourceProvider.Pending)
+                        if (CurrentSourceProvider != null && CurrentSourceProvider.Pending)
                         {
                             Thread.Sleep(10); //Shouldn't need this, but just to be sure
                         }
@@ -411,6 +411,7 @@ namespace DravaZo
                     RaiseError(this, "Cannot start receiving because " + ReceiveConnection.Name + " is not enabled.  Please edit it and set it to enabled.");
                 }
                 receiverWorker.CancelAsync();
+                return;
             }
 
             IReceiverSetting receivingSettings = ReceiveConnection;
@@ -1656,7 +1657,8 @@ namespace DravaZo
                 if (receiverSetting is IReceiverWithResponseSetting responderSetting)
                 {
                     GetResponseMessage(workflowInstance, responderSetting);
-                    MessageLog.MessageLogger.Instance.AddMessage(new MessageLog.MessageEvent(workflowInstance.ResponseMessage.Text, workflowInstance, receiverSetting.Id, MessageLog.LogItemStatus.Processing, MessageLog.LogItemDataType.Response));
+                    if (workflowInstance.ResponseMessage is not null)
+                        MessageLog.MessageLogger.Instance.AddMessage(new MessageLog.MessageEvent(workflowInstance.ResponseMessage.Text, workflowInstance, receiverSetting.Id, MessageLog.LogItemStatus.Processing, MessageLog.LogItemDataType.Response));
                 }
 
                 MessageLog.MessageLogger.Instance.AddMessage(new MessageLog.MessageEvent(workflowInstance, receiverSetting.Id, MessageLog.LogItemStatus.Completed));
