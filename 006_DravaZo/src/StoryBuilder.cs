@@ -543,7 +543,7 @@ namespace DravaZo
             string path = segment.LocationCode + "-";
 
             var locationCodeText = HyperLink(Header("Referral Infomation (" + segment.LocationCode + "):"), path + "6");
-            var identifier = HyperLinkInBody(Id(segment.GetPartNiceText(12)), path + "6");
+            var identifier = HyperLinkInBody(Id(segment.GetPartNiceText(6)), path + "6");
 
             var issuingProvider = HyperLinkInBody(segment.GetPartNiceText(3, 2).ToLower(), path + "3.2");            
 
@@ -599,7 +599,7 @@ namespace DravaZo
                 Body(CapitalFirstLetter(HasText("The ", preferredProviderRole, " is ") +  
                          CapitalFirstLetter( Sustitute("unknown ", Space(surname) + Space(forename) + id)) +  
                          HasText("from ", Space(city), "") +
-                         HasText("prefers contact by", Space(preferredContactMethod)))                   
+                         HasText("prefers contact by ", Space(preferredContactMethod)))                   
                    +
                    NewLine(HasText("Effective start: ", effectiveStartDate, " (" + effectiveStartDateInWords + ")")) +
                    NewLine(HasText("Effective end: ", effectiveEndDate, " (" + effectiveEndDateInWords + ")"))) +
@@ -726,8 +726,17 @@ namespace DravaZo
 
             if (text.StartsWith("<", StringComparison.Ordinal))
             {
-                int p = text.IndexOf(">", StringComparison.Ordinal) + 1;
-                if (p > 0)
+                int p = 0;
+                while (p < text.Length && text[p] == '<')
+                {
+                    int q = text.IndexOf(">", p, StringComparison.Ordinal) + 1;
+                    if (q == 0)
+                    {
+                        break;
+                    }
+                    p = q;
+                }
+                if (p > 0 && p < text.Length)
                 {
                     return text.Substring(0, p) + text.Substring(p, 1).ToUpper() + text.Substring(p + 1);
                 }
