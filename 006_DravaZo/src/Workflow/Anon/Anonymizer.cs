@@ -24,12 +24,13 @@ namespace DravaZo.Workflow.Anon
                 {
                     lock (syncRoot)
                     {
-                        if (instance == null)
+                        if (instance != null)
                         {
-                            instance = new Anonymizer();
+                            return instance;
                         }
-                        instance.Replacements = new Dictionary<string, List<Replacement>>();
-                        instance.workflowInstance = new WorkflowInstance(Guid.NewGuid(), 1);
+                        Anonymizer newInstance = new Anonymizer();
+                        newInstance.Replacements = new Dictionary<string, List<Replacement>>();
+                        newInstance.workflowInstance = new WorkflowInstance(Guid.NewGuid(), 1);
                         List<Replacement> replacementList = new List<Replacement>();
                         string configureReplacements = SharedSettings.AnonymizerReplacements;
                         if (string.Equals(configureReplacements, "build", StringComparison.OrdinalIgnoreCase))
@@ -56,7 +57,8 @@ namespace DravaZo.Workflow.Anon
                             }
 
                         }
-                        instance.Replacements = LoadReplacements(replacementList);
+                        newInstance.Replacements = LoadReplacements(replacementList);
+                        instance = newInstance;
 
                     }
                 }
@@ -600,7 +602,7 @@ namespace DravaZo.Workflow.Anon
                             if (int.TryParse(basePart.Text, out i))
                             {
 
-                                basePart.Text = new Random().Next((int)Math.Pow(10, (basePart.Text.Length - 1)), (int)Math.Pow(10, (basePart.Text.Length))).ToString();
+                                basePart.Text = new Random().Next((int)Math.Pow(10, (basePart.Text.Length - 1)), (int)Math.Min(Math.Pow(10, (basePart.Text.Length)), int.MaxValue)).ToString();
                             }
                             else
                             {
@@ -653,6 +655,7 @@ namespace DravaZo.Workflow.Anon
                                 BasePart bp = message.GetPart(currentPath);
                                 if (bp != null)
                                 {
+                                    ReplacementType bpReplacementType = replacementType;
                                     if (pathsToReplace != null)
                                     {
                                         PathSplitter bpPath = new PathSplitter(bp.GetPath());
@@ -666,13 +669,13 @@ namespace DravaZo.Workflow.Anon
                                         }
                                         if (bp.Text.Contains("${"))
                                         {
-                                            replacementType = ReplacementType.DataTableData;
+                                            bpReplacementType = ReplacementType.DataTableData;
                                         }
                                     }
                                     if (replacement.Always || !String.IsNullOrEmpty(bp.Text) && bp.Text != "\"\"")
                                     {
                                         replacementDone = true;
-                                        switch (replacementType)
+                                        switch (bpReplacementType)
                                         {
                                             case ReplacementType.DataTableData:
                                                 bp.Text = GetValueFromVariableText(replacement.Value);
