@@ -438,7 +438,7 @@ namespace DravaZo
 			}
 			else if (variableID == "WORKFLOWERROR")
 			{
-				bool hasError = bool.Parse(value);
+				bool.TryParse(value?.Trim(), out bool hasError);
 				if (hasError && !IsSimulationOnlyTrace)
 				{
 					MessageLog.MessageLogger.Instance.AddMessage(new MessageLog.MessageEvent("WorkflowError variable set to true by workflow logic.",
@@ -484,6 +484,7 @@ namespace DravaZo
 			{
 				try
 				{
+					variables.Clear();
 					if (Variables != null)
 					{
 						foreach (var var in Variables)
