@@ -273,7 +273,7 @@ internal static partial class Program
                     if (!cancellation.IsCancellationRequested && navigated) PublishLicenseState(lifecycle);
                     else if (!cancellation.IsCancellationRequested && !ownerWindowClosed) window.Invoke(() => chrome.HideOpening(false));
                     // The error text is HTML-encoded before it is placed into the raw page.
-                    window.Invoke(() => window.LoadRawString("<html><body style='font:16px Segoe UI;padding:36px'><h2>DravaZo could not start</h2><p>" + System.Net.WebUtility.HtmlEncode(error.Message) + "</p><p>Close this window and try again.</p></body></html>"));
+                    if (!ownerWindowClosed) window.Invoke(() => window.LoadRawString("<html><body style='font:16px Segoe UI;padding:36px'><h2>DravaZo could not start</h2><p>" + System.Net.WebUtility.HtmlEncode(error.Message) + "</p><p>Close this window and try again.</p></body></html>"));
                 }
             });
             Log("NATIVE_MESSAGE_LOOP_BEGIN");
@@ -319,7 +319,7 @@ internal static partial class Program
             catch (AggregateException e) { Log("DRAIN_FAILURE " + e.GetBaseException().Message); }
             // Disposing the lease closes the lock file handle; RemoveOpeningPage deletes a
             // temporary splash that was never cleared.
-            instanceLease?.Dispose(); session?.Dispose(); RemoveOpeningPage();
+            var leasePath = instanceLease?.Name; instanceLease?.Dispose(); if (leasePath is not null) TryDelete(leasePath); session?.Dispose(); RemoveOpeningPage();
             cancellation.Dispose();
         }
     }
@@ -738,9 +738,10 @@ PhotinoWindow? window = null;
         try { return new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None); }
         catch (IOException)
         {
-            // A lock file last written more than a minute ago is deleted, and creation is tried
-            // once more. If that also fails, InvalidOperationException sends Main to RunJoined.
-            try { if (DateTime.UtcNow - File.GetLastWriteTimeUtc(path) > TimeSpan.FromMinutes(1)) File.Delete(path); } catch (IOException) { }
+            // A lock file last written more than a minute ago and no longer held open is deleted,
+            // and creation is tried once more. If that also fails, InvalidOperationException sends
+            // Main to RunJoined.
+            try { if (DateTime.UtcNow - File.GetLastWriteTimeUtc(path) > TimeSpan.FromMinutes(1)) { using (new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.None)) { } File.Delete(path); } } catch (IOException) { }
             try { return new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None); }
             catch (IOException e) { throw new InvalidOperationException("Another copy of DravaZo is already using this state. Use the existing window or open another folder.", e); }
         }
