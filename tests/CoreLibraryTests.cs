@@ -155,10 +155,11 @@ public class CoreLibraryTests
     {
         string folder = Path.Combine(EnvironmentFunctions.TableProgramDataPath, "Landario", "LookupTables");
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "Gender.csv"), "F,Female\nM,Male\n\"U\",\"Unknown, not stated\"\n");
+        File.WriteAllText(Path.Combine(folder, "Gender.csv"), "F,Female\nM,Male\n\"U\",\"Unknown, not stated\"\n\"Q\",\"Says \"\"hi\"\"\"\n");
         var instance = new WorkflowInstance(Guid.NewGuid(), 1);
         Assert.Equal("Female", instance.LookupValue("Gender", "F"));
         Assert.Equal("Unknown, not stated", Lookups.Instance.GetValue("gender", "U"));
+        Assert.Equal("Says \"hi\"", Lookups.Instance.GetValue("Gender", "Q"));
         Assert.Equal("X", Lookups.Instance.GetValue("Gender", "X"));    // missing: the original value by default
     }
 

@@ -37,22 +37,23 @@ public class IntegrationJobsTests
         return rows;
     }
 
-    // The receiver polls for new rows (a query parameter leaves one out), each row's post-execution query marks it
-    // done; the sender inserts each row elsewhere with parameters bound to the row and returns the first row.
+    // The receiver polls for new rows (a query parameter leaves one out; a null binary column reads as empty), each
+    // row's post-execution query marks it done; the sender inserts each row elsewhere with parameters bound to the row
+    // and returns the first row.
     [Theory]
     [InlineData(DataProviders.PostgreSql)]
     [InlineData(DataProviders.MySql)]
     public void Database_receiver_polls_and_database_sender_writes(DataProviders provider)
     {
         string source = "h5src_" + provider, target = "h5dst_" + provider;
-        Sql(provider, $"DROP TABLE IF EXISTS {source}; DROP TABLE IF EXISTS {target}; CREATE TABLE {source} (id INT, name VARCHAR(50), done INT DEFAULT 0); " +
+        Sql(provider, $"DROP TABLE IF EXISTS {source}; DROP TABLE IF EXISTS {target}; CREATE TABLE {source} (id INT, name VARCHAR(50), doc {(provider == DataProviders.PostgreSql ? "BYTEA" : "BLOB")}, done INT DEFAULT 0); " +
             $"CREATE TABLE {target} (id INT, name VARCHAR(50)); INSERT INTO {source} (id, name) VALUES (1, 'alice'), (2, 'bob'), (50, 'big')");
         Guid receiver = Flow.Id(), sender = Flow.Id();
         var manager = Flow.Start(
             Flow.S<DatabaseReceiverSetting>(receiver, new
             {
                 DataProvider = provider, ConnectionString = ConnectionString(provider), PollingInterval = "00:00:00.500", MessageType = MessageTypes.CSV,
-                SqlQuery = $"SELECT id, name FROM {source} WHERE done = 0 AND id < CAST(@max AS INT) ORDER BY id",
+                SqlQuery = $"SELECT id, name, doc FROM {source} WHERE done = 0 AND id < CAST(@max AS INT) ORDER BY id",
                 Parameters = new[] { new { Name = "@max", Value = "10", FromDirection = MessageSourceDirection.variable } },
                 ExecutePostProcessQuery = true, PostExecutionSqlQuery = $"UPDATE {source} SET done = 1 WHERE id = CAST(@id AS INT)",
                 PostExecutionParameters = new[] { new { Name = "@id", Value = "[0]", FromSetting = receiver, FromDirection = MessageSourceDirection.inbound } },

@@ -275,8 +275,9 @@ public class WorkflowTests
         finally { Flow.Stop(manager); }
     }
 
-    // The HTTP receiver (its own listener, basic auth) hands the body, method, query parameters and URL sections to
-    // the workflow; the HTTP sender POSTs with a header and basic auth, and GETs, and the receiver returns the GET's response.
+    // The HTTP receiver (its own listener, basic auth: a wrong password is refused) hands the body, method, query
+    // parameters and URL sections to the workflow; the HTTP sender POSTs with a header and basic auth, and GETs, and
+    // the receiver returns the GET's response.
     [Fact]
     public void Http_receiver_and_http_sender_post_and_get()
     {
@@ -314,6 +315,8 @@ public class WorkflowTests
                 catch (AggregateException) { return HttpStatusCode.OK; }
             }, code => code != HttpStatusCode.OK);
             Assert.Equal(HttpStatusCode.Unauthorized, status);
+            client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("in:wrong")));
+            Assert.Equal(HttpStatusCode.Unauthorized, client.PostAsync($"http://127.0.0.1:{port}/in/", new StringContent("{}")).Result.StatusCode);
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("in:pw")));
             var answer = client.PostAsync($"http://127.0.0.1:{port}/in/W7?patient=P42", new StringContent("{\"a\":1}")).Result.Content.ReadAsStringAsync().Result;
             Assert.True(answer != null, string.Join("\n", Flow.Errors));
@@ -459,6 +462,22 @@ public class WorkflowTests
             Flow.S<Receivers.TimerReceiverSetting>(timer, new { Interval = "00:00:00.1", Iterations = 1, EndAfterProcessing = true, Activities = new[] { code } }),
             Flow.S<Senders.CodeSenderSetting>(code, new { MessageType = MessageTypes.Text, MessageTemplate = "x", Code = "((DravaZo.WorkflowInstance)workflowInstance).Errored(\"no ward\"); return \"\";" }));
         try { Assert.Equal((LogItemStatus.Errored, "no ward"), (Flow.WaitLogs(timer).Single().Status, Flow.Logs(timer).Single().ErrorMessage)); }
+        finally { Flow.Stop(manager); }
+    }
+
+    // Code that fails after an await fails its activity: the message's log record is Errored with the code's error.
+    [Fact]
+    public void Code_that_fails_after_an_await_logs_its_message_errored()
+    {
+        Guid timer = Flow.Id(), code = Flow.Id();
+        var manager = Flow.Start(
+            Flow.S<Receivers.TimerReceiverSetting>(timer, new { Interval = "00:00:00.1", Iterations = 1, EndAfterProcessing = true, Activities = new[] { code } }),
+            Flow.S<Senders.CodeSenderSetting>(code, new { MessageType = MessageTypes.Text, MessageTemplate = "x", Code = "await System.Threading.Tasks.Task.Delay(200); throw new System.Exception(\"no ward\");" }));
+        try
+        {
+            Assert.Equal(LogItemStatus.Errored, Flow.WaitLogs(timer).Single().Status);
+            Assert.Contains("no ward", Flow.Logs(timer).Single().ErrorMessage);
+        }
         finally { Flow.Stop(manager); }
     }
 
