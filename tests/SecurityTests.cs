@@ -1,4 +1,4 @@
-// Admin security, permissions and certificates (issues 8 and 9) through the started back end: the desktop back end and
+// Admin security, permissions and certificates through the started back end: the desktop back end and
 // the service (ServiceTests' HostProcess), the OIDC stand-in (stubs/OidcProvider) and the service's command line. Refusals
 // reach the client as the host's error envelope (500 with errorType). The licence stand-in refuses every licence, so
 // in service mode permission management stops at the licence check; the store's revision conflict (which the
