@@ -669,9 +669,9 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
                         currentFieldIndex = 0;
                     }
                     var fieldIndex = int.Parse(path.Field);
-                    foreach (var item4 in StringExtensions.SplitWithReadonlySpan(trimmedStart2, '|'))
+                    foreach (var fieldItem in StringExtensions.SplitWithReadonlySpan(trimmedStart2, '|'))
                     {
-                        var valueTrimEnd = item4.Line;
+                        var valueTrimEnd = fieldItem.Line;
                         currentFieldIndex++;
                         if (currentFieldIndex == fieldIndex)
                         {
@@ -686,10 +686,8 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
                                 || (repeatResults != null && path.FieldRepeatIndex == null))
                             {
                                 var repeatFound = false;
-                                foreach (var item2 in StringExtensions.SplitWithReadonlySpan(valueTrimEnd, '~'))
+                                foreach (var repeatSplit in StringExtensions.SplitWithReadonlySpan(valueTrimEnd, '~'))
                                 {
-                                    var repeatSplit = item2;
-
                                     if (repeatCount == path.FieldRepeatIndexInt)
                                     {
                                         valueTrimEnd = repeatSplit.Line;
@@ -719,7 +717,7 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
 
                             var componentIndex = 0;
                             var actualComponent = int.Parse(path.Component);
-                            foreach (var item3 in StringExtensions.SplitWithReadonlySpan(valueTrimEnd, '^'))
+                            foreach (var componentItem in StringExtensions.SplitWithReadonlySpan(valueTrimEnd, '^'))
                             {
                                 componentIndex++;
 
@@ -728,14 +726,14 @@ public class Message : BasePart, IComparable, IComparer, IEquatable<Message>, ID
                                     if (path.PathTerminationPoint == PathTypes.Component)
                                     {
                                         if (repeatResults == null)
-                                            return item3.Line.ToString();
-                                        else repeatResults.Add(item3.Line.ToString());
+                                            return componentItem.Line.ToString();
+                                        else repeatResults.Add(componentItem.Line.ToString());
                                         break;
                                     }
 
                                     var subComponentIndex = 0;
                                     var actualSubComponent = int.Parse(path.SubComponent);
-                                    foreach (var subItem in StringExtensions.SplitWithReadonlySpan(item3.Line, '&'))
+                                    foreach (var subItem in StringExtensions.SplitWithReadonlySpan(componentItem.Line, '&'))
                                     {
 
                                         subComponentIndex++;

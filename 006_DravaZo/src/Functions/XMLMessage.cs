@@ -236,33 +236,33 @@ namespace DravaZo.Functions
 				}
 				else
 				{
-					int num = 0;
-					int num2 = pathSegment.IndexOf("[", StringComparison.Ordinal);
-					string text;
-					if (num2 >= 0)
+					int index = 0;
+					int indexStart = pathSegment.IndexOf("[", StringComparison.Ordinal);
+					string elementName;
+					if (indexStart >= 0)
 					{
-						num2++;
-						int num3 = pathSegment.IndexOf("]", num2);
-						num = int.Parse(pathSegment.Substring(num2, num3 - num2));
-						text = pathSegment.Substring(0, num2 - 1);
+						indexStart++;
+						int indexEnd = pathSegment.IndexOf("]", indexStart);
+						index = int.Parse(pathSegment.Substring(indexStart, indexEnd - indexStart));
+						elementName = pathSegment.Substring(0, indexStart - 1);
 					}
 					else
 					{
-						text = pathSegment;
+						elementName = pathSegment;
 					}
 
-					int num4 = 1;
+					int position = 1;
 					foreach (XmlNode childNode in parentNode.ChildNodes)
 					{
-						string name = ((!text.Contains(":")) ? childNode.LocalName : childNode.Name);
-						if (string.Equals(name, text, StringComparison.InvariantCultureIgnoreCase) || text == "*")
+						string name = ((!elementName.Contains(":")) ? childNode.LocalName : childNode.Name);
+						if (string.Equals(name, elementName, StringComparison.InvariantCultureIgnoreCase) || elementName == "*")
 						{
-							if (num4 >= num)
+							if (position >= index)
 							{
 								return childNode;
 							}
 
-							num4++;
+							position++;
 						}
 					}
 

@@ -134,79 +134,79 @@ namespace DravaZo.Functions.Receivers
 				}
 				return;
 			}
-			int num = GetNextQueueId();
-			QueueItem queueItem = new QueueItem(num);
+			int queueId = GetNextQueueId();
+			QueueItem queueItem = new QueueItem(queueId);
 			try
 			{
-				HttpListenerContext result2 = result.Result;
+				HttpListenerContext context = result.Result;
 				if (Setting.UseSsl || Setting.Authentication)
 				{
 					if (Setting.Authentication)
 					{
-						HttpListenerBasicIdentity httpListenerIdentity = (HttpListenerBasicIdentity)result2.User.Identity;
+						HttpListenerBasicIdentity httpListenerIdentity = (HttpListenerBasicIdentity)context.User.Identity;
 						if (httpListenerIdentity.Name != Setting.AuthenticationUserName || httpListenerIdentity.Password != Setting.AuthenticationPassword)
 						{
-							result2.Response.StatusCode = 401;
-							ReturnEmptyContent(result2);
+							context.Response.StatusCode = 401;
+							ReturnEmptyContent(context);
 							Log.Instance.Error("The Http Reciever '" + Setting.Name + "' was called with an Incorrect Username or Password.");
 							return;
 						}
 					}
 					if (Setting.UseSsl && Setting.RequireClientCertificate)
 					{
-						X509Certificate2 clientCertificate = result2.Request.GetClientCertificate();
+						X509Certificate2 clientCertificate = context.Request.GetClientCertificate();
 						if (clientCertificate == null || !ThumbprintMatches(clientCertificate, Setting.ClientCertificateThumbPrint))
 						{
-							result2.Response.StatusCode = 403;
-							ReturnEmptyContent(result2);
+							context.Response.StatusCode = 403;
+							ReturnEmptyContent(context);
 							Log.Instance.Error("The Http Reciever '" + Setting.Name + "' did not recieve the required client certificate.");
 							return;
 						}
 					}
 				}
-				string message = new StreamReader(result2.Request.InputStream).ReadToEnd();
-				queueItem.HttpMethod = result2.Request.HttpMethod;
-				queueItem.ClientIP = result2.Request.RemoteEndPoint?.ToString();
+				string message = new StreamReader(context.Request.InputStream).ReadToEnd();
+				queueItem.HttpMethod = context.Request.HttpMethod;
+				queueItem.ClientIP = context.Request.RemoteEndPoint?.ToString();
 				if (queueItem.HttpMethod == "HEAD")
 				{
 					Log.Instance.Debug("Received a ping.");
-					result2.Response.StatusCode = 200;
-					ReturnEmptyContent(result2);
+					context.Response.StatusCode = 200;
+					ReturnEmptyContent(context);
 					return;
 				}
 				queueItem.InboundParameters = new Dictionary<string, string>();
 				if (Setting.ExtractParameters)
 				{
-					foreach (string key in result2.Request.QueryString)
+					foreach (string key in context.Request.QueryString)
 					{
 						if (key != null)
 						{
-							queueItem.InboundParameters.Add(key, result2.Request.QueryString[key]);
+							queueItem.InboundParameters.Add(key, context.Request.QueryString[key]);
 						}
 					}
 				}
 				if (Setting.ExtractUrlSections)
 				{
-					string rawUrl = result2.Request.RawUrl;
-					string value = "/" + Setting.ServiceName;
-					if (rawUrl.StartsWith(value, StringComparison.InvariantCultureIgnoreCase))
+					string rawUrl = context.Request.RawUrl;
+					string servicePath = "/" + Setting.ServiceName;
+					if (rawUrl.StartsWith(servicePath, StringComparison.InvariantCultureIgnoreCase))
 					{
-						rawUrl = rawUrl.Substring(Math.Min(value.Length + 1, rawUrl.Length));
+						rawUrl = rawUrl.Substring(Math.Min(servicePath.Length + 1, rawUrl.Length));
 					}
 					else if (rawUrl.StartsWith("/", StringComparison.Ordinal))
 					{
 						rawUrl = rawUrl.Substring(1);
 					}
-					int num2 = rawUrl.IndexOf("?", StringComparison.Ordinal);
-					if (num2 > 0)
+					int queryStart = rawUrl.IndexOf("?", StringComparison.Ordinal);
+					if (queryStart > 0)
 					{
-						rawUrl = rawUrl.Substring(0, num2);
+						rawUrl = rawUrl.Substring(0, queryStart);
 					}
 					queueItem.UrlSections = rawUrl.Split('/');
 				}
 				queueItem.Message = message;
 				ProcessInboundMessageWithSendReceiveManager(queueItem);
-				queueItem = WaitForOutboundMessage(num, 120000);
+				queueItem = WaitForOutboundMessage(queueId, 120000);
 				byte[] bytes = null;
 				if (Setting.MessageType == DravaZo.Functions.MessageTypes.Binary)
 				{
@@ -216,8 +216,8 @@ namespace DravaZo.Functions.Receivers
 				{
 					bytes = System.Text.Encoding.UTF8.GetBytes(queueItem.ResponseMessage ?? "");
 				}
-				result2.Response.ContentLength64 = bytes.Length;
-				Stream outputStream = result2.Response.OutputStream;
+				context.Response.ContentLength64 = bytes.Length;
+				Stream outputStream = context.Response.OutputStream;
 				outputStream.Write(bytes, 0, bytes.Length);
 				outputStream.Close();
 			}
@@ -245,8 +245,8 @@ namespace DravaZo.Functions.Receivers
 
 		private void ProcessRequestHandler(HttpContext context, string message)
 		{
-			int num = GetNextQueueId();
-			QueueItem queueItem = new QueueItem(num, message);
+			int queueId = GetNextQueueId();
+			QueueItem queueItem = new QueueItem(queueId, message);
 			try
 			{
 				if (Setting.RequireClientCertificate)
@@ -256,8 +256,7 @@ namespace DravaZo.Functions.Receivers
 					{
 						context.Response.StatusCode = 403;
 						ReturnEmptyContent(context, "HTTP ERROR 403.7. Failed client certificate authentication with Integration Host");
-						NLog.Logger instance = Log.Instance;
-						instance.Error((string)$"The Http Reciever '{Setting?.Name}' did not recieve the required client certificate. The recieved certificate was {clientCertificate?.Thumbprint}.");
+						Log.Instance.Error($"The Http Reciever '{Setting?.Name}' did not recieve the required client certificate. The recieved certificate was {clientCertificate?.Thumbprint}.");
 						return;
 					}
 				}
@@ -284,24 +283,24 @@ namespace DravaZo.Functions.Receivers
 				if (Setting.ExtractUrlSections)
 				{
 					string path = (string)context.Request.Path;
-					string value = "/" + Setting.ServiceName;
-					if (path.StartsWith(value, StringComparison.InvariantCultureIgnoreCase))
+					string servicePath = "/" + Setting.ServiceName;
+					if (path.StartsWith(servicePath, StringComparison.InvariantCultureIgnoreCase))
 					{
-						path = path.Substring(Math.Min(value.Length + 1, path.Length));
+						path = path.Substring(Math.Min(servicePath.Length + 1, path.Length));
 					}
 					else if (path.StartsWith("/", StringComparison.Ordinal))
 					{
 						path = path.Substring(1);
 					}
-					int num2 = path.IndexOf("?", StringComparison.Ordinal);
-					if (num2 > 0)
+					int queryStart = path.IndexOf("?", StringComparison.Ordinal);
+					if (queryStart > 0)
 					{
-						path = path.Substring(0, num2);
+						path = path.Substring(0, queryStart);
 					}
 					queueItem.UrlSections = path.Split('/');
 				}
 				ProcessInboundMessageWithSendReceiveManager(queueItem);
-				queueItem = WaitForOutboundMessage(num, 120000);
+				queueItem = WaitForOutboundMessage(queueId, 120000);
 				byte[] bytes = null;
 				if (Setting.MessageType == DravaZo.Functions.MessageTypes.Binary)
 				{
@@ -392,10 +391,10 @@ namespace DravaZo.Functions.Receivers
 			}
 			lock (syncLockOutbound)
 			{
-				QueueItem queueItem2 = IsMyOutboundMessageReady(queueId);
-				if (queueItem2 != null)
+				QueueItem readyItem = IsMyOutboundMessageReady(queueId);
+				if (readyItem != null)
 				{
-					return queueItem2;
+					return readyItem;
 				}
 				Monitor.Wait(syncLockOutbound, timeout);
 				return WaitForOutboundMessage(queueId, timeout);
