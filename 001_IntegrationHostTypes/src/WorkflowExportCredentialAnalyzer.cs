@@ -794,8 +794,8 @@ namespace IntegrationHost.Types
                         continue;
                     }
 
-                    string value2 = ReadString(header["Value"]);
-                    if (IsBlank(value2))
+                    string headerValue = ReadString(header["Value"]);
+                    if (IsBlank(headerValue))
                     {
                         continue;
                     }
@@ -816,11 +816,11 @@ namespace IntegrationHost.Types
                             // For "Bearer ${Token}" this leaves " ${Token}", whose only content is
                             // a reference, so Secret follows Token instead of counting "Bearer" as
                             // literal secret text.
-                            value2 = WithoutAuthorizationScheme(value2);
+                            headerValue = WithoutAuthorizationScheme(headerValue);
                         }
-                        Secret(id, headerField, value2, true, 0);
+                        Secret(id, headerField, headerValue, true, 0);
                     }
-                    else if (!NonCredentialHeaders.Contains(name) && HasLiteral(value2))
+                    else if (!NonCredentialHeaders.Contains(name) && HasLiteral(headerValue))
                     {
                         Unchecked(id, headerField, WorkflowExportCredentialReason.UnclassifiedHeader);
                     }

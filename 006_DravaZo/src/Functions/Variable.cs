@@ -108,20 +108,20 @@ namespace DravaZo.Functions
 
             for (int i = 0; i < textsArray.Length; i++)
             {
-                string text1 = textsArray[i];
+                string textPart = textsArray[i];
 
                 if (i == 0)//Name is always first followed by "functions"
                 {
-                    variable.Name = text1;
+                    variable.Name = textPart;
 
                     //Name might have a callee ID eg "XXX RetVal[1]" 
                     //where "XXX" is the callee ID - used to replace the full HL7 message with a formatted string
-                    if (text1.Length >= 36)
+                    if (textPart.Length >= 36)
                     {
-                        Guid temp = Guid.Empty;
-                        Guid.TryParse(text1.Substring(0, 36), out temp);
+                        Guid calleeId = Guid.Empty;
+                        Guid.TryParse(textPart.Substring(0, 36), out calleeId);
 
-                        if (temp != Guid.Empty)
+                        if (calleeId != Guid.Empty)
                         {
                             variable.IsActivityBinding = true;
                         }
@@ -129,7 +129,7 @@ namespace DravaZo.Functions
                 }
                 else
                 {
-                    ApplyLegacyFormatterSegment(variable, text1);
+                    ApplyLegacyFormatterSegment(variable, textPart);
                 }
             }
 
