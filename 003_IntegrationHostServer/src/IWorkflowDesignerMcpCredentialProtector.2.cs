@@ -1,8 +1,0 @@
-namespace IntegrationHost.Server;
-
-internal interface IWorkflowDesignerMcpCredentialProtector
-{
-  string Protect(string secret);
-
-  string Unprotect(string protectedSecret);
-}
