@@ -91,7 +91,7 @@ namespace DravaZo.Functions.Receivers
 					}
 					throw;
 				}
-				for (int i = 0; i < 2; i++)
+				for (int i = 0; i < HandlerThread; i++)
 				{
 					listener.GetContextAsync().ContinueWith(ProcessRequestHandler);
 				}
