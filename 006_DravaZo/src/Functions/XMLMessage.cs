@@ -370,7 +370,7 @@ namespace DravaZo.Functions
 			{
 				if (nodeByPath.ParentNode is XmlDocument)
 				{
-					((XmlDocument)(object)nodeByPath.ParentNode).LoadXml(value);
+					((XmlDocument)nodeByPath.ParentNode).LoadXml(value);
 					root = doc.DocumentElement;
 					if (currentRootNode != null)
 					{

@@ -276,13 +276,13 @@ namespace DravaZo.Functions.Receivers
 					{
 						if (item.Key != null)
 						{
-							queueItem.InboundParameters.Add(item.Key, (string)item.Value);
+							queueItem.InboundParameters.Add(item.Key, item.Value);
 						}
 					}
 				}
 				if (Setting.ExtractUrlSections)
 				{
-					string path = (string)context.Request.Path;
+					string path = context.Request.Path;
 					string servicePath = "/" + Setting.ServiceName;
 					if (path.StartsWith(servicePath, StringComparison.InvariantCultureIgnoreCase))
 					{
