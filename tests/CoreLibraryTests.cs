@@ -94,6 +94,19 @@ public class CoreLibraryTests
         Assert.Equal("12345,Smith,John", csv.Text);
     }
 
+    // A quoted field keeps its quoting in Text, doubled quotes included, with a comma or another delimiter.
+    [Fact]
+    public void CsvQuotedFieldsStayOneFieldInText()
+    {
+        var comma = FunctionHelpers.GetFunctionMessage("1,\"say \"\"hi\"\"\",x", MessageTypes.CSV);
+        Assert.Equal("say \"hi\"", comma.GetValueAtPath("[1]"));
+        Assert.Equal("\"1\",\"say \"\"hi\"\"\",\"x\"", comma.Text);
+        var semicolon = FunctionHelpers.GetFunctionMessage("1;\"a;b\";x", MessageTypes.CSV,
+            new DravaZo.Workflow.MessageTypeOptions.CSVMessageTypeOption { Delimiter = ";" });
+        Assert.Equal("a;b", semicolon.GetValueAtPath("[1]"));
+        Assert.Equal("\"1\";\"a;b\";\"x\"", semicolon.Text);
+    }
+
     [Fact]
     public void AckMessageGivesCodeAndText()
     {

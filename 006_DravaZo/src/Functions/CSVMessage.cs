@@ -40,10 +40,7 @@ namespace DravaZo.Functions
             this.Values = new List<string>();
             if (!SharedSettings.UseRegexCSVParsing)
             {
-                if (delimiter == ",")
-                {
-                    ContainsQuotes = text.Contains("\"");
-                }
+                ContainsQuotes = text.Contains("\"");
                 using (TextFieldParser csvParser = new TextFieldParser(new StringReader(text)))
                 {
                     csvParser.Delimiters = new string[] { this.delimiter };
@@ -53,9 +50,9 @@ namespace DravaZo.Functions
                         //PFE-162 With parser if there are quotes it does not add them back, so just added them here since it explicity checks for them
                         this.Values.AddRange(csvParser.ReadFields());
                     }
-                    if (delimiter == "," && ContainsQuotes)
+                    if (ContainsQuotes)
                     {
-                        this.Values = Values.Select(x => "\"" + x + "\"").ToList();
+                        this.Values = Values.Select(x => "\"" + x.Replace("\"", "\"\"") + "\"").ToList();
                     }
                 }
             }
@@ -149,7 +146,12 @@ namespace DravaZo.Functions
             {
                 if (ContainsQuotes)
                 {
-                    return Values[intLocation].TrimEnd('"').TrimStart('"');
+                    string value = Values[intLocation];
+                    if (value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\""))
+                    {
+                        value = value.Substring(1, value.Length - 2);
+                    }
+                    return value.Replace("\"\"", "\"");
                 }
                 return this.Values[intLocation];
             }
