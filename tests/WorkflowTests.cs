@@ -216,10 +216,13 @@ public class WorkflowTests
                 new { Server = "127.0.0.1", Port = outPort, MessageType = MessageTypes.HL7V2, MessageTemplate = "${" + receiver + " inbound}", KeepConnectionOpen = true }));
         try
         {
-            Assert.Contains("MSA|AA|MSG0002", Flow.MllpSend(inPort, Flow.Hl7.Replace("MSG0001", "MSG0002")));
+            string wide = "MSG" + new string('\u20ac', 25); // three bytes a character: some fall across the sender's reads
+            Assert.Contains("MSA|AA|" + wide, Flow.MllpSend(inPort, Flow.Hl7.Replace("MSG0001", wide)));
             var ack = Flow.MllpSend(inPort, Flow.Hl7);
             Assert.Contains("MSA|AA|MSG0001", ack);
-            var log = Flow.WaitLogs(receiver, 2).First();
+            var logs = Flow.WaitLogs(receiver, 2);
+            Assert.Contains("MSA|AA|" + wide, logs[1].Activities[sender].ResponseMessage);
+            var log = logs.First();
             Assert.Equal(LogItemStatus.Completed, log.Status);
             Assert.Contains("PID|1||12345", log.SourceMessage);
             Assert.Contains("MSA|AA", log.ResponseMessage);

@@ -266,12 +266,14 @@ namespace DravaZo.Functions.Senders
 
                     mllpMessage = new byte[25];
                     int i = 0;
+                    Decoder decoder = this.Setting.MessageEncoding.GetDecoder();
+                    char[] chars = new char[this.Setting.MessageEncoding.GetMaxCharCount(mllpMessage.Length)];
 
                     if (DravaZo.Workflow.Properties.Settings.Default.HL7SenderAllowMultiMessageResponse)
                     {
                         while ((i = stream.Read(mllpMessage, 0, mllpMessage.Length)) != 0)
                         {
-                            messageString += this.Setting.MessageEncoding.GetString(mllpMessage, 0, i);
+                            messageString += new string(chars, 0, decoder.GetChars(mllpMessage, 0, i, chars, 0));
                         }
 
                         messageString = messageString
@@ -283,7 +285,7 @@ namespace DravaZo.Functions.Senders
                         bool receivedFrame = false;
                         while ((i = stream.Read(mllpMessage, 0, mllpMessage.Length)) != 0)
                         {
-                            messageString += this.Setting.MessageEncoding.GetString(mllpMessage, 0, i);
+                            messageString += new string(chars, 0, decoder.GetChars(mllpMessage, 0, i, chars, 0));
 
                             var fidxStart = MLLPHelpers.GetFrameIndex(messageString, 0, Setting.FrameStart);
                             if (fidxStart >= 0 && !receivedFrame)
