@@ -436,7 +436,7 @@ namespace DravaZo.Functions.Receivers
 			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(data);
 			context.Response.ContentLength64 = bytes.Length;
 			Stream outputStream = context.Response.OutputStream;
-			outputStream.WriteAsync(bytes, 0, bytes.Length);
+			outputStream.WriteAsync(bytes, 0, bytes.Length).GetAwaiter().GetResult();
 			outputStream.Close();
 		}
 
@@ -450,7 +450,7 @@ namespace DravaZo.Functions.Receivers
 			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(data);
 			context.Response.ContentLength = bytes.Length;
 			Stream body = context.Response.Body;
-			body.WriteAsync(bytes, 0, bytes.Length);
+			body.WriteAsync(bytes, 0, bytes.Length).GetAwaiter().GetResult();
 			body.Close();
 		}
 	}
