@@ -93,6 +93,9 @@ internal static class Flow
             manager.DictionaryOfSettings[setting.Id] = setting;
         manager.RaiseError += (_, text) => Errors.Add(text);
         manager.StartReceiving(file.WorkflowPattern.OfType<IReceiverSetting>().Single());
+        // Nothing is sent before the receiver is prepared: a connection that reaches an HTTP listener's socket
+        // while the listener is still starting is never served.
+        Until(() => manager.hasWorkflowStarted || !manager.IsReceiving, ready => ready);
         return manager;
     }
 
